@@ -28,7 +28,7 @@ namespace Zalrevel.NeoBeat.Commands
 				{typeof(string), GetStringFromBytes},
 				{typeof(bool), (bytes, version) => GetBool(bytes[0])},
 				{typeof(float), (bytes, version) => BitConverter.ToSingle(bytes, 0)},
-				{typeof(Files.EventData.HeartRateParametrized), (bytes, version) => new Files.EventData.HeartRateParametrized(bytes, version, 0)},
+				{typeof(HeartRateParametrized), (bytes, version) => new HeartRateParametrized(bytes, version, 0)},
 				{typeof(BatteryVoltageAndExtPowerStatus), (bytes, version) => new BatteryVoltageAndExtPowerStatus(bytes)},
 				{typeof(ECGMeasurement), (bytes, version) => new ECGMeasurement(bytes)},
 				{typeof(FilePackage), (bytes, version) =>
