@@ -102,7 +102,7 @@ namespace NeoBeat
         public static LivebornUser LoggedInUser
         {
             get;
-            private set;
+            internal set;
         }
 
         /// <summary>

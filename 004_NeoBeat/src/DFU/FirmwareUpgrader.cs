@@ -6,6 +6,7 @@ using Zalrevel.BLE.DFU;
 using Zalrevel.NeoBeat.Commands;
 using Zalrevel.NeoBeat.Forms;
 using Zalrevel.NeoBeat.Forms.BLE;
+using AsyncAwaitBestPractices;
 using NeoBeat.AppResources;
 using NeoBeat.Util;
 using Xamarin.Forms;

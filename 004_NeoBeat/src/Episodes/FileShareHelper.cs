@@ -88,13 +88,13 @@ namespace NeoBeat.Episodes
                         }
 
                         //Accelerometer Data
-                        AddFile(episode.AccelerometerDataContentBase64, FileType.Accelerometer, episode, archive);
+                        AddFile(episode.AccelerometerDataContentBase64, FileType.Acceleration, episode, archive);
 
                         // ECG Data
-                        AddFile(episode.ECGDataContentBase64, FileType.Ecg, episode, archive);
+                        AddFile(episode.ECGDataContentBase64, FileType.ECG, episode, archive);
 
                         // Parameter Data
-                        AddFile(episode.ParameterDataContentBase64, FileType.Parameter, episode, archive);
+                        AddFile(episode.ParameterDataContentBase64, FileType.Parametrized, episode, archive);
 
                         // Event Data
                         AddEventData(episode, archive);
@@ -155,7 +155,7 @@ namespace NeoBeat.Episodes
                 stringBuilder.Append(eventDataItem.Key);
                 stringBuilder.Append(": ");
                 var value = eventDataItem.Value;
-                if (EventDataNames.GetEventDataType(eventDataItem.Key) == EventDataType.DateTime)
+                if (EventDataNames.GetEventDataType(eventDataItem.Key) == EventDataType.EPISODE_START_DATE_AND_TIME)
                 {
                     var dateTime = DateTime.Parse(value);
                     dateTime = dateTime.ToLocalTime();
@@ -219,8 +219,8 @@ namespace NeoBeat.Episodes
         private static string GetFileName(DbEpisode episode, string extension)
         {
             var fileName = FileNamePrefix;
-            var date = TimestampParser.GetDateWithOffsetFromTimeStamp((uint)episode.TimeStamp).ToLocalTime().ToString(DateFormat);
-            var time = TimestampParser.GetDateWithOffsetFromTimeStamp((uint)episode.TimeStamp).ToLocalTime().ToString(TimeFormat);
+            var date = TimestampParser.GetDateWithOffsetFromTimeStamp((uint)episode.TimeStamp, 0).ToLocalTime().ToString(DateFormat);
+            var time = TimestampParser.GetDateWithOffsetFromTimeStamp((uint)episode.TimeStamp, 0).ToLocalTime().ToString(TimeFormat);
             var serialNo = episode.NeoBeatSerialNo ?? "";
             fileName += "_" + date + "_" + time + "_" + serialNo + "." + extension;
             return fileName;

@@ -14,7 +14,7 @@ namespace NeoBeat.Episodes
         /// </summary>
         public Label TextLabel;
 
-        public InfoRow(Icon icon, string text)
+        public InfoRow(Icon icon, string text = null)
         {
             VerticalOptions = LayoutOptions.StartAndExpand;
             Padding = EpisodesPageStyles.InfoWindowSectionMargin;

@@ -25,11 +25,11 @@ namespace NeoBeat.Episodes
 	public partial class LocalEpisodesPage : ContentPage, ILoadingVisibilityCallback
 	{
 
-		private static readonly string DeleteSymbol = Icon.DeleteTrash.Symbol.ToString();
-		private static readonly string DeleteSymbolFontFamily = Icon.DeleteTrash.FontName;
+		private static readonly string DeleteSymbol = Zalrevel.NeoBeat.Forms.Icon.DeleteTrash.Symbol.ToString();
+		private static readonly string DeleteSymbolFontFamily = Zalrevel.NeoBeat.Forms.Icon.DeleteTrash.FontName;
 
-		private static readonly string ShareSymbol = Icon.Share.Symbol.ToString();
-		private static readonly string ShareSymbolFontFamily = Icon.Share.FontName;
+		private static readonly string ShareSymbol = Zalrevel.NeoBeat.Forms.Icon.Share.Symbol.ToString();
+		private static readonly string ShareSymbolFontFamily = Zalrevel.NeoBeat.Forms.Icon.Share.FontName;
 
 		private LocalEpisodesViewModel _viewModel;
 
@@ -151,14 +151,14 @@ namespace NeoBeat.Episodes
 		private void CreateInfoRows()
 		{
 			// No Internet Row
-			_noInternetRow = new InfoRow(Icon.Wifi, Localization.NoInternetMessage);
+			_noInternetRow = new InfoRow(Zalrevel.NeoBeat.Forms.Icon.Wifi, Localization.NoInternetMessage);
 
 			// Episodes not uploaded Row
-			_episodesNotUploadedRow = new InfoRow(Icon.Cloud);
+			_episodesNotUploadedRow = new InfoRow(Zalrevel.NeoBeat.Forms.Icon.Cloud);
 			_episodesNotUploadedRow.TextLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(_viewModel.EpisodeStatusText));
 
 			// Episode upload failed Row
-			_episodeUploadFailedRow = new InfoRow(Icon.ExlamationTriangle);
+			_episodeUploadFailedRow = new InfoRow(Zalrevel.NeoBeat.Forms.Icon.ExlamationTriangle);
 			_episodeUploadFailedRow.TextLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(_viewModel.EpisodeUploadFailedStatusText));
 		}
 
@@ -415,7 +415,7 @@ namespace NeoBeat.Episodes
 
 		private Label GetSortIcon()
 		{
-			var label = GetFontIcon(Icon.SortVerticalDownBold, App.IsPhone);
+			var label = GetFontIcon(Zalrevel.NeoBeat.Forms.Icon.SortVerticalDownBold, App.IsPhone);
 			label.TextColor = StyleGuideBase.LightGrayText;
 			label.FontSize = EpisodesPageStyles.RowFontSize;
 			return label;
@@ -479,7 +479,7 @@ namespace NeoBeat.Episodes
 			dataTemplate.NeoBeatNameLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.HaveNeoBeatAlias));
 			dataTemplate.EpisodeIdLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.EpisodeId));
 			dataTemplate.UploadStatus.NotUploadedView.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.HasNotUploadedEpisodes));
-			dataTemplate.UploadStatus.UploadedView.SetBinding(TrueCheckboxView.IsVisibleProperty, nameof(EpisodesViewModel.AllUploadedEpisodes));
+			dataTemplate.UploadStatus.UploadedView.SetBinding(Xamarin.Forms.AbsoluteLayout.IsVisibleProperty, nameof(EpisodesViewModel.AllUploadedEpisodes));
 			dataTemplate.CircleCheckbox.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.IsInEditMode));
 			dataTemplate.ClinicalSessionLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.IsClinicalSession));
 			// Each created cell subscribes here, so toggling a single row's checkbox updates the
@@ -553,7 +553,7 @@ namespace NeoBeat.Episodes
 			{
 				// Share failures are logged but not shown to the user. The finally block still
 				// removes the overlay.
-				Log.Error("Failed to share episode", e, "ESF01");
+				Zalrevel.BLE.Log.Error("Failed to share episode", e, "ESF01");
 			}
 			finally
 			{

@@ -1,6 +1,5 @@
 using System;
 using Zalrevel.BLE;
-using Zalrevel.NeoBeat.Forms.Bindings.Converters;
 using NeoBeat.Episodes.Style;
 using NeoBeat.Episodes.ViewModel;
 using NeoBeat.Util;
@@ -41,7 +40,7 @@ namespace NeoBeat.Episodes
         private Label _sortyByOnPatientTime;
         private Label _sortyByEpisodeStatus;
         private RemainingTimeEstimator _remainingTimeEstimator;
-        private ProgressBar _progressBar;
+        private NeoBeat.ViewComponents.ProgressBar _progressBar;
 
         private bool _backButtonPressed;
 
@@ -87,11 +86,11 @@ namespace NeoBeat.Episodes
             );
 
             BindingContext = _viewModel;
-            NeoBeatIcon.FontFamily = Icon.NeoBeatOnCharger.FontName;
-            NeoBeatIcon.Text = Icon.NeoBeatOnCharger.Symbol.ToString();
+            NeoBeatIcon.FontFamily = Zalrevel.NeoBeat.Forms.Icon.NeoBeatOnCharger.FontName;
+            NeoBeatIcon.Text = Zalrevel.NeoBeat.Forms.Icon.NeoBeatOnCharger.Symbol.ToString();
 
-            DownloadIcon.Text = Icon.DownloadTwo.Symbol.ToString();
-            DownloadIcon.FontFamily = Icon.DownloadTwo.FontName;
+            DownloadIcon.Text = Zalrevel.NeoBeat.Forms.Icon.DownloadTwo.Symbol.ToString();
+            DownloadIcon.FontFamily = Zalrevel.NeoBeat.Forms.Icon.DownloadTwo.FontName;
 
             DownloadAllEpisodesButton.GestureRecognizers.Add(new TapGestureRecognizer
             {
@@ -290,7 +289,7 @@ namespace NeoBeat.Episodes
 
         private Label GetSortIcon()
         {
-            var label = GetFontIcon(Icon.SortVerticalLight, App.IsPhone);
+            var label = GetFontIcon(Zalrevel.NeoBeat.Forms.Icon.SortVerticalLight, App.IsPhone);
             label.VerticalOptions = LayoutOptions.FillAndExpand;
             label.VerticalTextAlignment = TextAlignment.Center;
             label.TextColor = StyleGuideBase.LightGrayText;
@@ -454,7 +453,7 @@ namespace NeoBeat.Episodes
 
             _remainingTimeEstimator = new RemainingTimeEstimator(AppResources.Localization.CancellingFileTransfer, AppResources.Localization.FirmwareTimeRemaining, filesToDownload.Count(), false);
 
-            _progressBar = new ProgressBar
+            _progressBar = new NeoBeat.ViewComponents.ProgressBar
             {
                 HeightRequest = 40,
                 ProgressColor = StyleGuideBase.NeoBeatBlue,

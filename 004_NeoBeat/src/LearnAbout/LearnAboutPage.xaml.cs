@@ -33,8 +33,8 @@ namespace NeoBeat.LearnAbout
 		private void SetUpNavigationArrows()
 		{
 			// iOS gets chevrons and other platforms get arrows.
-			var backIcon = Device.RuntimePlatform == Device.iOS ? Icon.ChevronLeft : Icon.ArrowLeftRegular;
-			var forwardIcon = Device.RuntimePlatform == Device.iOS ? Icon.ChevronRight : Icon.ArrowRightRegular;
+			var backIcon = Device.RuntimePlatform == Device.iOS ? Zalrevel.NeoBeat.Forms.Icon.ChevronLeft : Zalrevel.NeoBeat.Forms.Icon.ArrowLeftRegular;
+			var forwardIcon = Device.RuntimePlatform == Device.iOS ? Zalrevel.NeoBeat.Forms.Icon.ChevronRight : Zalrevel.NeoBeat.Forms.Icon.ArrowRightRegular;
 
 			BackArrow.Text = backIcon.Symbol.ToString();
 			BackArrow.FontFamily = backIcon.FontName;

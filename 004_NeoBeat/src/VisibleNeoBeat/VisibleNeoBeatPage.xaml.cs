@@ -7,8 +7,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig;
 using NeoBeat.Episodes;
-using NeoBeat.Forms.Main;
-using NeoBeat.ViewComponents.Buttons;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
 using NeoBeat.AppResources;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using Zalrevel.BLE;
-using Zalrevel.BLE.Authentication;
 using Zalrevel.NeoBeat.Commands;
 using Zalrevel.NeoBeat.Forms;
 using Zalrevel.NeoBeat.Forms.BLE;

@@ -280,7 +280,7 @@ namespace NeoBeat.Droid.DependencyService
                         var docId = DocumentsContract.GetDocumentId(uri);
                         // External storage ids look like "primary:Download/x.bin". Only the
                         // primary volume is mapped to a path.
-                        var splits = docId.Split(":");
+                        var splits = docId.Split(':');
                         var type = splits[0];
 
                         if ("primary".Equals(type, StringComparison.CurrentCultureIgnoreCase))
@@ -338,7 +338,7 @@ namespace NeoBeat.Droid.DependencyService
                     else if (IsMediaDocument(uri))
                     {
                         var docId = DocumentsContract.GetDocumentId(uri);
-                        var split = docId.Split(":");
+                        var split = docId.Split(':');
                         var type = split[0];
                         Uri contentUri = null;
                         if ("image".Equals(type))

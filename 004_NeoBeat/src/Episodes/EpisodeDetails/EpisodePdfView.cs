@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using Zalrevel.NeoBeat.Forms;
-using Zalrevel.NeoBeat.Forms.Listeners;
 using NeoBeat.AppResources;
 using NeoBeat.DependencyServices;
-using NeoBeat.Episodes.EpisodeDetails.Ecg.Styles;
 using NeoBeat.Episodes.EpisodeDetails.Graph.HeartRate;
 using NeoBeat.Episodes.EpisodeDetails.Graph.TimeLine;
 using NeoBeat.Episodes.EpisodeDetails.Styles;

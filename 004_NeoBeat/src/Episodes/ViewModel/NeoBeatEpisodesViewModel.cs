@@ -63,7 +63,7 @@ namespace NeoBeat.Episodes.ViewModel
             foreach (var fileInfo in FileInfoList)
             {
                 if (!fileInfo.EpisodeExistsLocally &&
-                    fileInfo.FileStatus == FileStatus.New)
+                    fileInfo.FileStatus == FileStatus.NeverTransferred)
                 {
                     nonLocalFileInfos.Add(fileInfo.FileInfo);
                 }
@@ -197,7 +197,7 @@ namespace NeoBeat.Episodes.ViewModel
                 var fileInfoList = await ChargingNeoBeat.SyncTimeAndListFilesAsync(fileInfo =>
                 {
                     foundEpisodes++;
-                    if (fileInfo.FileStatus== FileStatus.New)
+                    if (fileInfo.FileStatus== FileStatus.NeverTransferred)
                     foundNewEpisodes++;
                     
                     EpisodeListingStatusText = string.Format(Localization.FetchingEpisodeListDetails, foundEpisodes, foundNewEpisodes);
@@ -223,7 +223,7 @@ namespace NeoBeat.Episodes.ViewModel
 
                 // The first view shows only never-transferred files, sorted by date, whatever the
                 // filter switch says.
-                var neverTransmittedFiles = AllFilesCollectionCache.Where(f => f.FileStatus == FileStatus.New);
+                var neverTransmittedFiles = AllFilesCollectionCache.Where(f => f.FileStatus == FileStatus.NeverTransferred);
                 foreach (var fileInfo in _sortHelper.Sort(neverTransmittedFiles, SortPriority.ByDate))
                 {
                     FileInfoList.Add(fileInfo);
@@ -246,7 +246,7 @@ namespace NeoBeat.Episodes.ViewModel
         internal void ToggleEpisodeList(bool showNeverTransferred)
         {
             FileInfoList.Clear();
-            var fileCache = AllFilesCollectionCache.Where(f => !showNeverTransferred || f.FileStatus == FileStatus.New);
+            var fileCache = AllFilesCollectionCache.Where(f => !showNeverTransferred || f.FileStatus == FileStatus.NeverTransferred);
             foreach (var fileInfo in _sortHelper.Sort(fileCache, SortPriority.ByDate, true))
             {
                 FileInfoList.Add(fileInfo);
@@ -275,7 +275,7 @@ namespace NeoBeat.Episodes.ViewModel
 
         public void UpdateNeverTransferredEpisodes(List<NeoBeatFileInfoModel> list)
         {
-            HasNeverTransferredEpisodes = list.Exists(viewModel => viewModel.EpisodeExistsLocally == false && viewModel.FileStatus == FileStatus.New);
+            HasNeverTransferredEpisodes = list.Exists(viewModel => viewModel.EpisodeExistsLocally == false && viewModel.FileStatus == FileStatus.NeverTransferred);
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace NeoBeat.Episodes.ViewModel
         /// </summary>
         internal void UpdateNumberOfEpisodesToDownload(List<NeoBeatFileInfoModel> list)
         {
-            int count = list.Count(viewModel => viewModel.EpisodeExistsLocally == false && viewModel.FileStatus == FileStatus.New);
+            int count = list.Count(viewModel => viewModel.EpisodeExistsLocally == false && viewModel.FileStatus == FileStatus.NeverTransferred);
 
             if (count > 1)
             {

@@ -168,7 +168,7 @@ namespace NeoBeat.Episodes.ViewModel
         {
             get
             {
-                if (_fileStatus == FileStatus.New)
+                if (_fileStatus == FileStatus.NeverTransferred)
                 {
                     return StyleGuideBase.NeoBeatBlue;
                 }

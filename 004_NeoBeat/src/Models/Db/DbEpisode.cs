@@ -111,7 +111,7 @@ namespace NeoBeat.Models.Db
         {
             try
             {
-                const EventDataType fwVersionType = EventDataType.FW_Version;
+                const EventDataType fwVersionType = EventDataType.SOFTWARE_VERSION;
                 var fwDataName = EventDataNames.GetName(fwVersionType);
 
                 // First throws when there is no firmware entry, which sends control to the
@@ -129,7 +129,7 @@ namespace NeoBeat.Models.Db
         {
             try
             {
-                string liveStreamingData = EventDataNames.GetName(EventDataType.LiveStreamingEvent);
+                string liveStreamingData = EventDataNames.GetName(EventDataType.BLE_COMM_STATUS);
 
                 // Find returns a default pair with a null Value when the key is absent. Any value
                 // other than "0", including an absent entry, therefore sets LiveStreaming to true.
@@ -148,7 +148,7 @@ namespace NeoBeat.Models.Db
         {
             try
             {
-                const EventDataType postResultType = EventDataType.POST_Result;
+                const EventDataType postResultType = EventDataType.POST_RESULT;
                 var postRestultDataName = EventDataNames.GetName(postResultType);
 
                 var value = eventData.First(ed => ed.Key == postRestultDataName).Value;
@@ -170,7 +170,7 @@ namespace NeoBeat.Models.Db
             {
                 int value = -1;
 
-                EventDataType batteryVoltageType = EventDataType.BatteryVoltage;
+                EventDataType batteryVoltageType = EventDataType.BATTERY_VOLTAGE_AT_START_OF_EPISODE;
 
                 var batteryVoltageData = EventDataNames.GetName(batteryVoltageType);
 
@@ -198,7 +198,7 @@ namespace NeoBeat.Models.Db
         {
             try
             {
-                const EventDataType inactivityType = EventDataType.Inactivity;
+                const EventDataType inactivityType = EventDataType.TIMEOUT;
 
                 var inactivityData = EventDataNames.GetName(inactivityType);
 

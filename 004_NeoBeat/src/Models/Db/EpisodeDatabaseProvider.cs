@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Zalrevel.BLE;
 using NeoBeat;
-using NeoBeat.Bluetooth.Helpers;
 using Xamarin.Forms;
 
 namespace NeoBeat.Models.Db

@@ -1,4 +1,3 @@
-using Zalrevel.NeoBeat.Forms.Utilities;
 using SQLite;
 using SQLitePCL;
 using System;

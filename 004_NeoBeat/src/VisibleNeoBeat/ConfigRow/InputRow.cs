@@ -5,7 +5,6 @@ using Zalrevel.BLE;
 using Zalrevel.NeoBeat.Commands;
 using Zalrevel.NeoBeat.Forms;
 using Zalrevel.NeoBeat.Forms.BLE;
-using NeoBeat.VisibleNeoBeat.Constants;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow;
 using Xamarin.Forms;

@@ -29,9 +29,9 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             // set to match the view model.
             _viewModel.FactoryTestModeEnabled = false;
             TestModeSwitch.IsToggled = _viewModel.FactoryTestModeEnabled;
-            NeoBeatIcon.FontFamily = Icon.NeoBeatOnCharger.FontName;
-            NeoBeatIcon.Text = Icon.NeoBeatOnCharger.Symbol.ToString();
-            var editIcon = Icon.EditPen;
+            NeoBeatIcon.FontFamily = Zalrevel.NeoBeat.Forms.Icon.NeoBeatOnCharger.FontName;
+            NeoBeatIcon.Text = Zalrevel.NeoBeat.Forms.Icon.NeoBeatOnCharger.Symbol.ToString();
+            var editIcon = Zalrevel.NeoBeat.Forms.Icon.EditPen;
             EditIcon.FontFamily = editIcon.FontName;
             EditIcon.Text = editIcon.Symbol.ToString();
             AliasContainer.OnClick += EditClicked;

@@ -6,10 +6,6 @@ using Microsoft.AppCenter.Crashes;
 using NeoBeat.AppResources;
 using NeoBeat.ViewComponents;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig.Style;
-using NeoBeat.VisibleNeoBeat.NeoBeatConfigData;
-using NeoBeat.VisibleNeoBeat.NeoBeatDfuUpgrade;
-using NeoBeat.VisibleNeoBeat.NeoBeatEraseLifeData;
-using NeoBeat.VxUtilities;
 
 using Xamarin.Forms;
 

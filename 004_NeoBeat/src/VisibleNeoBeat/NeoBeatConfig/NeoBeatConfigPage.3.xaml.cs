@@ -11,8 +11,6 @@ using Zalrevel.NeoBeat.Commands;
 using Zalrevel.NeoBeat.Forms.BLE;
 using Zalrevel.NeoBeat;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow;
-using Zalrevel.NeoBeat.Providers.BLE;
-using Disable = NeoBeat.VisibleNeoBeat.ConfigRow.Disable;
 
 namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 {
@@ -26,7 +24,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
         /// statistics and finally sets the device clock. Rows are added before their values arrive,
         /// so each row fills itself in once its read completes.
         /// </summary>
-        void ro()
+        void PopulateConfigurationRows()
         {
             // Throws if the firmware string does not parse as a version, which stops the page from
             // being built. The same parsed value is handed to every row.
@@ -251,14 +249,14 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             {
                 // The false argument is passed to these two switch rows only. The other input rows
                 // use their default.
-                _ = await liveStreamingRow.SendCommand(false);
+                await liveStreamingRow.SendCommand(false);
                 await Task.Delay(25);
-                _ = await researchStorageModeRow.SendCommand(false);
+                await researchStorageModeRow.SendCommand(false);
                 await Task.Delay(25);
                 // The storage rate row has its own read entry point rather than SendCommand.
-                _ = await storageRateRow.ReadInitialValue();
+                await storageRateRow.ReadInitialValue();
                 await Task.Delay(25);
-                _ = await minKeepEpisodeRow.SendCommand();
+                await minKeepEpisodeRow.SendCommand();
                 await Task.Delay(25);
                 // The lifetime statistics are read directly, not through a row. The result is used
                 // without a null check, so a failed read surfaces as an exception inside the
@@ -315,31 +313,31 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 await lifeTimePromise.Task;
                 await Task.Delay(25);
 
-                _ = await inactivityAnyPatientRow.SendCommand();
+                await inactivityAnyPatientRow.SendCommand();
                 await Task.Delay(25);
-                _ = await inactivityFirstPatientRow.SendCommand();
+                await inactivityFirstPatientRow.SendCommand();
                 await Task.Delay(25);
-                _ = await hrDisplayUpdateIntervalRow.SendCommand();
+                await hrDisplayUpdateIntervalRow.SendCommand();
                 await Task.Delay(25);
-                _ = await hrAverageBufferLengthRow.SendCommand();
+                await hrAverageBufferLengthRow.SendCommand();
                 await Task.Delay(25);
-                _ = await ecgAmpSensitivityRow.SendCommand();
+                await ecgAmpSensitivityRow.SendCommand();
                 await Task.Delay(25);
-                _ = await ecgAccSensitivityRow.SendCommand();
+                await ecgAccSensitivityRow.SendCommand();
                 await Task.Delay(25);
-                _ = await deepSleepLightThresholdRow.SendCommand();
+                await deepSleepLightThresholdRow.SendCommand();
                 await Task.Delay(25);
-                _ = await deepSleepWakeLightThresholdRow.SendCommand();
+                await deepSleepWakeLightThresholdRow.SendCommand();
                 await Task.Delay(25);
-                _ = await lowBatteryVoltageThresholdRow.SendCommand();
+                await lowBatteryVoltageThresholdRow.SendCommand();
                 await Task.Delay(25);
-                _ = await criticalBatteryVoltageThresholdRow.SendCommand();
+                await criticalBatteryVoltageThresholdRow.SendCommand();
                 await Task.Delay(25);
-                _ = await maxLedIntensityLevelRow.SendCommand();
+                await maxLedIntensityLevelRow.SendCommand();
                 await Task.Delay(25);
 
                 // No delay follows the last read before the clock is set.
-                _ = await motionActivateThreshold.SendCommand();
+                await motionActivateThreshold.SendCommand();
                 // Sets the device clock to the phone's local time, not UTC. This always runs last,
                 // after all the reads. It uses the view model's device reference instead of
                 // _chargingNeoBeat.

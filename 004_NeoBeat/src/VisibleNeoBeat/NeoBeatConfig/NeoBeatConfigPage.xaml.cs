@@ -4,22 +4,16 @@ using System.Text;
 using System.Threading.Tasks;
 using AsyncAwaitBestPractices;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow;
-using NeoBeat.VisibleNeoBeat.NeoBeatConfig.Utils;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig.ViewModel;
-using Zalrevel.BLE.PeripheralProxies;
-using Zalrevel.BLE.Utils;
 using Zalrevel.NeoBeat.Forms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Zalrevel.NeoBeat.Forms.BLE;
-using Zalrevel.NeoBeat.Forms.Commands.ConfigurationCommands;
-using Zalrevel.NeoBeat.Forms.Controllers;
 using Zalrevel.NeoBeat.Forms.Views.InputBox;
 using NeoBeat.Models.Db;
 
 namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 {
-	[XamlFilePath("VisibleNeoBeat/NeoBeatConfig/NeoBeatConfigPage.xaml")]
 	public partial class NeoBeatConfigPage : ContentPage, IValueChangeListener, IActionCallback, IndicatorStateCallback
 	{
 		private NeoBeatConfigViewModel _viewModel;
@@ -133,10 +127,10 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 			tapGestureRecognizer.Tapped += DfuButton_Tapped;
 			dfuUpgradeButton.GestureRecognizers.Add(tapGestureRecognizer);
 			dfuUpgradeButtonText.Text = string.Format(AppResources.Localization.UpdateToFirmware, _viewModel.LatestFirmwareVersion);
-			dfuUpgradeButtonNeoIcon.Text = Icon.NeoBeatIconNoHeart.Symbol.ToString();
-			dfuUpgradeButtonNeoIcon.FontFamily = Icon.NeoBeatIconNoHeart.FontName;
-			dfuUpgradeButtonLeftArrowIcon.Text = Icon.ArrowLeftRegular.Symbol.ToString();
-			dfuUpgradeButtonLeftArrowIcon.FontFamily = Icon.ArrowLeftRegular.FontName;
+			dfuUpgradeButtonNeoIcon.Text = Zalrevel.NeoBeat.Forms.Icon.NeoBeatIconNoHeart.Symbol.ToString();
+			dfuUpgradeButtonNeoIcon.FontFamily = Zalrevel.NeoBeat.Forms.Icon.NeoBeatIconNoHeart.FontName;
+			dfuUpgradeButtonLeftArrowIcon.Text = Zalrevel.NeoBeat.Forms.Icon.ArrowLeftRegular.Symbol.ToString();
+			dfuUpgradeButtonLeftArrowIcon.FontFamily = Zalrevel.NeoBeat.Forms.Icon.ArrowLeftRegular.FontName;
 		}
 
 		private void DfuButton_Tapped(object sender, EventArgs e)

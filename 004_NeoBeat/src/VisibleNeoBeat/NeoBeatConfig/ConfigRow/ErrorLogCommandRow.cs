@@ -9,6 +9,7 @@ using Xamarin.Forms.Xaml;
 using System.Linq;
 using System.Threading.Tasks;
 using Zalrevel.NeoBeat.Files;
+using Zalrevel.NeoBeat;
 
 namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
 {

@@ -6,7 +6,6 @@ using Xamarin.Forms;
 
 using Zalrevel.NeoBeat.Files;
 using Zalrevel.NeoBeat;
-using Zalrevel.NeoBeat.Constants;
 using NeoBeat.AppResources;
 using NeoBeat.ViewComponents;
 

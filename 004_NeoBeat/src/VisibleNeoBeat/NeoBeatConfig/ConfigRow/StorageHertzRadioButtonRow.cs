@@ -10,7 +10,6 @@ using Log = Zalrevel.BLE.Log;
 using System.Threading.Tasks;
 using NeoBeat.AppResources;
 using Object = System.Object;
-using static Zalrevel.NeoBeat.NeoBeatGlobal;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig;
 
 namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
@@ -21,14 +20,14 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
     /// </summary>
     public class StorageHertzRadioButtonRow : CommandRow
     {
-        Command<bool> _readCommand, _writeCommand;
+        Zalrevel.NeoBeat.Commands.Command<bool> _readCommand, _writeCommand;
         ChargingNeoBeat _chargingNeoBeat;
         RadioButtonGroupView _radioButtonGroup;
         /// <summary>
         /// The left button means false and the right button means true, matching the boolean read
         /// from and written to the device.
         /// </summary>
-        RadioButton _500HertzButton, _250HertzButton;
+        Plugin.InputKit.Shared.Controls.RadioButton _500HertzButton, _250HertzButton;
         StackLayout _contentContainer;
         Label _textLabel;
         StackLayout _buttonContainer;
@@ -42,7 +41,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
         private bool _originallySetTo250Hertz;
         public StackLayout InterceptorLayout;
 
-        public StorageHertzRadioButtonRow(Command<bool> readCommand, Command<bool> writeCommand,
+        public StorageHertzRadioButtonRow(Zalrevel.NeoBeat.Commands.Command<bool> readCommand, Zalrevel.NeoBeat.Commands.Command<bool> writeCommand,
             ChargingNeoBeat chargingNeoBeat, string rowText, string leftButtonText, string rightButtonText,
             IValueChangeListener changeListener, Version firmwareVersion) : base(firmwareVersion)
         {
@@ -69,7 +68,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
                 VerticalTextAlignment = TextAlignment.Center,
                 TextColor = StyleGuideBase.LightGrayText
             };
-            _500HertzButton = new RadioButton
+            _500HertzButton = new Plugin.InputKit.Shared.Controls.RadioButton
             {
                 Text = _leftButtonText,
                 HeightRequest = _radioButtonHeight,
@@ -80,7 +79,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
                 VerticalOptions = LayoutOptions.Center
 
             };
-            _250HertzButton = new RadioButton
+            _250HertzButton = new Plugin.InputKit.Shared.Controls.RadioButton
             {
                 Text = _rightButtonText,
                 HeightRequest = _radioButtonHeight,

@@ -4,6 +4,7 @@ using System.Linq;
 using NeoBeat.AppResources;
 using NeoBeat.Models.Db;
 using Zalrevel.NeoBeat.Files.EventData;
+using Zalrevel.NeoBeat;
 using OxyPlot.Axes;
 using Xamarin.Forms;
 using Convert = System.Convert;
@@ -61,7 +62,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
 
             if (AccelerationData.Any())
             {
-                var name = EventDataNames.GetName(EventDataType.AccelerationEnergyAverage1);
+                var name = EventDataNames.GetName(EventDataType.ECG_RATE);
                 // The rate is read from the event entry named for AccelerationEnergyAverage1; a
                 // missing key yields null.
                 var ecgRate = EventData.FirstOrDefault(ed => ed.Key == name).Value;

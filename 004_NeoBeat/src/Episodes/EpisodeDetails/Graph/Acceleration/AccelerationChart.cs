@@ -4,6 +4,7 @@ using System.Linq;
 using NeoBeat.AppResources;
 using NeoBeat.Models.Db;
 using Zalrevel.NeoBeat.Files.EventData;
+using Zalrevel.NeoBeat;
 using OxyPlot.Axes;
 using Xamarin.Forms;
 

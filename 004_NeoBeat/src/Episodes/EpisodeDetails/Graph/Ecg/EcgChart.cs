@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalrevel.NeoBeat.Files.EventData;
 using NeoBeat.DependencyServices;
-using NeoBeat.EpisodeDetails.Graph;
 using NeoBeat.Episodes.EpisodeDetails.Graph.Orientation;
 using NeoBeat.Models.Db;
 using OxyPlot.Axes;
@@ -57,7 +56,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Ecg
 
             if (EcgData.Any())
             {
-                string name = EventDataNames.GetName(EventDataType.ECGDataMeasurement);
+                string name = EventDataNames.GetName(EventDataType.ECG_RATE);
                 // If no event matches, FirstOrDefault returns a default pair whose Value is null,
                 // and the rate then falls back to "250", passed as a string.
                 string measurementFrequency = EventData.FirstOrDefault(ed => ed.Key == name).Value ?? "250";

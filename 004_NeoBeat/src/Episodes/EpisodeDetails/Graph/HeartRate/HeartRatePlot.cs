@@ -38,7 +38,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.HeartRate
 
 			// Samples with a rate of zero or below are never plotted. They end the current run, so
 			// the line breaks at that point.
-			LineSeries series = new LineSeries { Smooth = true };
+			LineSeries series = new LineSeries { InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline };
 			List<LineSeries> series_list = new List<LineSeries>();
             int currentSignalQuality = DefaultSignalQuality;
 
@@ -69,7 +69,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.HeartRate
 							series_list.Add(series);
 						}
 
-						series = new LineSeries { Smooth = true };
+						series = new LineSeries { InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline };
 
 						if (heartRatePointFound)
 						{
@@ -147,7 +147,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.HeartRate
 			// value, including negative ones, uses the subpar colour.
 			lineSeries.Color = signalQuality == GoodSignalQuality ? StyleGuideBase.NeoBeatBlue.ToOxyColor() : StyleGuide.ChartLineSubparQualityColor.ToOxyColor();
 			lineSeries.StrokeThickness = 3;
-            lineSeries.Smooth = true;
+            lineSeries.InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline;
         }
     }
 }

@@ -24,7 +24,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
         public ActivityPlot(int sessionEndMs, List<Zalrevel.NeoBeat.HeartRateParametrized> heartRates, int timeout, bool measureLables)
             : base(sessionEndMs, timeout)
         {
-            AreaSeries activityPlot = new AreaSeries { StrokeThickness = 2, Color = StyleGuideBase.DarkerBlue.ToOxyColor(), Smooth = true };
+            AreaSeries activityPlot = new AreaSeries { StrokeThickness = 2, Color = StyleGuideBase.DarkerBlue.ToOxyColor(), InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline };
 
             foreach (var heartRate in heartRates)
             {

@@ -4,13 +4,9 @@ using System.Linq;
 using Zalrevel.NeoBeat.Files.EventData;
 using NeoBeat.AppResources;
 using NeoBeat.Models.Db;
-using Zalrevel.BLE.PeripheralInterface.Events;
-using Zalrevel.BLE.PeripheralInterface.PacketParsers.PacketData;
 using Zalrevel.NeoBeat;
 using NeoBeat.DependencyServices;
-using Zalrevel.NeoBeat.Files.PacketParsers.PacketData;
 using OxyPlot.Axes;
-using Zalrevel.NeoBeat.Files.PacketGetters;
 using Xamarin.Forms;
 
 namespace NeoBeat.Episodes.EpisodeDetails.Graph.Orientation

@@ -33,9 +33,9 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Orientation
         public OrientationPlot(int sessionEndMs, List<Zalrevel.NeoBeat.HeartRateParametrized> heartRates, int timeout, bool measureLabels = false)
             : base(sessionEndMs, timeout)
         {
-            AreaSeries xPlot = new AreaSeries { StrokeThickness = 2, Smooth = true, Color = StyleGuideBase.DarkerGreen.ToOxyColor(), Color2 = Color.Transparent.ToOxyColor() };
-            AreaSeries yPlot = new AreaSeries { StrokeThickness = 2, Smooth = true, Color = StyleGuideBase.DarkerBlue.ToOxyColor(), Color2 = Color.Transparent.ToOxyColor() };
-            AreaSeries zPlot = new AreaSeries { StrokeThickness = 2, Smooth = true, Color = StyleGuideBase.DarkBrownGray.ToOxyColor(), Color2 = Color.Transparent.ToOxyColor() };
+            AreaSeries xPlot = new AreaSeries { StrokeThickness = 2, InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline, Color = StyleGuideBase.DarkerGreen.ToOxyColor(), Color2 = Color.Transparent.ToOxyColor() };
+            AreaSeries yPlot = new AreaSeries { StrokeThickness = 2, InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline, Color = StyleGuideBase.DarkerBlue.ToOxyColor(), Color2 = Color.Transparent.ToOxyColor() };
+            AreaSeries zPlot = new AreaSeries { StrokeThickness = 2, InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline, Color = StyleGuideBase.DarkBrownGray.ToOxyColor(), Color2 = Color.Transparent.ToOxyColor() };
 
             // The dictionaries have to be filled before the series loops below, which read from
             // them.

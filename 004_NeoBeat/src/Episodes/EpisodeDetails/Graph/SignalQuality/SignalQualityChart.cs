@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using NeoBeat.AppResources;
 using NeoBeat.Models.Db;
-using Zalrevel.BLE.PeripheralInterface.Events;
 using Zalrevel.NeoBeat;
 using NeoBeat.DependencyServices;
 using Zalrevel.NeoBeat.Files.EventData;
-using Zalrevel.NeoBeat.Files.PacketParsers.PacketData;
 using NeoBeat.Util;
 using OxyPlot.Axes;
-using Zalrevel.NeoBeat.Files.PacketGetters;
-using Zalrevel.NeoBeat.Util;
 using Xamarin.Forms;
 
 namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
@@ -59,7 +55,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
             // SetScale, ReSetScale and Refresh then throw.
             if (HeartRates.Any())
 			{
-				var ecgDataName = EventDataNames.GetName(EventDataType.EFrame32);
+				var ecgDataName = EventDataNames.GetName(EventDataType.ECG_RATE);
                 // Falls back to "250" when the event data has no EFrame32 entry, which selects the
                 // 250 Hz time step in the plot.
                 var ecg = EventData.FirstOrDefault(ed => ed.Key == ecgDataName).Value ?? "250";

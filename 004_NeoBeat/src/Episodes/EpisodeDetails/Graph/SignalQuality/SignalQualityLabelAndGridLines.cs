@@ -1,4 +1,3 @@
-using Zalrevel.BLE.PeripheralInterface.Events;
 using Zalrevel.NeoBeat.Forms;
 using NeoBeat.AppResources;
 using NeoBeat.DependencyServices;
@@ -7,7 +6,6 @@ using Xamarin.Forms;
 using Zalrevel.NeoBeat.Views;
 using ExtensionMethods = OxyPlot.Xamarin.Forms.ExtensionMethods;
 using NeoBeat.Util;
-using Zalrevel.NeoBeat.Util;
 
 namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
 {

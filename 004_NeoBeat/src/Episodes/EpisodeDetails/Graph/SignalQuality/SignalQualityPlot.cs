@@ -5,11 +5,9 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using OxyPlot.Xamarin.Forms;
 using Xamarin.Forms;
-using Zalrevel.BLE.PeripheralInterface.Events;
 using Zalrevel.NeoBeat.Forms;
 using ExtensionMethods = OxyPlot.Xamarin.Forms.ExtensionMethods;
 using Zalrevel.NeoBeat;
-using Zalrevel.NeoBeat.Util;
 
 namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
 {
@@ -135,7 +133,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
         {
             lineSeries.Color = signalQuality == 2 ? StyleGuideBase.NeoBeatBlue.ToOxyColor() : StyleGuideBase.LightGrayText.ToOxyColor();
             lineSeries.StrokeThickness = 6;
-            lineSeries.Smooth = true;
+            lineSeries.InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline;
         }
     }
 }

@@ -6,7 +6,6 @@ using OxyPlot.Xamarin.Forms;
 using System;
 using NeoBeat.AppResources;
 using NeoBeat.Util;
-using Zalrevel.NeoBeat.Util;
 using ExtensionMethods = OxyPlot.Xamarin.Forms.ExtensionMethods;
 using Xamarin.Forms;
 
