@@ -64,8 +64,10 @@ namespace Zalrevel.BLE.DFU.Droid
 			public override void OnDfuProcessStarted(string deviceAddress) => State(DfuState.Uploading);
 			public override void OnFirmwareValidating(string deviceAddress) => State(DfuState.Validating);
 			public override void OnDeviceDisconnecting(string deviceAddress) => State(DfuState.Disconnecting);
-			public override void OnDfuCompleted(string deviceAddress) => State(DfuState.DfuStateCompleted);
-			public override void OnDfuAborted(string deviceAddress) => State(DfuState.DfuStateAborted);
+			// A run ends with completion, abort or error; its listener goes then, since the library's
+			// listeners hear every run and a finished upgrade must not act on a later one.
+			public override void OnDfuCompleted(string deviceAddress) { _dfu.Dispose(); State(DfuState.DfuStateCompleted); }
+			public override void OnDfuAborted(string deviceAddress) { _dfu.Dispose(); State(DfuState.DfuStateAborted); }
 
 			public override void OnProgressChanged(string deviceAddress, int percent, float speed, float avgSpeed, int currentPart, int partsTotal)
 			{
@@ -74,6 +76,7 @@ namespace Zalrevel.BLE.DFU.Droid
 
 			public override void OnError(string deviceAddress, int error, int errorType, string message)
 			{
+				_dfu.Dispose();
 				_dfu.DfuError?.Invoke(_dfu, new DfuErrorEvent(message, null, DfuOperationMode.NONE));
 			}
 		}

@@ -29,6 +29,7 @@ back                           the phone's back button
 pull [NAME]                    pull a list down to refresh it
 wait SECONDS                   let the app run
 device SERIAL onstand|offstand|gone   move a simulated NeoBeat
+flight on|off                  the phone's flight mode (no network while on)
 shared                         the files the app handed to the share sheet
 quit                           end";
 
@@ -74,8 +75,9 @@ quit                           end";
 			AppData.Folder = files;
 
 			// The radio hears exactly the devices of this folder: earlier sessions' devices go out of range,
-			// and prompts left by an earlier session's app are dropped.
+			// flight mode is off, and prompts left by an earlier session's app are dropped.
 			foreach (var device in Simulator.Devices) device.InRange = false;
+			Plugin.DeviceInfo.CrossDevice.FlightMode = false;
 			ClearPrompts();
 			if (DevicesDir != null)
 			{
@@ -95,12 +97,17 @@ quit                           end";
 			DependencyService.RegisterSingleton<Microsoft.Identity.Client.Extensibility.ICustomWebUi>(SignIn);
 			Plugin.Settings.CrossSettings.Current.AddOrUpdateValue("UploadAddress", Cloud.UploadAddress);
 			Plugin.Settings.CrossSettings.Current.AddOrUpdateValue("TestUploadAddress", Cloud.UploadAddress);
+			// The episode database is the platform's, in this session's storage, even where an earlier
+			// user of this process registered another.
+			DependencyService.RegisterSingleton<NeoBeat.Models.Db.ISqlliteFileHelper>(new NeoBeat.Droid.DependencyService.SqlliteFileHelper());
 
 			MainLooper.OnError = ex =>
 			{
 				lock (_errors) _errors.Add(ex.GetType().Name + ": " + ex.Message);
 				Console.Error.WriteLine("[main thread] " + ex);
 			};
+			// A new app process opens its episode database afresh, in this session's storage.
+			NeoBeat.Models.Db.EpisodeDatabaseProvider.CloseDb().Wait();
 			MainLooper.Start();
 			OnMain(() =>
 			{
@@ -217,6 +224,11 @@ quit                           end";
 				case "device":
 					error = MoveDevice(rest);
 					break;
+				case "flight":
+					if (rest != "on" && rest != "off") return "flight on|off";
+					Plugin.DeviceInfo.CrossDevice.FlightMode = rest == "on";
+					error = null;
+					break;
 				case "shared":
 					var shared = HostUi.SharedFiles;
 					return Info + (shared.Count == 0 ? "nothing shared" : string.Join(Environment.NewLine, shared.Select(f => f + (File.Exists(f) ? " (" + new FileInfo(f).Length + " bytes)" : " (missing)")))) + Environment.NewLine;
@@ -231,6 +243,9 @@ quit                           end";
 		{
 			var prompts = HostUi.Prompts;
 			if (prompts.Count == 0) return "no prompt to answer";
+			// The button may be quoted ("Sign in" NAME), as type's label.
+			var quote = rest.StartsWith("\"") ? rest.IndexOf('"', 1) : -1;
+			if (quote > 0) rest = rest.Substring(1, quote - 1) + rest.Substring(quote + 1);
 			// The button is the longest leading text that names a button of a prompt; the rest is the text.
 			var button = prompts.SelectMany(p => p.Buttons).Distinct().OrderByDescending(b => b.Length)
 				.FirstOrDefault(b => rest.StartsWith(b, StringComparison.OrdinalIgnoreCase) && (rest.Length == b.Length || rest[b.Length] == ' '));
@@ -291,14 +306,15 @@ quit                           end";
 		}
 
 		/// <summary>
-		/// Ends the session as Android ends the activity: it stops listening for the app's alerts, the
-		/// simulated NeoBeats go out of range and the cloud stops; the main thread stays for the next
-		/// session in this process.
+		/// Ends the session as Android ends the activity: the page on screen disappears (its renderers
+		/// leave the window), it stops listening for the app's alerts, the simulated NeoBeats go out of
+		/// range and the cloud stops; the main thread stays for the next session in this process.
 		/// </summary>
 		public void Stop()
 		{
 			if (Activity != null)
 			{
+				OnMain(() => Application.Current?.MainPage?.SendDisappearing());
 				MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.AlertArguments>(Activity, Page.AlertSignalName);
 				MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(Activity, Page.ActionSheetSignalName);
 				MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.PromptArguments>(Activity, Page.PromptSignalName);

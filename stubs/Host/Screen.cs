@@ -194,6 +194,18 @@ namespace StandIn.Host
 				Line(indent, "Chart" + tag + ": " + (series?.Cast<object>().Count() ?? 0) + " series, " + points + " points");
 				return;
 			}
+			// App-drawn gauges: a signal strength indicator (its Rssi in dBm) and a fill bar (the width its ProgressForeground layer is drawn at).
+			var rssi = element.GetType().Assembly == typeof(Element).Assembly ? null : element.GetType().GetProperty("Rssi");
+			if (rssi?.PropertyType == typeof(int))
+			{
+				Line(indent, "Signal" + tag + ": " + rssi.GetValue(element) + " dBm");
+				return;
+			}
+			if (element.GetType().GetField("ProgressForeground")?.GetValue(element) is VisualElement fill && element is VisualElement bar && bar.Width > 0)
+			{
+				Line(indent, "Progress" + tag + ": " + Math.Round(100 * fill.Width / bar.Width) + "%");
+				return;
+			}
 
 			// App-defined check boxes and radio buttons (a layout with a bool IsChecked or Checked).
 			var check = element.GetType().Assembly == typeof(Element).Assembly ? null : element.GetType().GetProperty("IsChecked") ?? element.GetType().GetProperty("Checked");

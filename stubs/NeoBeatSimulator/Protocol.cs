@@ -43,15 +43,15 @@ namespace NeoBeatSimulator
 		int _listed, _errorCursor, _perBatch = 1, _batchStart, _nextPackage;
 		Episode _transfer;
 
-		/// <summary>The device's clock (UTC).</summary>
-		public DateTime Clock => DateTime.UtcNow + _clockOffset;
+		/// <summary>The device's clock (UTC); setting it is the clock running wrong (e.g. after a flat battery).</summary>
+		public DateTime Clock { get => DateTime.UtcNow + _clockOffset; set => _clockOffset = value - DateTime.UtcNow; }
 		public IReadOnlyList<ErrorEntry> ErrorLog { get { lock (_lock) return _errorLog.ToList(); } }
 		public LifetimeFile Lifetime => _lifetime;
 
-		/// <summary>A setting's value (the command name without Get/Set), as the phone would read it.</summary>
+		/// <summary>A setting's value (the command name without Get/Set; the LED states too), as the phone would read it.</summary>
 		public object GetSetting(string name)
 		{
-			var type = Commands.Values.First(c => c.Name == "Get" + name).Type;
+			var type = Commands.Values.First(c => c.Name == "Get" + name || c.Name == "Set" + name).Type;
 			lock (_lock) return ByteParser.FromByteArrayParsers[type](Setting(name, type), Firmware);
 		}
 
@@ -71,10 +71,10 @@ namespace NeoBeatSimulator
 			return Encoding.UTF8.GetBytes((string)value ?? "");
 		}
 
-		/// <summary>Answers one request; an unknown command id gets no answer.</summary>
+		/// <summary>Answers one request; an unknown command id, or a device switched off, gets no answer.</summary>
 		internal void Handle(GattConnection connection, byte[] request)
 		{
-			if (request == null || request.Length < 2 || !Commands.TryGetValue(request[0] | request[1] << 8, out var command)) return;
+			if (request == null || request.Length < 2 || !PoweredOn || !Commands.TryGetValue(request[0] | request[1] << 8, out var command)) return;
 			Action after = null;
 			List<byte[]> answers;
 			lock (_lock) answers = Answer(command, request.Skip(2).ToArray(), ref after);
@@ -155,11 +155,12 @@ namespace NeoBeatSimulator
 				case "ResetDeviceLifetimeData":
 					_lifetime = new LifetimeFile();
 					return One(c, True);
-				// Shutdown: the answer goes out, then the device powers off; on its stand it starts
-				// again after 5 s (the app ignores a NeoBeat for 10 s after shutting it down).
+				// Shutdown: the answer goes out, then the device powers off until it is put on its
+				// stand (OnStand; the app tells the user so, and ignores it for 10 s after shutting it down).
 				case "Shutdown":
-					_offUntil = OnStand ? DateTime.UtcNow.AddSeconds(5) : DateTime.MaxValue;
-					after = DropConnections;
+					_offUntil = DateTime.MaxValue;
+					// Switched off, it ends no link: the phone finds the link lost at its supervision timeout.
+					after = () => System.Threading.Tasks.Task.Delay(4000).ContinueWith(_ => DropConnections());
 					return One(c, True);
 				case "DisableRadionNMinutes":
 					InTestMode = false;

@@ -1,5 +1,6 @@
 // Replacement for the Plugin.DeviceInfo package, the members NeoBeat calls, written from the
-// callers: the network type is read from this machine's network interfaces.
+// callers: the network type is read from this machine's network interfaces (None in the host's
+// flight mode).
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -29,6 +30,16 @@ namespace Plugin.DeviceInfo
 	public static class CrossDevice
 	{
 		public static INetwork Network { get; } = new MachineNetwork();
+
+		/// <summary>The phone's flight mode, switched at the host: while on, the network type is None.</summary>
+		public static bool FlightMode
+		{
+			get => _flightMode;
+			set { _flightMode = value; FlightModeChanged?.Invoke(); }
+		}
+
+		static bool _flightMode;
+		internal static event Action FlightModeChanged;
 	}
 
 	class MachineNetwork : INetwork
@@ -37,6 +48,7 @@ namespace Plugin.DeviceInfo
 		{
 			get
 			{
+				if (CrossDevice.FlightMode) return NetworkType.None;
 				try
 				{
 					var up = NetworkInterface.GetAllNetworkInterfaces()
@@ -78,8 +90,10 @@ namespace Plugin.DeviceInfo
 				NetworkAvailabilityChangedEventHandler onAvailability = (s, e) => Check();
 				NetworkChange.NetworkAddressChanged += onAddress;
 				NetworkChange.NetworkAvailabilityChanged += onAvailability;
+				CrossDevice.FlightModeChanged += Check;
 				return () =>
 				{
+					CrossDevice.FlightModeChanged -= Check;
 					NetworkChange.NetworkAddressChanged -= onAddress;
 					NetworkChange.NetworkAvailabilityChanged -= onAvailability;
 				};

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Android.Bluetooth.LE;
 using NeoBeatSimulator;
 using Newtonsoft.Json;
 using Xamarin.Forms;
@@ -18,7 +17,6 @@ using Zalrevel.NeoBeat.Files;
 using Zalrevel.NeoBeat.Forms;
 using Zalrevel.NeoBeat.Forms.BLE;
 using Zalrevel.NeoBeat.Forms.Util;
-using Adapter = Zalrevel.BLE.Droid.Adapter;
 
 namespace NeoBeat.Tests
 {
@@ -37,8 +35,11 @@ namespace NeoBeat.Tests
 			// Forms.Init sets real ones.
 			try { _ = Xamarin.Forms.Device.PlatformServices; }
 			catch (InvalidOperationException) { Xamarin.Forms.Device.PlatformServices = new AssembliesOnlyPlatform(); }
-			DependencyService.RegisterSingleton<IAdapterProvider>(new NewAdapterProvider());
-			DependencyService.RegisterSingleton<IPermissionHelper>(new GrantingPermissionHelper());
+			// The app's own AdapterProvider and PermissionHelper, registered as 005's [assembly: Dependency] does; the
+			// user has allowed scanning.
+			DependencyService.Register<NeoBeat.Droid.DependencyService.AdapterProvider>();
+			DependencyService.Register<NeoBeat.Droid.DependencyService.PermissionHelper>();
+			StandIn.Phone.Grant(Android.Manifest.Permission.AccessFineLocation);
 		}
 
 		/// <summary>Writes one device file (the episodes' parts beside it) and loads it; part i of an episode is parts[i] in FileType order.</summary>
@@ -269,18 +270,6 @@ namespace NeoBeat.Tests
 				Assert.True(await _count.WaitAsync(Timeout), "no discovery event");
 				lock (_events) return _events.Dequeue();
 			}
-		}
-
-		class NewAdapterProvider : IAdapterProvider
-		{
-			public IAdapter GetCurrentAdapter(List<string> scanFilterNameList) => new Adapter(ScanMode.LowLatency, scanFilterNameList);
-		}
-
-		class GrantingPermissionHelper : IPermissionHelper
-		{
-			public Task<bool> CheckBluetoothEnabledAsync() => Task.FromResult(true);
-			public Task<bool> CheckForBluetoothPermissionAsync() => Task.FromResult(true);
-			public Task<bool> CheckStoragePermissionAsync() => Task.FromResult(true);
 		}
 
 		class AssembliesOnlyPlatform : IPlatformServices

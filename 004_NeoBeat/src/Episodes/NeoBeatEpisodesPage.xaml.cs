@@ -462,14 +462,13 @@ namespace NeoBeat.Episodes
 
             // The window setup touches views, so it runs on the main thread; the estimator and
             // progress bar are created above so the PropertyChanged handler below can use them
-            // right away.
+            // right away. The first remaining-time text is set before the transfer can report one.
+            _viewModel.SingleEpisodeDownloadEtaDisplayable = AppResources.Localization.InitializingRemainingTime;
             Device.BeginInvokeOnMainThread(() =>
             {
                 ProgressBarContainer.Children.Clear();
                 ProgressBarContainer.Children.Add(_progressBar);
                 FileTransferWindow.IsVisible = true;
-
-                _viewModel.SingleEpisodeDownloadEtaDisplayable = AppResources.Localization.InitializingRemainingTime;
 
                 var episodesCount = filesToDownload.Count;
                 _viewModel.FileTransferTitleText = episodesCount == 1
@@ -486,7 +485,7 @@ namespace NeoBeat.Episodes
                 switch (e.PropertyName)
                 {
                     case nameof(RemainingTimeEstimator.PartIndexString):
-                        _viewModel.FileTransferProgressText = $"{AppResources.Localization.Progress}: {_remainingTimeEstimator.PartIndexString} {AppResources.Localization.DownloadEpisodePlural} {AppResources.Localization.DownloadPastTense.ToLower()}";
+                        _viewModel.FileTransferProgressText = $"{AppResources.Localization.Progress}: {_remainingTimeEstimator.PartIndexString} {AppResources.Localization.EpisodesMenuItem.ToLower()} {AppResources.Localization.DownloadPastTense.ToLower()}";
                         return;
                     case nameof(RemainingTimeEstimator.EstimatedTimeRemainingFormatted):
                         _viewModel.SingleEpisodeDownloadEtaDisplayable = _remainingTimeEstimator.EstimatedTimeRemainingFormatted;
@@ -505,7 +504,8 @@ namespace NeoBeat.Episodes
             // steps below run in both cases.
             await _viewModel.TransferFiles(filesToDownload, _remainingTimeEstimator, _viewModel.FirmwareVersion);
 
-            CloseDownloadWindow();
+            // A cancelled transfer keeps the window ("Cancelling…") until the reconnect closes it.
+            if (!_remainingTimeEstimator.ProcessCancelled) CloseDownloadWindow();
             // The counts are rebuilt from a copy of FileInfoList so the update does not enumerate
             // the collection it may change.
             _viewModel.UpdateNumberOfEpisodesToDownload(_viewModel.FileInfoList.ToList());

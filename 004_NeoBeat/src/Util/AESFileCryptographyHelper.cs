@@ -144,11 +144,15 @@ namespace NeoBeat.Util
             catch (CryptographicException err)
             {
                 Log.Error("CryptographicException error: " + err.Message, err, "CPT54");
+                // A wrong password ends here: the files are closed so that the backup can be
+                // opened again.
+                fsDecrypted.Close(); fileStreamInput.Close();
                 throw;
             }
             catch (Exception ex)
             {
                 Log.Error("Exception error: " + ex.Message, ex, "CPT55");
+                fsDecrypted.Close(); fileStreamInput.Close();
                 throw;
             }
 

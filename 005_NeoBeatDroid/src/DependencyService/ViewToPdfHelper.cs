@@ -68,14 +68,12 @@ namespace NeoBeat.Droid.DependencyService
 
             var filename = "NEOB" + timestamp;
             var pdfFileName = filename + ".pdf";
-            var dirName = FileShareHelper.FileFolderName ?? "";
+            var dirName = (FileShareHelper.FileFolderName ?? "") + "/";
 
             var dir = new File(Environment.ExternalStorageDirectory, dirName);
             File file;
             if (dir.Exists())
             {
-                // The folder name is joined to the file name without a separator, so
-                // FileFolderName must end with "/" for the file to land inside it.
                 file = new File(Environment.ExternalStorageDirectory, dirName + pdfFileName);
                 // The old file is removed first because FileMode.CreateNew throws if a file with
                 // that name already exists.

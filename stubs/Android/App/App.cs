@@ -79,7 +79,7 @@ namespace Android.App
 					OnAnswer = (button, text) =>
 					{
 						var picked = button == "Open" && !string.IsNullOrEmpty(text);
-						OnActivityResult(requestCode, picked ? Result.Ok : Result.Canceled, picked ? new Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(text)) } : null);
+						OnActivityResult(requestCode, picked ? Result.Ok : Result.Canceled, picked ? new Intent { Data = Android.Net.Uri.FromFile(new Java.IO.File(Phone.Receive(text))) } : null);
 					},
 				});
 			else

@@ -258,7 +258,9 @@ namespace NeoBeat.Episodes.EpisodeDetails
                 var episode = _viewModel.Episode;
                 var pdfView = new EpisodePdfView(_viewModel);
                 var width = App.DisplayScreenWidth > 0 ? App.DisplayScreenWidth : Width;
-                var height = pdfView.Measure(width, double.PositiveInfinity).Request.Height;
+                // A RelativeLayout without a parent cannot measure itself against an open height,
+                // so the report's one child, pinned at its top left, is measured.
+                var height = pdfView.Children[0].Measure(width, double.PositiveInfinity).Request.Height;
                 if (double.IsNaN(height) || height <= 0)
                     height = App.DisplayScreenHeight;
 

@@ -23,7 +23,8 @@ namespace NeoBeat.Episodes.EpisodeDetails
     public static void WriteEpisodeToStream(DbEpisode episode, Stream stream, string sheetTitle)
     {
       var workbook = new XSSFWorkbook();
-      var sheet = workbook.CreateSheet(sheetTitle);
+      // Excel allows 31 characters in a sheet name; longer titles are cut, as Excel does.
+      var sheet = workbook.CreateSheet(NPOI.SS.Util.WorkbookUtil.CreateSafeSheetName(sheetTitle));
 
       // Column widths are in 1/256ths of a character, so this sets about 22 characters for the
       // label column.

@@ -146,7 +146,8 @@ namespace NeoBeat.Models.Db
                     var currentDb = EpisodeDatabaseProvider.Database;
 
                     // Add all episodes that do not already exist in the current DB.
-                    importedEpisodes.ForEach(async ep =>
+                    // Each is awaited, so all are stored before the success callback and the upload.
+                    foreach (var ep in importedEpisodes)
                     {
                         // Add episode in DB only when it is not already present
                         // Additional checking on PC is to avoid any potential overwriting, in future.
@@ -154,7 +155,7 @@ namespace NeoBeat.Models.Db
                         {
                             currentDb.InsertEpisode(ep);
                         }
-                    });
+                    }
 
                     callback.OnPasswordCorrect();
 

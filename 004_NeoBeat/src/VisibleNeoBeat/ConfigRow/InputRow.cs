@@ -115,9 +115,13 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
 
 			if (_valueChanged)
 			{
-				// Parsing is keyed by the write command id. If parsing returns null, no
-				// WriteCommand is set, but the row is still reported as changed.
-				var convertedValue = InputRowValueParser.ParseValue(_writeCommand.CommandId, _inputBox.Text);
+				// Parsing is keyed by the write command id. If the parser refuses the text (null,
+				// or an overflow or format error such as "-1" for a short), no WriteCommand is
+				// left, but the row is still reported as changed.
+				object convertedValue = null;
+				try { convertedValue = InputRowValueParser.ParseValue(_writeCommand.CommandId, _inputBox.Text); }
+				catch (Exception ex) when (ex is OverflowException || ex is FormatException) { }
+				WriteCommand = null;
 				if (convertedValue != null)
 				{
 					// Only one of these type checks can match. Each one builds a closure that

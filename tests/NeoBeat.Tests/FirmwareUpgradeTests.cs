@@ -1,0 +1,97 @@
+// The firmware upgrade (issue 16, job J7: Nordic DFU from the settings page and from the list
+// page) driven through the host as a user would; then its shutdown and retry branches.
+using System;
+using Xunit;
+using static NeoBeat.Tests.ListPageJobsTests;
+
+namespace NeoBeat.Tests
+{
+	[Collection("host")]
+	public class FirmwareUpgradeTests
+	{
+		static readonly Version Latest = new Version(1, 2, 8, 26);
+
+		[Fact]
+		public void Old_firmware_is_upgraded_from_the_settings_page_and_the_NeoBeat_shut_down()
+		{
+			using var phone = new Phone(new { mac = "C0:FF:EE:00:16:01", serial = "NBFWUP0001", firmware = "1.2.6.2" });
+			var device = phone.Device("NBFWUP0001");
+			phone.Allow();
+			phone.Host.WaitFor("NBFWUP0001", 30);
+			Assert.True(HasUpdateBadge(phone.Row("NBFWUP0001")));
+			phone.Host.Do("tap SettingsLabel#1");
+			phone.Host.WaitFor("\"Update to firmware 1.2.8.26\"", 30);
+			phone.Host.Do("tap dfuUpgradeButton");
+			phone.Host.WaitFor("Keep the NeoBeat on its stand until the update is done");
+			phone.Host.Do("answer OK");
+
+			var screen = phone.Host.WaitFor("Time remaining");
+			Assert.Contains("overlay #firmwareUpgrader:", screen);
+			Assert.Contains("Progress #progressBar: ", screen);
+			// At 1.2.6.2 the NeoBeat is found again after flashing and shut down.
+			screen = phone.Host.WaitFor("! alert: Success", 60);
+			Assert.Contains("Put the NeoBeat on its stand to turn it on.", screen);
+			Assert.Equal((Latest, false, false), (device.Firmware, device.InDfuMode, device.PoweredOn));
+
+			phone.Host.Do("answer OK");
+			phone.Host.WaitFor("(VisibleNeoBeatPage)");
+			phone.Host.Do("device NBFWUP0001 onstand");
+			WaitUntil(() => phone.Row("NBFWUP0001") != null, "the NeoBeat was not listed again");
+			Assert.False(HasUpdateBadge(phone.Row("NBFWUP0001")));
+			Assert.Empty(phone.Host.Errors);
+		}
+
+		[Fact]
+		public void A_NeoBeat_found_in_DFU_mode_is_shut_down_after_flashing_and_one_newer_than_1_2_6_2_is_not()
+		{
+			// MACs apart, since the NeoBeat flashed in DFU mode is found again by an address one from its DFU address.
+			using var phone = new Phone(
+				new { mac = "C0:FF:EE:00:16:10", serial = "NBFWUP0010", firmware = "1.2.7.0", dfu = true },
+				new { mac = "C0:FF:EE:00:16:20", serial = "NBFWUP0020", firmware = "1.2.7.0" });
+			var (dfu, newer) = (phone.Device("NBFWUP0010"), phone.Device("NBFWUP0020"));
+			phone.Allow();
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			phone.Host.Do("answer OK");
+			var screen = phone.Host.WaitFor("! alert: Success", 60);
+			Assert.Contains("Put the NeoBeat on its stand to turn it on.", screen);
+			Assert.Equal((Latest, false, false), (dfu.Firmware, dfu.InDfuMode, dfu.PoweredOn));
+			Assert.True(newer.PoweredOn);
+			phone.Host.Do("answer OK");
+
+			phone.Host.WaitFor("NBFWUP0020", 30);
+			phone.Host.Do("tap SettingsLabel#1");
+			phone.Host.WaitFor("\"Update to firmware 1.2.8.26\"", 30);
+			phone.Host.Do("tap dfuUpgradeButton");
+			phone.Host.Do("answer OK");
+			screen = phone.Host.WaitFor("! alert: Success", 60);
+			Assert.DoesNotContain("Put the NeoBeat on its stand", screen);
+			Assert.Equal((Latest, true, false), (newer.Firmware, newer.PoweredOn, newer.InTestMode));
+			phone.Host.Do("answer OK");
+			WaitUntil(() => phone.Row("NBFWUP0020") != null && !HasUpdateBadge(phone.Row("NBFWUP0020")), "the flashed NeoBeat was not listed again without the badge");
+			Assert.Empty(phone.Host.Errors);
+		}
+
+		[Fact]
+		public void A_broken_upload_is_retried_three_times_then_reported()
+		{
+			using var phone = new Phone(new { mac = "C0:FF:EE:00:16:30", serial = "NBFWUP0030", firmware = "1.2.5.0", dfu = true, failUploads = 5 });
+			var device = phone.Device("NBFWUP0030");
+			phone.Allow();
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			phone.Host.Do("answer OK");
+
+			var screen = phone.Host.WaitFor("! alert: Error", 60);
+			Assert.Contains("DFU DEVICE DISCONNECTED", screen);
+			// The first upload and three retries broke off; the NeoBeat waits in DFU mode.
+			Assert.Equal((1, true), (device.FailUploads, device.InDfuMode));
+			phone.Host.Do("answer OK");
+
+			// Asked again, one broken upload is retried and the update completes.
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			phone.Host.Do("answer OK");
+			phone.Host.WaitFor("! alert: Success", 60);
+			Assert.Equal((0, Latest), (device.FailUploads, device.Firmware));
+			Assert.Empty(phone.Host.Errors);
+		}
+	}
+}
