@@ -158,7 +158,8 @@ namespace NeoBeat.Tests
 			Assert.False(stored().IsUploaded);
 
 			// Cancel, and Save with the box as it opened (it holds the alias), change nothing.
-			Assert.Contains("Edit alias text: \"Cot 3\"", host.Do("tap AliasContainer"));
+			host.Do("tap AliasContainer");
+			host.WaitFor("Edit alias text: \"Cot 3\"");
 			screen = host.Do("answer Cancel");
 			Assert.Contains("\"Cot 3\"", After(screen, "#AliasContainer"));
 			host.Do("tap AliasContainer");
@@ -182,11 +183,13 @@ namespace NeoBeat.Tests
 			host.WaitFor("Entry #inputBox#3: \"601\"");
 			Assert.DoesNotContain("[Save settings]", host.Screen());
 
-			Assert.Contains("[Save settings]", host.Do("toggle Live streaming"));
+			host.Do("toggle Live streaming");
+			host.WaitFor("[Save settings]");
 			// With research storage on, the rate is no longer greyed out.
 			host.Do("toggle Research storage");
 			WaitUntil(() => host.Screen().Contains("Check #500HertzButton: off\n"), "the ECG rate stayed covered");
-			Assert.Contains("500HertzButton: on", host.Do("tap 500HertzButton"));
+			host.Do("tap 500HertzButton");
+			host.WaitFor("500HertzButton: on");
 			host.Do("type \"Keep episode files (days)\" 45");
 			host.Do("type \"Keep episode files (days)\" 40");
 			host.Do("tap Save settings");
@@ -233,7 +236,8 @@ namespace NeoBeat.Tests
 			host.WaitFor("Configuration saved.");
 			host.Do("answer OK");
 			Assert.Equal((short)45, device.GetSetting("MinimumKeepEpisodeFileTime"));
-			Assert.Contains("! alert: NeoBeat - Restore the default settings on the NeoBeat? [Yes] [No]", host.Do("tap Restore default settings"));
+			host.Do("tap Restore default settings");
+			host.WaitFor("! alert: NeoBeat - Restore the default settings on the NeoBeat? [Yes] [No]");
 			host.Do("answer Yes");
 			host.WaitFor("Entry #inputBox: \"31\"");
 			Assert.Equal((short)31, device.GetSetting("MinimumKeepEpisodeFileTime"));
@@ -255,7 +259,8 @@ namespace NeoBeat.Tests
 			Assert.Equal(10, screen.Split("Timestamp:").Length - 1);
 
 			// J18: No keeps the episodes, Yes deletes them in test mode.
-			Assert.Contains("Delete all episodes on the NeoBeat? [Yes] [No]", host.Do("tap Delete all episodes"));
+			host.Do("tap Delete all episodes");
+			host.WaitFor("Delete all episodes on the NeoBeat? [Yes] [No]");
 			host.Do("answer No");
 			Assert.Equal(2, device.Episodes.Count);
 			host.Do("tap Delete all episodes");
@@ -266,7 +271,8 @@ namespace NeoBeat.Tests
 
 			// J19: the bonds on the NeoBeat, then the app's bond record of it.
 			Assert.True(NeoBeat.App.Settings.HasNeoBeatBeenBonded("NBCFG00014"));
-			Assert.Contains("Delete all Bluetooth bonds on the NeoBeat? [Yes] [No]", host.Do("tap Delete Bluetooth bonds"));
+			host.Do("tap Delete Bluetooth bonds");
+			host.WaitFor("Delete all Bluetooth bonds on the NeoBeat? [Yes] [No]");
 			host.Do("answer Yes");
 			host.WaitFor("\"Success\" #CommandStateTextLabel#3");
 			Assert.False(NeoBeat.App.Settings.HasNeoBeatBeenBonded("NBCFG00014"));
@@ -277,7 +283,8 @@ namespace NeoBeat.Tests
 			host.Do("tap Shut down");
 			host.Do("answer Cancel");
 			Assert.True(device.IsAdvertising);
-			Assert.Contains("! alert: Shut down NeoBeat - The NeoBeat will shut down. [OK] [Cancel]", host.Do("tap Shut down"));
+			host.Do("tap Shut down");
+			host.WaitFor("! alert: Shut down NeoBeat - The NeoBeat will shut down. [OK] [Cancel]");
 			host.Do("answer OK");
 			WaitUntil(() => !device.IsAdvertising, "the NeoBeat still advertises");
 			host.WaitFor("(VisibleNeoBeatPage)", 10);
@@ -317,7 +324,8 @@ namespace NeoBeat.Tests
 			screen = host.WaitFor("Delete stored NeoBeat list", 30);
 			Assert.Contains("\"Advanced\"", screen);
 			Assert.True(NeoBeat.App.Settings.HasNeoBeatBeenBonded("NBCFG00015"));
-			Assert.Contains("Delete the list of NeoBeats stored in this app? [Yes] [No]", host.Do("tap Delete stored NeoBeat list"));
+			host.Do("tap Delete stored NeoBeat list");
+			host.WaitFor("Delete the list of NeoBeats stored in this app? [Yes] [No]");
 			host.Do("answer No");
 			Assert.True(NeoBeat.App.Settings.HasNeoBeatBeenBonded("NBCFG00015"));
 			host.Do("tap Delete stored NeoBeat list");
@@ -384,7 +392,8 @@ namespace NeoBeat.Tests
 			}
 
 			// J26: the error log is deleted after a Yes; leaving the page leaves test mode.
-			Assert.Contains("Delete the error log on the NeoBeat? [Yes] [No]", host.Do("tap Delete error log"));
+			host.Do("tap Delete error log");
+			host.WaitFor("Delete the error log on the NeoBeat? [Yes] [No]");
 			host.Do("answer Yes");
 			WaitUntil(() => device.ErrorLog.Count == 0, "the error log was not deleted");
 			host.Do("back");

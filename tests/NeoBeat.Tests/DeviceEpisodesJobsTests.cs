@@ -199,9 +199,11 @@ namespace NeoBeat.Tests
 			using var s = Start(serial, "1.2.1.3", (T + 400, FileStatus.NeverTransferred, 60, 50, Parts(serial, T + 400, 10, 120)));
 			OpenEpisodes(s);
 
-			Assert.Contains("! alert: File transfer - Update the NeoBeat firmware to download episodes. [OK]", s.Host.Do("tap DownloadAllEpisodesButton"));
+			s.Host.Do("tap DownloadAllEpisodesButton");
+			s.Host.WaitFor("! alert: File transfer - Update the NeoBeat firmware to download episodes. [OK]");
 			s.Host.Do("answer OK");
-			Assert.Contains("! alert: File transfer - Update the NeoBeat firmware to download episodes. [OK]", s.Host.Do("tap DownloadLabel#1"));
+			s.Host.Do("tap DownloadLabel#1");
+			s.Host.WaitFor("! alert: File transfer - Update the NeoBeat firmware to download episodes. [OK]");
 			s.Host.Do("answer OK");
 
 			Assert.False(TransferWindowShown(s.Host.Screen()));
@@ -243,7 +245,8 @@ namespace NeoBeat.Tests
 
 			s.Host.Do("tap DownloadLabel#1");
 			s.Host.WaitFor("[Cancel]");
-			Assert.Contains("\"Cancelling…\"", s.Host.Do("tap Cancel"));
+			s.Host.Do("tap Cancel");
+			s.Host.WaitFor("\"Cancelling…\"");
 
 			Assert.True(SpinWait.SpinUntil(() => !s.Device.IsConnected, 3000), "the cancel disconnects");
 			// The window closes once the page has reconnected.

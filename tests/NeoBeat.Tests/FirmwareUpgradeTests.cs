@@ -1,6 +1,7 @@
 // The firmware upgrade (issue 16, job J7: Nordic DFU from the settings page and from the list
 // page) driven through the host as a user would; then its shutdown and retry branches.
 using System;
+using System.Threading;
 using Xunit;
 using static NeoBeat.Tests.ListPageJobsTests;
 
@@ -14,12 +15,17 @@ namespace NeoBeat.Tests
 		[Fact]
 		public void Old_firmware_is_upgraded_from_the_settings_page_and_the_NeoBeat_shut_down()
 		{
-			using var phone = new Phone(new { mac = "C0:FF:EE:00:16:01", serial = "NBFWUP0001", firmware = "1.2.6.2" });
-			var device = phone.Device("NBFWUP0001");
+			// Its neighbour on the stand has the next address, so only the serial tells them apart after flashing.
+			using var phone = new Phone(
+				new { mac = "C0:FF:EE:00:16:01", serial = "NBFWUP0001", firmware = "1.2.6.2" },
+				new { mac = "C0:FF:EE:00:16:02", serial = "NBFWUP0002", firmware = "1.2.8.26" });
+			var (device, neighbour) = (phone.Device("NBFWUP0001"), phone.Device("NBFWUP0002"));
 			phone.Allow();
-			phone.Host.WaitFor("NBFWUP0001", 30);
+			phone.Host.WaitFor("NBFWUP0002", 30);
+			phone.Host.WaitFor("NBFWUP0001");
 			Assert.True(HasUpdateBadge(phone.Row("NBFWUP0001")));
-			phone.Host.Do("tap SettingsLabel#1");
+			var list = phone.Host.Screen();
+			phone.Host.Do("tap SettingsLabel#" + (list.IndexOf("NBFWUP0001") < list.IndexOf("NBFWUP0002") ? 1 : 2));
 			phone.Host.WaitFor("\"Update to firmware 1.2.8.26\"", 30);
 			phone.Host.Do("tap dfuUpgradeButton");
 			phone.Host.WaitFor("Keep the NeoBeat on its stand until the update is done");
@@ -32,6 +38,7 @@ namespace NeoBeat.Tests
 			screen = phone.Host.WaitFor("! alert: Success", 60);
 			Assert.Contains("Put the NeoBeat on its stand to turn it on.", screen);
 			Assert.Equal((Latest, false, false), (device.Firmware, device.InDfuMode, device.PoweredOn));
+			Assert.Equal((true, false), (neighbour.PoweredOn, neighbour.InTestMode));
 
 			phone.Host.Do("answer OK");
 			phone.Host.WaitFor("(VisibleNeoBeatPage)");
@@ -68,6 +75,12 @@ namespace NeoBeat.Tests
 			Assert.Equal((Latest, true, false), (newer.Firmware, newer.PoweredOn, newer.InTestMode));
 			phone.Host.Do("answer OK");
 			WaitUntil(() => phone.Row("NBFWUP0020") != null && !HasUpdateBadge(phone.Row("NBFWUP0020")), "the flashed NeoBeat was not listed again without the badge");
+
+			// The first upgrade is over: put back on the stand, its NeoBeat is listed and left on.
+			phone.Host.Do("device NBFWUP0010 onstand");
+			WaitUntil(() => phone.Row("NBFWUP0010") != null, "the NeoBeat flashed first was not listed again");
+			Thread.Sleep(2000);
+			Assert.True(dfu.PoweredOn);
 			Assert.Empty(phone.Host.Errors);
 		}
 

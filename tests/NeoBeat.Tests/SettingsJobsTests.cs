@@ -58,7 +58,7 @@ namespace NeoBeat.Tests
 			{
 				session.Host = HostSession.Start(null, session.Data);
 				session.Host.Do("answer Allow");
-				Assert.Contains("STORAGE", Assert.Single(HostUi.Prompts).Message);
+				session.Host.WaitFor("STORAGE");
 				session.Host.Do(grantStorage ? "answer Allow" : "answer Deny");
 				return session;
 			}
@@ -193,15 +193,18 @@ namespace NeoBeat.Tests
 			using var s = Start(grantStorage: false);
 			s.Host.Do("tap Settings");
 			// An empty database is refused before any permission is asked.
-			Assert.Contains(Localization.DatabaseEmptyErrorMessage, s.Host.Do("tap BackUpRow"));
+			s.Host.Do("tap BackUpRow");
+			s.Host.WaitFor(Localization.DatabaseEmptyErrorMessage);
 			Assert.DoesNotContain("! permission", s.Host.Do("answer OK"));
 			var episodes = new[] { Store(0, Jan1, "CASE-1"), Store(1, Jan2) };
 
 			s.Host.Do("tap BackUpRow");
 			s.Host.WaitFor("STORAGE");
-			Assert.Contains(Localization.SetDatabasePasswordTitle, s.Host.Do("answer Allow"));
+			s.Host.Do("answer Allow");
+			s.Host.WaitFor(Localization.SetDatabasePasswordTitle);
 			// The Backup button stays off below four characters.
-			Assert.Contains(Localization.SetDatabasePasswordTitle, s.Host.Do("answer Backup 123"));
+			s.Host.Do("answer Backup 123");
+			s.Host.WaitFor(Localization.SetDatabasePasswordTitle);
 			s.Host.Do("answer Backup 1234");
 
 			WaitUntil(() => HostUi.SharedFiles.Any(f => f.StartsWith(s.Root)), "a shared backup");
@@ -230,15 +233,19 @@ namespace NeoBeat.Tests
 			WaitUntil(() => File.Exists(InCloud(s, kept)), "the stored episode in the cloud");
 
 			s.Host.Do("tap RestoreRow");
-			Assert.Contains(Localization.WrongFileFormatErrorMessag, s.Host.Do("answer Open " + json));
-			s.Host.Do("answer OK");
-			s.Host.Do("tap RestoreRow");
-			Assert.Contains(Localization.UnlockDatabase, s.Host.Do("answer Open " + backup));
-			Assert.Contains(Localization.DatabaseRestoredFailedMessage, s.Host.Do("answer Unlock " + wrong));
+			s.Host.Do("answer Open " + json);
+			s.Host.WaitFor(Localization.WrongFileFormatErrorMessag);
 			s.Host.Do("answer OK");
 			s.Host.Do("tap RestoreRow");
 			s.Host.Do("answer Open " + backup);
-			Assert.Contains(Localization.DatabaseRestoredMessage, s.Host.Do("answer Unlock secret"));
+			s.Host.WaitFor(Localization.UnlockDatabase);
+			s.Host.Do("answer Unlock " + wrong);
+			s.Host.WaitFor(Localization.DatabaseRestoredFailedMessage);
+			s.Host.Do("answer OK");
+			s.Host.Do("tap RestoreRow");
+			s.Host.Do("answer Open " + backup);
+			s.Host.Do("answer Unlock secret");
+			s.Host.WaitFor(Localization.DatabaseRestoredMessage);
 
 			// The restore starts the upload of what it added.
 			WaitUntil(() => File.Exists(InCloud(s, backedUp[1])) && Stored(backedUp[1]).IsUploaded, "the restored episode uploaded");
@@ -264,8 +271,10 @@ namespace NeoBeat.Tests
 			using var s = Start();
 			s.Host.Do("tap Settings");
 			for (var i = 0; i < 4; i++) Assert.DoesNotContain("CheckBox", s.Host.Do("tap title"));
-			Assert.Contains("CheckBox: off", s.Host.Do("tap title"));
-			Assert.Contains("CheckBox: on", s.Host.Do("toggle \"Use test webserver\""));
+			s.Host.Do("tap title");
+			s.Host.WaitFor("CheckBox: off");
+			s.Host.Do("toggle \"Use test webserver\"");
+			s.Host.WaitFor("CheckBox: on");
 			Assert.True(new NeoBeatSettings().IsInDebugMode);
 			s.Host.Dispose();
 

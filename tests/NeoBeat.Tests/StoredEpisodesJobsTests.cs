@@ -245,7 +245,8 @@ namespace NeoBeat.Tests
 			Assert.Equal(Dates(Jan1), Column(screen, "DateLabel"));
 
 			// All.
-			Assert.Contains("\"1 selected\"", host.Do("tap All"));
+			host.Do("tap All");
+			host.WaitFor("\"1 selected\"");
 			host.Do("tap DeleteEpisodesIcon");
 			host.Do("answer Yes");
 			host.WaitFor("No stored episodes");
@@ -442,11 +443,13 @@ namespace NeoBeat.Tests
 			host.Do("tap row 1");
 			host.WaitFor("(EpisodeDetailsPage)");
 
-			Assert.Contains("[Save changes]", host.Do("type \"Case ID\" C-17"));
+			host.Do("type \"Case ID\" C-17");
+			host.WaitFor("[Save changes]");
 			// Back to what is stored: nothing to save.
 			Assert.DoesNotContain("[Save changes]", host.Do("type \"Case ID\" "));
 			host.Do("type \"Case ID\" C-17");
-			Assert.Contains("CheckBox: on", host.Do("toggle \"Clinical session\""));
+			host.Do("toggle \"Clinical session\"");
+			host.WaitFor("CheckBox: on");
 			var screen = host.Do("tap Save changes");
 			Assert.DoesNotContain("[Save changes]", screen);
 			var saved = StoredEpisodes().Single();

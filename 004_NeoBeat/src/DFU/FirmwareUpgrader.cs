@@ -186,8 +186,8 @@ namespace NeoBeat.DFU
         }
 
         /// <summary>
-        /// Completes with the device matching by serial number, by ID, or by an ID one above or
-        /// below the old one, or fails after 2 minutes.
+        /// Completes with the device matching by serial number, or (unless its serial is another
+        /// NeoBeat's) by ID or by an ID one above or below the old one, or fails after 2 minutes.
         /// </summary>
         private Task<DiscoveredNeobeatViewModel> RediscoverDevice(IDevice device)
         {
@@ -197,8 +197,8 @@ namespace NeoBeat.DFU
             {
                 Log.Debug($"Looking for ID: {device.ID} SN: {_serialNumber}, Found ID: {discoveredDevice.Id} SN: {discoveredDevice}");
                 if (discoveredDevice.SerialNumber == _serialNumber
-                    || discoveredDevice.Id == device.ID
-                    || IsOneBitApart(discoveredDevice.Id, device.ID))
+                    || (string.IsNullOrEmpty(_serialNumber) || string.IsNullOrEmpty(discoveredDevice.SerialNumber))
+                    && (discoveredDevice.Id == device.ID || IsOneBitApart(discoveredDevice.Id, device.ID)))
                 {
                     // An ID change after flashing is logged but still accepted.
                     if (discoveredDevice.Id != device.ID)
