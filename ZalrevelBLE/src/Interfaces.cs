@@ -13,14 +13,11 @@ namespace Zalrevel.BLE
 		string Name { get; }
 		int Rssi { get; }
 		object NativeDevice { get; }
-		DeviceState State { get; }
 		ManufacturerData ManufacturerData { get; set; }
 		IList<IService> Services { get; }
 		IEnumerable<ICharacteristic> Characteristics { get; }
 		IAdapter Adapter { get; }
 		void Disconnect();
-		void CloseGatt();
-		Task<string> GetFirmwareRevisionStringAsync();
 		Task<IDevice> GetDeviceOnNewAdapterAsync();
 	}
 

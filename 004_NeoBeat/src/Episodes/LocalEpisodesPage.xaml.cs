@@ -479,7 +479,7 @@ namespace NeoBeat.Episodes
 			dataTemplate.NeoBeatNameLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.HaveNeoBeatAlias));
 			dataTemplate.EpisodeIdLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.EpisodeId));
 			dataTemplate.UploadStatus.NotUploadedView.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.HasNotUploadedEpisodes));
-			dataTemplate.UploadStatus.UploadedView.SetBinding(Xamarin.Forms.AbsoluteLayout.IsVisibleProperty, nameof(EpisodesViewModel.AllUploadedEpisodes));
+			dataTemplate.UploadStatus.UploadedView.SetBinding(VisualElement.IsVisibleProperty, nameof(EpisodesViewModel.AllUploadedEpisodes));
 			dataTemplate.CircleCheckbox.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.IsInEditMode));
 			dataTemplate.ClinicalSessionLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.IsClinicalSession));
 			// Each created cell subscribes here, so toggling a single row's checkbox updates the
