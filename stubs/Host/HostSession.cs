@@ -241,15 +241,18 @@ quit                           end";
 
 		string Answer(string rest)
 		{
-			var prompts = HostUi.Prompts;
-			if (prompts.Count == 0) return "no prompt to answer";
 			// The button may be quoted ("Sign in" NAME), as type's label.
 			var quote = rest.StartsWith("\"") ? rest.IndexOf('"', 1) : -1;
 			if (quote > 0) rest = rest.Substring(1, quote - 1) + rest.Substring(quote + 1);
 			// The button is the longest leading text that names a button of a prompt; the rest is the text.
-			var button = prompts.SelectMany(p => p.Buttons).Distinct().OrderByDescending(b => b.Length)
-				.FirstOrDefault(b => rest.StartsWith(b, StringComparison.OrdinalIgnoreCase) && (rest.Length == b.Length || rest[b.Length] == ' '));
-			if (button == null) return "no prompt has a button \"" + rest + "\"";
+			// A prompt that the app is still bringing up (after an animation or a device read) is waited for, up to 10 s.
+			string button;
+			var watch = Stopwatch.StartNew();
+			while ((button = HostUi.Prompts.SelectMany(p => p.Buttons).Distinct().OrderByDescending(b => b.Length)
+				.FirstOrDefault(b => rest.StartsWith(b, StringComparison.OrdinalIgnoreCase) && (rest.Length == b.Length || rest[b.Length] == ' '))) == null
+				&& watch.Elapsed < TimeSpan.FromSeconds(10))
+				Thread.Sleep(100);
+			if (button == null) return HostUi.Prompts.Count == 0 ? "no prompt to answer" : "no prompt has a button \"" + rest + "\"";
 			var text = rest.Length > button.Length ? rest.Substring(button.Length + 1) : null;
 			if (!HostUi.Answer(button, text)) return "\"" + button + "\" cannot be pressed now";
 			WaitIdle();

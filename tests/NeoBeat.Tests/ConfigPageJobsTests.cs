@@ -92,15 +92,7 @@ namespace NeoBeat.Tests
 			return lines[index + 1];
 		}
 
-		static void WaitUntil(Func<bool> condition, string what, double seconds = 15)
-		{
-			var end = DateTime.UtcNow.AddSeconds(seconds);
-			while (!condition())
-			{
-				if (DateTime.UtcNow > end) throw new TimeoutException(what);
-				Thread.Sleep(100);
-			}
-		}
+		static void WaitUntil(Func<bool> condition, string what) => ListPageJobsTests.WaitUntil(condition, what);
 
 		[Fact]
 		public void Settings_page_shows_device_info_configuration_lifetime_data_and_sets_the_clock_last()

@@ -88,6 +88,7 @@ namespace NeoBeat.Tests
 				File.WriteAllText(Path.Combine(devices, "nb.json"), device.ToString());
 				session.Host = HostSession.Start(devices, Path.Combine(session.Root, "data"));
 				session.Host.Do("answer Allow");
+				session.Host.WaitFor("STORAGE");
 				Assert.Contains("STORAGE", Assert.Single(HostUi.Prompts).Message);
 				beforeStorageAnswer?.Invoke();
 				session.Host.Do(grantStorage ? "answer Allow" : "answer Deny");
