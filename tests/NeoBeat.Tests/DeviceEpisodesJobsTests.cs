@@ -122,8 +122,8 @@ namespace NeoBeat.Tests
 			Assert.Equal(new[] { "0:30 / 1:00", "2:00 / 5:00", "10:00 / 15:00" }, Rows(s.Host.Do("toggle FilerSwitch")));
 			Assert.Equal(new[] { "10:00 / 15:00", "2:00 / 5:00", "0:30 / 1:00" }, Rows(s.Host.Do("tap Start")));
 			Assert.Equal(new[] { "0:30 / 1:00", "2:00 / 5:00", "10:00 / 15:00" }, Rows(s.Host.Do("tap Start")));
-			Assert.Equal(new[] { "10:00 / 15:00", "2:00 / 5:00", "0:30 / 1:00" }, Rows(s.Host.Do("tap Duration / on patient")));
-			Assert.Equal(new[] { "0:30 / 1:00", "2:00 / 5:00", "10:00 / 15:00" }, Rows(s.Host.Do("tap Duration / on patient")));
+			Assert.Equal(new[] { "10:00 / 15:00", "2:00 / 5:00", "0:30 / 1:00" }, Rows(s.Host.Do("tap On patient / duration")));
+			Assert.Equal(new[] { "0:30 / 1:00", "2:00 / 5:00", "10:00 / 15:00" }, Rows(s.Host.Do("tap On patient / duration")));
 			// New before transferred, then the other way; the order within a status is kept.
 			Assert.Equal(new[] { "0:30 / 1:00", "10:00 / 15:00", "2:00 / 5:00" }, Rows(s.Host.Do("tap Status")));
 			Assert.Equal(new[] { "2:00 / 5:00", "0:30 / 1:00", "10:00 / 15:00" }, Rows(s.Host.Do("tap Status")));
