@@ -1,6 +1,6 @@
 // Replacement for the Plugin.DeviceInfo package, the members NeoBeat calls, written from the
 // callers: the network type is read from this machine's network interfaces (None in the host's
-// flight mode).
+// flight mode); a new subscriber gets the current type first, then its changes.
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -23,7 +23,7 @@ namespace Plugin.DeviceInfo
 		/// <summary>The type of the first interface that is up and reaches beyond this machine; None when there is none.</summary>
 		NetworkType InternetNetworkType { get; }
 
-		/// <summary>The new InternetNetworkType each time a change of the machine's addresses or availability changes it.</summary>
+		/// <summary>The current InternetNetworkType, then the new one each time a change of the machine's addresses or availability changes it.</summary>
 		IObservable<NetworkType> WhenNetworkTypeChanged();
 	}
 
@@ -91,6 +91,9 @@ namespace Plugin.DeviceInfo
 				NetworkChange.NetworkAddressChanged += onAddress;
 				NetworkChange.NetworkAvailabilityChanged += onAvailability;
 				CrossDevice.FlightModeChanged += Check;
+				// As Android's connectivity broadcast reaches a new receiver, the current type comes
+				// first, posted to the main thread so that it arrives after the subscriber has returned.
+				StandIn.MainLooper.Post(() => { lock (gate) observer.OnNext(last); });
 				return () =>
 				{
 					CrossDevice.FlightModeChanged -= Check;

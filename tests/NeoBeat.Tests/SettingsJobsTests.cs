@@ -188,6 +188,24 @@ namespace NeoBeat.Tests
 		}
 
 		[Fact]
+		public void Episodes_opened_offline_show_the_no_internet_banner_and_opened_online_do_not()
+		{
+			using var s = Start();
+			SignIn(s, "nurse");
+			s.Host.Do("flight on");
+			// The banners show only above a list with episodes.
+			Store(0, Jan1);
+			s.Host.Do("tap Episodes");
+			s.Host.WaitFor("\"" + Localization.NoInternetMessage + "\"");
+
+			s.Host.Do("flight off");
+			s.Host.Do("tap Settings");
+			s.Host.Do("tap Episodes");
+			s.Host.WaitFor(Serial);
+			Assert.DoesNotContain(Localization.NoInternetMessage, s.Host.Do("wait 1"));
+		}
+
+		[Fact]
 		public void Backup_asks_for_storage_and_a_password_of_four_and_shares_the_encrypted_episodes()
 		{
 			using var s = Start(grantStorage: false);
