@@ -75,14 +75,14 @@ namespace NeoBeat.Droid
 
             switch (requestCode)
             {
-                // The guard skips empty grant arrays, which Android delivers when a request is
-                // interrupted, so the promise stays pending instead of indexing past the end.
-                case 203 when grantResults.Length > 0:
-                    this.LocationPermissionPromise.SetResult(grantResults[0] == Permission.Granted);
+                // An empty grant array, which Android delivers when a request is interrupted,
+                // counts as a denial, so the waiting check is still answered.
+                case 203:
+                    this.LocationPermissionPromise.SetResult(grantResults.Length > 0 && grantResults[0] == Permission.Granted);
                     break;
 
-                case 202 when grantResults.Length > 0:
-                    this.StoragePermissionPromise.SetResult(grantResults[0] == Permission.Granted);
+                case 202:
+                    this.StoragePermissionPromise.SetResult(grantResults.Length > 0 && grantResults[0] == Permission.Granted);
                     break;
             }
         }
@@ -97,7 +97,8 @@ namespace NeoBeat.Droid
 
             if (requestCode == 201)
             {
-                if (resultCode == Result.Ok && intent != null)
+                // The enable request answers OK without result data.
+                if (resultCode == Result.Ok)
                 {
                     BluetoothEnablePromise.SetResult(true);
                 }
@@ -111,15 +112,10 @@ namespace NeoBeat.Droid
             
             if (requestCode == DependencyService.DocumentProvider.DOCUMENT_PROVIDER_REQUEST_CODE)
             {
-                // A cancelled pick arrives with no intent or no data, so SAFPromise is left unset
-                // and its waiter is not completed here.
-                if (intent is null) return;
-
-                var uri = intent.Data;
-                if (uri != null)
-                {
-                    SAFPromise.SetResult(uri.ToString());
-                }
+                // A cancelled pick arrives with no intent or no data; SAFPromise then gets null,
+                // which its waiter takes as no file picked.
+                var uri = intent?.Data;
+                SAFPromise.SetResult(uri?.ToString());
 
                 return; // MUST NOT CALL THE OTHER HANDLER
             }

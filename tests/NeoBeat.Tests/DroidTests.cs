@@ -225,7 +225,40 @@ namespace NeoBeat.Tests
 			picked = MainLooper.Invoke(() => new DocumentProvider().PickDocument());
 			Shown("document");
 			Answer("Cancel");
-			Assert.False(picked.IsCompleted);
+			Assert.Null(Result(picked));
+		}
+
+		// MainActivity's results and the switch renderer's release, as Android delivers them.
+
+		class ResultActivity : MainActivity
+		{
+			public void Deliver(int requestCode, Android.App.Result resultCode, Android.Content.Intent data) => OnActivityResult(requestCode, resultCode, data);
+		}
+
+		class ReleasedSwitchRenderer : NeoBeat.Droid.Renderers.CustomSwitchRenderer
+		{
+			public ReleasedSwitchRenderer() : base(MainActivity.Instance) { }
+			public void Release() => Dispose(true);
+		}
+
+		[Fact]
+		public void BluetoothEnableAnsweredOkWithoutResultDataIsTrue()
+		{
+			var activity = new ResultActivity { BluetoothEnablePromise = new TaskCompletionSource<bool>() };
+			MainLooper.Invoke(() => activity.Deliver(PermissionHelper.EnableBluetoothRequest, Android.App.Result.Ok, null));
+			Assert.True(Result(activity.BluetoothEnablePromise.Task));
+		}
+
+		[Fact]
+		public void SwitchRendererThatMadeNoControlIsReleased()
+		{
+			MainLooper.Invoke(() => new ReleasedSwitchRenderer().Release());
+		}
+
+		[Fact]
+		public void LocalTimeZoneNameIsAnIanaId()
+		{
+			Assert.True(TimeZoneInfo.TryConvertIanaIdToWindowsId(new TimeZoneProvider().GetLocalIanaTimezoneName(), out _));
 		}
 	}
 }

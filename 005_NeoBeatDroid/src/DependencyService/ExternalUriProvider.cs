@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Android.Content;
 using Android.Database;
 using Android.Net;
@@ -81,16 +82,17 @@ namespace NeoBeat.Droid.DependencyService
             {
                 System.IO.Stream input = null;
                 FileOutputStream output = null;
+                string destinationPath = null;
                 try
                 {
                     input = MainActivity.Instance.ContentResolver.OpenInputStream(uri);
                     var downloadsFolder =
                         Environment.GetExternalStoragePublicDirectory(Environment.DirectoryDownloads).AbsolutePath;
-                    var destinationPath = System.IO.Path.Combine(downloadsFolder, fileName);
                     // The file name comes from the provider, so a name holding "../" could point
-                    // outside Downloads. The copy is skipped unless the combined path stays inside
-                    // the folder.
-                    if (IsInsideDirectory(downloadsFolder, destinationPath))
+                    // outside Downloads; GenerateFileName then gives null and the copy is skipped.
+                    // A file already there keeps its name, and the copy gets a counter-prefixed one.
+                    destinationPath = GenerateFileName(fileName, new File(downloadsFolder))?.AbsolutePath;
+                    if (destinationPath != null)
                     {
                         output = new FileOutputStream(destinationPath);
 
@@ -106,6 +108,10 @@ namespace NeoBeat.Droid.DependencyService
                 }
                 catch (Exception e)
                 {
+                    // A copy that failed partway is removed, so the name search below cannot
+                    // return it.
+                    if (destinationPath != null)
+                        System.IO.File.Delete(destinationPath);
                 }
                 finally
                 {
@@ -123,11 +129,12 @@ namespace NeoBeat.Droid.DependencyService
             }
 
             // Scans all of external storage recursively, which can be slow on a full device and
-            // returns the first match in enumeration order.
+            // returns the first match in enumeration order. Folders the app may not read are
+            // skipped.
             var directory = global::Android.OS.Environment.ExternalStorageDirectory;
 
             // search the whole device to see if the file is somewhere else we can find. Returning the first match
-            var matchingPaths = System.IO.Directory.GetFiles(directory.AbsolutePath, fileName, System.IO.SearchOption.AllDirectories);
+            var matchingPaths = FindFiles(directory.AbsolutePath, fileName);
             foreach (var matchingPath in matchingPaths)
             {
                 var file = new File(matchingPath);
@@ -197,8 +204,10 @@ namespace NeoBeat.Droid.DependencyService
                 if (returnCursor != null)
                 {
                     var nameIndex = returnCursor.GetColumnIndex(OpenableColumns.DisplayName);
-                    returnCursor.MoveToFirst();
-                    fileName = returnCursor.GetString(nameIndex);
+                    if (nameIndex >= 0 && returnCursor.MoveToFirst())
+                    {
+                        fileName = returnCursor.GetString(nameIndex);
+                    }
                     returnCursor.Close();
                 }
             }
@@ -449,6 +458,24 @@ namespace NeoBeat.Droid.DependencyService
         {
             var basePath = System.IO.Path.GetFullPath(directory).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             return System.IO.Path.GetFullPath(path).StartsWith(basePath, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// The files matching the name in the directory and, recursively, in its folders. A folder
+        /// that cannot be read is skipped.
+        /// </summary>
+        private static System.Collections.Generic.IEnumerable<string> FindFiles(string directory, string fileName)
+        {
+            try
+            {
+                var files = System.IO.Directory.GetFiles(directory, fileName);
+                var folders = System.IO.Directory.GetDirectories(directory);
+                return files.Concat(folders.SelectMany(folder => FindFiles(folder, fileName)));
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return new string[0];
+            }
         }
 
         private File GetDocumentCacheDir(Context context)

@@ -63,7 +63,7 @@ namespace NeoBeat.Droid.DependencyService
             };
 
             edit.SetSingleLine();
-            edit.InputType = isSecure ? InputTypes.TextVariationPassword : InputTypes.ClassText;
+            edit.InputType = isSecure ? InputTypes.ClassText | InputTypes.TextVariationPassword : InputTypes.ClassText;
             if (isSecure)
             {
                 edit.TransformationMethod = new AsteriskPasswordTransformationMethod();

@@ -6,12 +6,12 @@ namespace NeoBeat.Droid.DependencyService
     public class TimeZoneProvider : ITimeZoneProvider
     {
         /// <summary>
-        /// This returns the standard name of the current zone, which can differ from an IANA
-        /// identifier.
+        /// This returns the id of the current zone, which on Android is its IANA identifier,
+        /// e.g. "Europe/Berlin".
         /// </summary>
         public String GetLocalIanaTimezoneName()
         {
-            return TimeZone.CurrentTimeZone.StandardName;
+            return TimeZoneInfo.Local.Id;
         }
     }
 }

@@ -107,13 +107,18 @@ namespace NeoBeat.Droid.DependencyService
 
             document.FinishPage(page);
 
-            using (var stream = new FileStream(file.AbsolutePath, FileMode.CreateNew))
+            try
             {
-                document.WriteTo(stream);
-                stream.Flush();
+                using (var stream = new FileStream(file.AbsolutePath, FileMode.CreateNew))
+                {
+                    document.WriteTo(stream);
+                    stream.Flush();
+                }
             }
-
-            document.Close();
+            finally
+            {
+                document.Close();
+            }
 
             return file.AbsolutePath;
         }

@@ -35,9 +35,11 @@ namespace NeoBeat.Droid.Renderers
                 _customSwitch = (CustomSwitch)e.NewElement;
                 var color = _customSwitch.TintColor;
                 _tintColor = color.ToAndroid();
-                // Tint colours are applied only on a checked change, so the switch shows its
-                // default colours until the first toggle.
+                // The handler is removed first so a reused renderer holds it once; the tint
+                // colours are applied to the current state, and again on each checked change.
+                Control.CheckedChange -= OnCheckedChange;
                 Control.CheckedChange += OnCheckedChange;
+                OnCheckedChange(Control, new CompoundButton.CheckedChangeEventArgs(Control.Checked));
             }
         }
 
@@ -58,8 +60,10 @@ namespace NeoBeat.Droid.Renderers
 
         protected override void Dispose(bool disposing)
         {
-            // The handler is removed before base disposal, while the control still exists.
-            Control.CheckedChange -= OnCheckedChange;
+            // The handler is removed before base disposal, while the control still exists; a
+            // renderer that never made a control, or was disposed already, has none.
+            if (Control != null)
+                Control.CheckedChange -= OnCheckedChange;
             base.Dispose(disposing);
         }
     }
