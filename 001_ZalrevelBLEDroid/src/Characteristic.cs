@@ -76,10 +76,10 @@ namespace Zalrevel.BLE.Droid
 		public override Guid DeviceId { get => _deviceId; }
 
 		/// <summary>
-		/// async void: the exception for a non-writable characteristic reaches the caller
+		/// Not async, so the exception for a non-writable characteristic reaches the caller
 		/// synchronously, but the trailing delay cannot be awaited.
 		/// </summary>
-		public override async void Write(byte[] data)
+		public override void Write(byte[] data)
 		{
 			if (!CanWrite)
 			{
@@ -92,10 +92,10 @@ namespace Zalrevel.BLE.Droid
 			_gatt.WriteCharacteristic(_nativeCharacteristic);
 			// The 125 ms pause spaces out GATT requests, since the stack only runs one outstanding
 			// operation at a time.
-			await StartDelay();
+			StartDelay();
 		}
 
-		public override async void Write(int message, BleConstants.GattFormat gattFormat, int offset)
+		public override void Write(int message, BleConstants.GattFormat gattFormat, int offset)
 		{
 			if (!CanWrite)
 			{
@@ -109,7 +109,7 @@ namespace Zalrevel.BLE.Droid
 			// falls back to the default enum value.
 			_nativeCharacteristic.SetValue(message, androidFormat, offset);
 			_gatt.WriteCharacteristic(_nativeCharacteristic);
-			await StartDelay();
+			StartDelay();
 		}
 
 
@@ -235,13 +235,8 @@ namespace Zalrevel.BLE.Droid
 					return;
 				}
 
-				// Only Notify mode completes the task; in Indicate mode the handler stays
-				// subscribed and the returned task never completes.
-				if (this._characteristicNotification == BleConstants.CharacteristicNotification.Notify)
-				{
-					_adapter.CharacteristicChanged -= handler;
-					taskCompletionSource.TrySetResult(e);
-				}
+				_adapter.CharacteristicChanged -= handler;
+				taskCompletionSource.TrySetResult(e);
 			}
 
 			await StartDelay();
@@ -265,13 +260,13 @@ namespace Zalrevel.BLE.Droid
 
 		public override void StartNotificationUpdates()
 		{
-			if (CanIndicate)
+			if (CanNotify || CanIndicate)
 			{
 				this._gatt.SetCharacteristicNotification(_nativeCharacteristic, true);
 				// Assumes the first descriptor is the client configuration descriptor; a
 				// characteristic without descriptors throws here.
 				var descriptor = _nativeCharacteristic.Descriptors[0];
-				var value = Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray();
+				var value = (CanIndicate ? Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue : Android.Bluetooth.BluetoothGattDescriptor.EnableNotificationValue).ToArray();
 				descriptor.SetValue(value);
 
 				_gatt.WriteDescriptor(descriptor);
@@ -280,7 +275,7 @@ namespace Zalrevel.BLE.Droid
 
 		public override void StopNotificationUpdates()
 		{
-			if (CanIndicate)
+			if (CanNotify || CanIndicate)
 			{
 				this._gatt.SetCharacteristicNotification(_nativeCharacteristic, false);
 			}

@@ -159,7 +159,7 @@ namespace Zalrevel.BLE.Droid
 			}
 
 			var readItem = await firmwareRevision.StartReadAsync();
-			return GetFirmwareRevisionString(readItem.Characteristic.Value);
+			return GetFirmwareRevisionString(readItem?.Characteristic.Value);
 		}
 
 		public override void Disconnect()
@@ -181,7 +181,7 @@ namespace Zalrevel.BLE.Droid
 			}
 
 			var readItem = await serialNumber.StartReadAsync();
-			return GetSerialNumberString(readItem.Characteristic.Value);
+			return GetSerialNumberString(readItem?.Characteristic.Value);
 		}
 
 		public bool isDeviceInBootloaderMode()
@@ -210,7 +210,7 @@ namespace Zalrevel.BLE.Droid
 				}
 
 				var readItem = await softwareRevision.StartReadAsync();
-				var softwareRevisionValue = GetFirmwareRevisionString(readItem.Characteristic.Value);
+				var softwareRevisionValue = GetFirmwareRevisionString(readItem?.Characteristic.Value);
 				Log.Info($"Resusci Software Revision: {softwareRevisionValue}", null, "isResusciMainCpuStateInvalidAsync");
 
 				// A software revision of exactly "INITIAL VALUE" is treated as an invalid main CPU

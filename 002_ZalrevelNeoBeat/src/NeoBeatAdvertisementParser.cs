@@ -7,12 +7,12 @@ namespace Zalrevel.NeoBeat
     {
         #region original advertisement getters
         /// <summary>
-        /// Reads the mode byte at offset+3. A record shorter than offset+5 gives Unknown, so the
+        /// Reads the mode byte at offset+3. A record shorter than offset+6 gives Unknown, so the
         /// later reads of bytes 4 and 5 stay in range.
         /// </summary>
         public static NeoBeatMode GetModus(byte[] scanRecord, int offset)
         {
-            if (scanRecord == null || scanRecord.Length < 5 + offset)
+            if (scanRecord == null || scanRecord.Length < 6 + offset)
             {
                 return NeoBeatMode.Unknown;
             }

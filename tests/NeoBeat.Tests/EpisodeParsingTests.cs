@@ -50,9 +50,9 @@ namespace NeoBeat.Tests
 		}
 
 		[Fact]
-		public void UnknownEventTypeSkipsTwoBytesAndDuplicateTypeThrows()
+		public void UnknownEventTypeSkipsItsRecordAndDuplicateTypeThrows()
 		{
-			var withUnknown = new byte[] { 0x00, 0x7F }.Concat(Tlv(8, BitConverter.GetBytes((ushort)500))).ToArray();
+			var withUnknown = Tlv(0x7F, 0x01, 0x05).Concat(Tlv(8, BitConverter.GetBytes((ushort)500))).ToArray();
 			Assert.Equal("500", EventDataParser.Parse(withUnknown).Single().Value);
 
 			var twice = Tlv(8, 250, 0).Concat(Tlv(8, 244, 1)).ToArray();
@@ -98,6 +98,10 @@ namespace NeoBeat.Tests
 			Assert.Equal(-5, ecg[1].Differential);
 			Assert.Equal(-32768, ecg[5].Differential);
 			Assert.Equal(100 * 0.00356f, ecg[0].DifferentialMilliVolt, 5);
+
+			// A QRS code on the first sample has no earlier mark to move or split.
+			Assert.True(EcgDataParser.Parse(BitConverter.GetBytes(Sample(7, 3))).Single().QRS);
+			Assert.True(EcgDataParser.Parse(BitConverter.GetBytes(Sample(8, 3))).Single().QRS);
 		}
 
 		[Fact]

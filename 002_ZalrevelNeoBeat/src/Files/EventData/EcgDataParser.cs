@@ -39,7 +39,10 @@ namespace Zalrevel.NeoBeat.Files.EventData
 					else if (tmp.SigQual == 7)
 					{
 						tmp.QRS = true;
-						ret[lastQRSIndex].QRS = false;
+						if (packageCounter > 0)
+						{
+							ret[lastQRSIndex].QRS = false;
+						}
 						lastQRSIndex = packageCounter;
 						if (packageCounter > 0)
 						{
@@ -49,7 +52,10 @@ namespace Zalrevel.NeoBeat.Files.EventData
 					else if (tmp.SigQual == 8)
 					{
 						tmp.QRS = true;
-						ret[(packageCounter + lastQRSIndex) / 2].QRS = true;
+						if (packageCounter > 0)
+						{
+							ret[(packageCounter + lastQRSIndex) / 2].QRS = true;
+						}
 						lastQRSIndex = packageCounter;
 						if (packageCounter > 0)
 						{

@@ -37,7 +37,7 @@ namespace Zalrevel.NeoBeat.Files.EventData
 				else
 				{
 					// Skip if unknown data
-					currentIndex += 2;
+					currentIndex += 2 + byteContent[currentIndex];
 				}
 			}
 
