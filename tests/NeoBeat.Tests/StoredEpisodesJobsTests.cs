@@ -20,6 +20,7 @@ using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 using OxyPlot;
 using OxyPlot.Axes;
+using OxyPlot.Series;
 using OxyPlot.Xamarin.Forms;
 using StandIn;
 using StandIn.Host;
@@ -400,6 +401,10 @@ namespace NeoBeat.Tests
 			// Two fingers spread, then move, on the heart-rate chart, as its renderer passes touches to its PlotView.
 			var plots = MainLooper.Invoke(() => Descendants(Application.Current.MainPage.Navigation.NavigationStack.Last()).OfType<PlotView>().ToList());
 			var heartRate = plots[0];
+			// The orientation areas close on their own time axis: each lower edge runs under its upper edge.
+			var areas = plots.SelectMany(p => p.Model.Series.OfType<AreaSeries>()).Where(a => a.Points2.Count > 0).ToList();
+			Assert.Equal(3, areas.Count);
+			Assert.All(areas, a => Assert.Equal(a.Points.Select(p => p.X), a.Points2.Select(p => p.X)));
 			var shown = Tuple.Create(0d, 17d);
 			foreach (var (move, scale) in new[] { (0d, 2d), (40d, 1d) })
 			{
@@ -421,6 +426,33 @@ namespace NeoBeat.Tests
 			host.Do("tap Reset");
 			Assert.All(MainLooper.Invoke(() => plots.Select(TimeWindow).ToList()), w => Assert.Equal(Tuple.Create(0d, 17d), w));
 			Assert.DoesNotContain("\"Reset\"", host.Screen());
+			Assert.Empty(host.Errors);
+		}
+
+		[Fact]
+		public void Details_and_the_PDF_of_an_episode_with_a_beat_in_its_first_ECG_samples_and_no_heart_rate_or_acceleration_samples_show_its_ECG()
+		{
+			using var session = Start();
+			var host = session.Host;
+			// Sample 10 of the ECG flagged as a beat, nearer the start than the delay its marker goes back by.
+			var ecg = SampleFiles(0)[FileType.ECG];
+			ecg[21] = (byte)(ecg[21] & 0x87 | 6 << 3);
+			Store(0, Jan1, change: e => { e.ECGDataContentBase64 = System.Convert.ToBase64String(ecg); e.ParameterDataContentBase64 = e.AccelerometerDataContentBase64 = ""; });
+			host.Do("tap Episodes");
+			host.WaitFor("#DateLabel#1");
+			host.Do("tap row 1");
+			host.WaitFor("(EpisodeDetailsPage)");
+			Assert.Contains("\"ECG\"", host.Do("toggle Switch"));
+
+			// The heart-rate chart, without a plot, follows the ECG's time window and Reset as a no-op.
+			MainLooper.Invoke(() =>
+			{
+				var charts = Descendants(Application.Current.MainPage.Navigation.NavigationStack.Last()).ToList();
+				var heartRate = charts.OfType<Episodes.EpisodeDetails.Graph.HeartRate.HeartRateChart>().Single();
+				heartRate.SetScale(charts.OfType<Episodes.EpisodeDetails.Graph.Ecg.EcgChart>().Single().EcgPlot.XAxis);
+				heartRate.ReSetScale();
+			});
+			Assert.Equal(ExportName(Jan1, "pdf"), Path.GetFileName(Assert.Single(Shared(host, "tap ShareIcon", 1))));
 			Assert.Empty(host.Errors);
 		}
 

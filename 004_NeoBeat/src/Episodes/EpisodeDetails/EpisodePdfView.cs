@@ -143,8 +143,8 @@ namespace NeoBeat.Episodes.EpisodeDetails
                 FontSize = EpisodeDetailsPageStyle.MediumFontSize,
                 Text = Icon.NeoBeatIconWithHeart.Symbol.ToString(),
                 FontFamily = Icon.NeoBeatIconWithHeart.FontName,
-                HeightRequest = _calc.CalculateHeight(Icon.StopWatch.Symbol.ToString(), (float) EpisodeDetailsPageStyle.MediumFontSize),
-                WidthRequest = _calc.CalculateWidth(Icon.StopWatch.Symbol.ToString(), (float) EpisodeDetailsPageStyle.MediumFontSize),
+                HeightRequest = _calc.CalculateHeight(Icon.NeoBeatIconWithHeart.Symbol.ToString(), (float) EpisodeDetailsPageStyle.MediumFontSize),
+                WidthRequest = _calc.CalculateWidth(Icon.NeoBeatIconWithHeart.Symbol.ToString(), (float) EpisodeDetailsPageStyle.MediumFontSize),
             };
 
             Label aliasNameLabel = new Label()

@@ -100,8 +100,8 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
 
         internal void Refresh()
         {
-            // Throws if no plot was created because there were no samples.
-            AccelerationPlot.PlotModel.InvalidatePlot(false);
+            // Does nothing when no plot was created because there were no samples.
+            AccelerationPlot?.PlotModel.InvalidatePlot(false);
         }
     }
 }

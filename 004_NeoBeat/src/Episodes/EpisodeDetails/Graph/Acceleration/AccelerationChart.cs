@@ -97,8 +97,8 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
 
         internal void Refresh()
         {
-            // Throws if the episode had no acceleration samples.
-            AccelerationPlot.PlotModel.InvalidatePlot(false);
+            // Does nothing when the episode had no acceleration samples.
+            AccelerationPlot?.PlotModel.InvalidatePlot(false);
         }
     }
 }

@@ -60,12 +60,15 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Ecg
                     // ms.
                     var delayMs = delayFactor * 1000f / distancePerSecond;
 
-                    // Requires that no beat flag appears within the first delayFactor samples,
-                    // otherwise the index is negative and this throws.
-                    var oldEcg = ecgData[msStep - delayFactor];
-                    // X is in seconds, matching the line series, so the marker lines up with the
-                    // sample it refers to.
-                    markerSeries.Points.Add(new ScatterPoint((step - delayMs) / 1000f, oldEcg.DifferentialMilliVolt));
+                    // A beat flagged within the first delayFactor samples refers to a sample
+                    // before the recording, so it gets no marker.
+                    if (msStep >= delayFactor)
+                    {
+                        var oldEcg = ecgData[msStep - delayFactor];
+                        // X is in seconds, matching the line series, so the marker lines up with
+                        // the sample it refers to.
+                        markerSeries.Points.Add(new ScatterPoint((step - delayMs) / 1000f, oldEcg.DifferentialMilliVolt));
+                    }
                 }
                 else
                 {

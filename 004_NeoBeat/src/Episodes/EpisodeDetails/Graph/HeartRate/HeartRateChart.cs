@@ -32,16 +32,18 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.HeartRate
 
 		public void SetScale(LinearAxis linearAxis)
         {
-            // Throws when the episode had no parameter samples, because HeartRatePlot is then
-            // never created.
-            SetScale(linearAxis, HeartRatePlot.PlotModel, HeartRatePlot.XAxis);
+            // Does nothing when the episode had no parameter samples and so no plot.
+            if (HeartRatePlot != null) SetScale(linearAxis, HeartRatePlot.PlotModel, HeartRatePlot.XAxis);
         }
 
 		public void ReSetScale()
 		{
-			HeartRatePlot.ResetAxis();
-			HeartRatePlot.PlotModel.ResetAllAxes();
-			HeartRatePlot.PlotModel.InvalidatePlot(false);
+			if (HeartRatePlot != null)
+			{
+				HeartRatePlot.ResetAxis();
+				HeartRatePlot.PlotModel.ResetAllAxes();
+				HeartRatePlot.PlotModel.InvalidatePlot(false);
+			}
 		}
 
 		Grid GetGanttGrid(DbEpisode session, bool measureLabels = false, double zoomFactor = 1)

@@ -45,9 +45,8 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Orientation
             {
                 xPlot.Points.Add(new DataPoint(acceleration.Key, acceleration.Value));
                 // Points2 is the lower edge of the area, placed on a baseline of 0 (and 1.0 for
-                // the z series); its x values are the key times 1000, while Points uses the key as
-                // it stands.
-                xPlot.Points2.Add(new DataPoint(acceleration.Key * 1000, 0.0));
+                // the z series) at the same x values as Points.
+                xPlot.Points2.Add(new DataPoint(acceleration.Key, 0.0));
             }
             // Max throws InvalidOperationException when the dictionary is empty, so the plot
             // expects at least one sample; the chart that builds it only does so when samples
@@ -56,13 +55,13 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Orientation
             foreach (var acceleration in yAccelerations)
             {
                 yPlot.Points.Add(new DataPoint(acceleration.Key, acceleration.Value));
-                yPlot.Points2.Add(new DataPoint(acceleration.Key * 1000, 0.0));
+                yPlot.Points2.Add(new DataPoint(acceleration.Key, 0.0));
             }
             max = zAccelerations.Values.Max();
             foreach (var acceleration in zAccelerations)
             {
                 zPlot.Points.Add(new DataPoint(acceleration.Key, acceleration.Value));
-                zPlot.Points2.Add(new DataPoint(acceleration.Key * 1000, 1.0));
+                zPlot.Points2.Add(new DataPoint(acceleration.Key, 1.0));
             }
 
             // Raw values are divided by 1000 when stored, so a raw 1000 is drawn at 1.0; the axis

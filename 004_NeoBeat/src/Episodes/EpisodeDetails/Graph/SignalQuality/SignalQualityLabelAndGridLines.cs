@@ -119,9 +119,9 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
             var gridYScale = actualPlotHeight / (totalLines - 1);
 
 
-            // Measured from the bottom, each line sits half a step lower; line 0 at height 174 and
-            // 6 lines gives y 156.6.
-            return (actualPlotHeight - (gridLineNumber * gridYScale)) - gridYScale * 0.5;
+            // Measured from the bottom, each line is a step above the last; line 0 at height 174
+            // and 6 lines gives y 174, the bottom edge.
+            return actualPlotHeight - (gridLineNumber * gridYScale);
         }
 
         double GetLabelXOffset(RelativeLayout parent, double textLabelWidth)
