@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using NeoBeat.VisibleNeoBeat.ConfigRow;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow;
 using NeoBeat.VisibleNeoBeat.NeoBeatConfig.ViewModel;
@@ -13,6 +14,8 @@ using NeoBeatSimulator;
 using Newtonsoft.Json;
 using StandIn.Host;
 using Xunit;
+using Zalrevel.NeoBeat.Commands;
+using Zalrevel.NeoBeat.Forms.BLE;
 
 namespace NeoBeat.Tests
 {
@@ -167,7 +170,7 @@ namespace NeoBeat.Tests
 		}
 
 		[Fact]
-		public void Changed_switches_radio_and_numbers_are_saved_to_the_NeoBeat_and_an_entry_the_parser_refuses_is_not()
+		public void Changed_switches_radio_and_numbers_are_saved_to_the_NeoBeat_and_an_entry_the_parser_refuses_or_a_failed_write_is_not()
 		{
 			using var session = OpenSettings(DeviceFile("NBCFG00013"));
 			var host = session.Host;
@@ -205,6 +208,16 @@ namespace NeoBeat.Tests
 			host.WaitFor("! alert: Error - 1 of 1 settings could not be saved.");
 			Assert.Equal((short)301, device.GetSetting("InactivityTimeBeforeEndOfEpisodeAnyPatient"));
 			Assert.Empty(host.Errors);
+
+			// Writes that fail (the NeoBeat is gone) are not saved either.
+			host.Do("answer OK");
+			host.WaitFor("Entry #inputBox#2: \"301\"");
+			host.Do("toggle Live streaming");
+			host.Do("type \"Keep episode files (days)\" 50");
+			host.Do("device NBCFG00013 gone");
+			host.WaitFor("! alert: The NeoBeat disconnected.");
+			host.Do("tap Save settings");
+			host.WaitFor("! alert: Error - 2 of 2 settings could not be saved.");
 		}
 
 		[Fact]
@@ -214,6 +227,8 @@ namespace NeoBeat.Tests
 			file["postResult"] = 0x48;
 			var start = 1735689600u; // 2025-01-01 00:00 UTC; twelve past entries an hour apart, then one in the future
 			var log = Enumerable.Range(0, 12).Select(i => new { eventId = i % 2 == 0 ? 8 : 6, timestamp = start + (uint)i * 3600, state = 1 }).ToList();
+			// Many older entries first, so a read takes a while.
+			log.InsertRange(0, Enumerable.Range(1, 300).Reverse().Select(i => new { eventId = 8, timestamp = start - (uint)i * 60, state = 1 }));
 			log.Add(new { eventId = 7, timestamp = (uint)(DateTime.UtcNow.AddYears(1) - new DateTime(1970, 1, 1)).TotalSeconds, state = 1 });
 			file["errorLog"] = log;
 			file["episodes"] = new[] { 1735722000u, 1735808400u }.Select(t => new { timestamp = t, length = 15, patientTime = 13, acceleration = "ep.a", ecg = "ep.e", parametrized = "ep.p", @event = "ep.t" }).ToArray();
@@ -240,8 +255,11 @@ namespace NeoBeat.Tests
 			Assert.Contains("(0x08)", screen);
 			WaitUntil(() => !device.InTestMode, "the NeoBeat stayed in test mode");
 
-			// J17: newest first, at most 10, the future entry dropped.
+			// J17: newest first, at most 10, the future entry dropped; a second tap while it reads adds no read.
+			host.Settle = TimeSpan.Zero;
 			host.Do("tap Error log");
+			host.Do("tap Error log");
+			host.Settle = TimeSpan.FromMilliseconds(300);
 			screen = host.WaitFor("Timestamp:");
 			Func<int, string> stamp = i => "Timestamp: " + new DateTime(1970, 1, 1).AddSeconds(start + i * 3600).ToString("yyyy-MM-dd HH:mm:ss");
 			var shown = Enumerable.Range(0, 12).Select(i => screen.IndexOf(stamp(i), StringComparison.Ordinal)).ToList();
@@ -464,6 +482,26 @@ namespace NeoBeat.Tests
 			await viewModel.SaveConfiguration(true);
 			Assert.Equal(2, written.Count);
 			Assert.Equal("Configuration saved.", success);
+
+			// A switch whose first read failed has no value to write against: a change of it is
+			// counted as not saved, though the link is up by then, and the NeoBeat keeps its value.
+			var link = new ChargingNeoBeat(NeoBeat.App.CurrentNeoBeat.DiscoveredNeobeat);
+			var research = new SwitchRow<bool>(ConfigCommands.GetResearchStorageModeEnabled, ConfigCommands.SetResearchStorageModeEnabled, link, "Research storage", new Listener(viewModel), new Version(1, 2, 8, 26));
+			await research.SendCommand(false);
+			await link.ConnectAndSetupCommandCharacteristicsAsync();
+			research.onRightSwipe(null);
+			WaitUntil(() => viewModel.SaveButtonVisible, "the switch change was not staged");
+			await viewModel.SaveConfiguration(true);
+			Assert.Equal("1 of 1 settings could not be saved.", error);
+			Assert.Equal(false, session.Device.GetSetting("ResearchStorageModeEnabled"));
+		}
+
+		sealed class Listener : IValueChangeListener
+		{
+			readonly NeoBeatConfigViewModel _viewModel;
+			public Listener(NeoBeatConfigViewModel viewModel) { _viewModel = viewModel; }
+			public void FutureActionValueChanged(Tuple<int, CommandRow> tuple) => _viewModel.AddOrUpdateFutureActionList(tuple);
+			public void FutureActionValueReset(int commandId) => _viewModel.RemoveFutureAction(commandId);
 		}
 	}
 }

@@ -143,6 +143,7 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
 								Log.Error("config.input_row.write_value_error", ex, "CR409", new Dictionary<string, string>() {
 									{ "command_description", _writeCommand.Description }
 								});
+								throw;
 							}
 						};
 					}
@@ -163,6 +164,7 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
 								Log.Error("config.input_row.write_value_error", ex, "CR410", new Dictionary<string, string>() {
 									{ "command_description", _writeCommand.Description }
 								});
+								throw;
 							}
 						};
 					}
@@ -183,6 +185,7 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
 								Log.Error("config.input_row.write_value_error", ex, "CR411", new Dictionary<string, string>() {
 									{ "command_description", _writeCommand.Description }
 								});
+								throw;
 							}
 						};
 					}
@@ -203,6 +206,7 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
 								Log.Error("config.input_row.write_value_error", ex, "CR412", new Dictionary<string, string>() {
 									{ "command_description", _writeCommand.Description }
 								});
+								throw;
 							}
 						};
 					}

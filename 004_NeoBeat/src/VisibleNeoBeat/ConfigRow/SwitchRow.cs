@@ -33,7 +33,7 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
         private Label _textLabel;
 
         private CustomSwitch _toggleSwitch;
-        private bool _originalValue;
+        private bool? _originalValue;
 
         private bool _isToggled;
         public bool IsToggled
@@ -203,8 +203,12 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
                                             {
                                                 ["command_description"] = _writeCommand.Description
                                             });
+                                        throw;
                                     }
                                 };
+                            // Without a value read there is nothing to write against, so the
+                            // change is staged without a write and Save counts it as not saved.
+                            if (_originalValue == null) WriteCommand = null;
 
                             // The entry is keyed by the read command id, so the reset below, which
                             // uses the same id, clears it.
@@ -233,7 +237,7 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
                     {
                         var isToggled = await BLECommand.SendCommandAsync(_readCommand, _chargingNeoBeat, FirmwareVersion, 35000);
                         // This is the only place the baseline is set. Before a successful read, it
-                        // stays false.
+                        // stays null.
                         _originalValue = isToggled;
                         commandValuePromise.SetResult(isToggled);
                     }

@@ -183,6 +183,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             if (_viewModel.FactoryTestModeEnabled)
             {
                 _viewModel.FactoryTestModeEnabled = false;
+                TestModeSwitch.IsToggled = false;
             }
         }
     }

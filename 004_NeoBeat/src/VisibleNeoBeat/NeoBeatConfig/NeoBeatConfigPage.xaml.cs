@@ -221,15 +221,13 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 			var time = TimeSpan.FromSeconds(seconds);
 
 			// Values of 100 hours and more are rounded to whole hours, for example 360000 s gives
-			// "100 hrs". Values over 60 minutes give hours and minutes, so 3700 s gives "01 hrs 01
+			// "100 hrs". Values from 60 minutes give hours and minutes, so 3700 s gives "01 hrs 01
 			// min". Values over 1 minute give minutes and seconds, so 90 s gives "01 min 30 sec".
 			// Exactly 60 s falls through to "60 seconds".
 			if (time.TotalHours >= 100)
 				return string.Format("{0} hrs", ((int)(time.TotalHours + 0.5)));
 
-			// At exactly 60 minutes this test is false, so 3600 s falls to the next branch. There
-			// time.Minutes is 0, which gives "00 min 00 sec".
-			if (time.TotalMinutes > 60)
+			if (time.TotalMinutes >= 60)
 				return string.Format("{0:D2} hrs {1:D2} min", (int)time.TotalHours, time.Minutes);
 
 			if (time.TotalMinutes > 1)
@@ -336,7 +334,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 			AdvancedPopupErrorMessage.IsVisible = !loggedIn;
 			// Entering the correct password also marks the firmware update as needed, which lets
 			// service staff reflash a device that is already current.
-			_viewModel.NeedsFirmwareUpdate = loggedIn;
+			_viewModel.NeedsFirmwareUpdate |= loggedIn;
 		}
 
 		public string ToSha256(string input)

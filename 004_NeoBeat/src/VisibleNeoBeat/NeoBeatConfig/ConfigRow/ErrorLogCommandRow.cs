@@ -95,10 +95,12 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
         }
 
         /// <summary>
-        /// A tap while a read is in progress starts a second read, because nothing blocks re-entry.
+        /// A tap while a read is in progress is ignored: the state label shows Waiting until it ends.
         /// </summary>
         private async void SendCommand()
         {
+            if (_commandStateTextLabel.Text == Localization.Waiting)
+                return;
             // Completed with true on success and false on any exception, so the code after the try
             // can pick the status colour in one place.
             var commandCompletionPromise = new TaskCompletionSource<bool>();
