@@ -7,9 +7,11 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using NeoBeat.Episodes.ViewModel;
 using NeoBeat.Models.Db;
 using NeoBeatSimulator;
 using Newtonsoft.Json;
+using StandIn;
 using StandIn.Host;
 using Xunit;
 using Zalrevel.NeoBeat.Files;
@@ -269,6 +271,54 @@ namespace NeoBeat.Tests
 			s.Host.Do("answer OK");
 			s.Host.WaitFor("(VisibleNeoBeatPage)");
 			Assert.Null(Stored(serial, T + 700));
+			Assert.Empty(s.Host.Errors);
+		}
+
+		[Fact]
+		public void Listing_again_shows_each_episode_once_fills_the_list_on_the_main_thread_and_a_listing_that_fails_ends()
+		{
+			const string serial = "NBEP130007";
+			using var s = Start(serial, "1.2.8.26",
+				(T + 800, FileStatus.NeverTransferred, 60, 50, Parts(serial, T + 800, 10, 120)),
+				(T + 900, FileStatus.Transferred, 120, 90, Parts(serial, T + 900, 10, 120)));
+			OpenEpisodes(s);
+			var model = MainLooper.Invoke(() => (NeoBeatEpisodesViewModel)Screen.CurrentPage().BindingContext);
+			var offMainThread = 0;
+			model.FileInfoList.CollectionChanged += (sender, e) => { if (!MainLooper.IsMainThread) offMainThread++; };
+
+			// A second listing (a refresh) replaces the first.
+			Assert.True(MainLooper.Invoke(model.GetUnreadEpisodes).Wait(30000));
+			Assert.Equal(new[] { "0:50 / 1:00" }, Rows(s.Host.Screen()));
+			Assert.Equal(new[] { "0:50 / 1:00", "1:30 / 2:00" }, Rows(s.Host.Do("toggle FilerSwitch")).OrderBy(r => r));
+			Assert.Equal(0, offMainThread);
+
+			// A listing whose NeoBeat is lost fails at its first command and stops fetching.
+			s.Host.Do("device " + serial + " gone");
+			s.Host.WaitFor("! alert: The NeoBeat disconnected.");
+			var listing = MainLooper.Invoke(model.GetUnreadEpisodes);
+			Assert.Throws<AggregateException>(() => listing.Wait(10000));
+			Assert.False(model.IsFetchingFiles);
+			Assert.Empty(s.Host.Errors);
+		}
+
+		[Fact]
+		public void Download_that_fails_on_the_NeoBeat_closes_the_window_keeps_the_episodes_that_came_and_shows_back()
+		{
+			const string serial = "NBEP130008";
+			using var s = Start(serial, "1.2.8.26",
+				(T + 1100, FileStatus.NeverTransferred, 60, 50, Parts(serial, T + 1100, 10, 120)),
+				(T + 1200, FileStatus.NeverTransferred, 120, 90, Parts(serial, T + 1200, 10, 120)));
+			OpenEpisodes(s);
+			// The older episode has left the NeoBeat since the listing: its download gets no data.
+			s.Device.Episodes.Single(e => e.Timestamp == T + 1100).Timestamp = T + 1150;
+
+			s.Host.Do("tap DownloadAllEpisodesButton");
+			var after = WaitUntil(s.Host, screen => !TransferWindowShown(screen));
+
+			Assert.Equal(new[] { "Phone", "DownloadTwo" }, new[] { RowIcon(after, 1), RowIcon(after, 2) });
+			Assert.Contains("\"Download 1 episode\"", after);
+			Assert.True(MainLooper.Invoke(() => Xamarin.Forms.NavigationPage.GetHasBackButton(Screen.CurrentPage())));
+			Assert.NotNull(Stored(serial, T + 1200));
 			Assert.Empty(s.Host.Errors);
 		}
 	}

@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using NeoBeat.AppResources;
+using NeoBeat.Episodes.ViewModel;
 using NeoBeat.Models.Db;
 using NeoBeat.Settings.User;
 using NeoBeat.Util;
@@ -353,6 +354,38 @@ namespace NeoBeat.Tests
 			{
 				try { Directory.Delete(root, true); } catch (IOException) { }
 			}
+		}
+
+		[Fact]
+		public void Episodes_page_fills_its_list_on_the_main_thread()
+		{
+			using var s = Start();
+			Store(0, Jan1);
+			Store(1, Jan2);
+			var offMainThread = 0;
+			MainLooper.Invoke(() =>
+			{
+				Assert.Null(Screen.Read().Tap("Episodes"));
+				((LocalEpisodesViewModel)Screen.CurrentPage().BindingContext).EpisodesList.CollectionChanged += (sender, e) => { if (!MainLooper.IsMainThread) offMainThread++; };
+			});
+			s.Host.WaitFor("List: 2 rows");
+			Assert.Equal(0, offMainThread);
+		}
+
+		[Fact]
+		public void Renaming_a_NeoBeat_has_renamed_its_stored_episodes_and_marked_them_not_uploaded_when_the_update_returns()
+		{
+			using var s = Start();
+			for (var i = 0u; i < 100; i++)
+			{
+				var episode = Episode(0, Jan1 + i * 600);
+				episode.IsUploaded = true;
+				EpisodeDatabaseProvider.Database.InsertEpisode(episode);
+			}
+
+			EpisodeDatabaseProvider.Database.UpdateNeoBeatAlias(Serial, "Cot 3").Wait();
+
+			Assert.All(EpisodeDatabaseProvider.Database.GetAllEpisodesAsync().Result, e => Assert.Equal(("Cot 3", false), (e.NeoBeatAlias, e.IsUploaded)));
 		}
 	}
 }

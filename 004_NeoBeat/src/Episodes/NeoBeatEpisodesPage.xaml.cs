@@ -500,9 +500,16 @@ namespace NeoBeat.Episodes
 
             Log.Debug("Download episode(s) clicked", nameof(DownloadEpisodes));
 
-            // This waits for the whole transfer, whether it completes or is cancelled, so the
-            // steps below run in both cases.
-            await _viewModel.TransferFiles(filesToDownload, _remainingTimeEstimator, _viewModel.FirmwareVersion);
+            // This waits for the whole transfer, whether it completes, is cancelled or fails, so the
+            // steps below run in each case.
+            try
+            {
+                await _viewModel.TransferFiles(filesToDownload, _remainingTimeEstimator, _viewModel.FirmwareVersion);
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Episode transfer failed", ex, "EPTR01");
+            }
 
             // A cancelled transfer keeps the window ("Cancelling…") until the reconnect closes it.
             if (!_remainingTimeEstimator.ProcessCancelled) CloseDownloadWindow();

@@ -187,6 +187,10 @@ namespace NeoBeat.Settings
 
                             await databaseBackupHelper.RestoreDatabaseAsync(password, basePath, this);
                         }
+                        else
+                        {
+                            IsRestoring(false);
+                        }
                     }
                     else
                     {

@@ -106,42 +106,44 @@ namespace NeoBeat.Episodes.ViewModel {
         }
 
         public void GetLocalEpisodes() {
-            // Runs in the background, so EpisodesList is cleared and filled off the main thread;
-            // callers get control back before the list is loaded.
+            // The database is read in the background and EpisodesList is cleared and filled on the
+            // main thread; callers get control back before the list is loaded.
             _ = Task.Run(async () => {
                 var dbEpisodes = await EpisodeDatabaseProvider.Database.GetAllEpisodesAsync();
 
-                EpisodesList.Clear();
-                // Corrupt rows are skipped and never shown, although they stay in the database.
-                var episodesViewModels = dbEpisodes.Where(FileIsNotCorrupt).Select(e =>
-                    new EpisodesViewModel(e) {
-                        Id                        = e.Id,
-                        EpisodeId                 = e.EpisodeId,
-                        TimeStamp                 = e.TimeStamp,
-                        OnPatientTime             = e.PatientTime,
-                        NeoBeatSerialNo           = e.NeoBeatSerialNo,
-                        NeoBeatAlias              = DependencyService.Get<NeoBeatSettings>().GetAlias(e.NeoBeatSerialNo),
-                        IsUploaded                = e.IsUploaded,
-                        IsClinicalSession = e.EpisodeType == (int)SessionType.Clinical
-                    });
-                // The first load is always sorted by date, whatever sort order was in use before.
-                var sortedEpisodes = _sortHelper.Sort(episodesViewModels, SortPriority.ByDate);
-                foreach (EpisodesViewModel episode in sortedEpisodes) {
-                    EpisodesList.Add(episode);
-                }
+                Device.BeginInvokeOnMainThread(() => {
+                    EpisodesList.Clear();
+                    // Corrupt rows are skipped and never shown, although they stay in the database.
+                    var episodesViewModels = dbEpisodes.Where(FileIsNotCorrupt).Select(e =>
+                        new EpisodesViewModel(e) {
+                            Id                        = e.Id,
+                            EpisodeId                 = e.EpisodeId,
+                            TimeStamp                 = e.TimeStamp,
+                            OnPatientTime             = e.PatientTime,
+                            NeoBeatSerialNo           = e.NeoBeatSerialNo,
+                            NeoBeatAlias              = DependencyService.Get<NeoBeatSettings>().GetAlias(e.NeoBeatSerialNo),
+                            IsUploaded                = e.IsUploaded,
+                            IsClinicalSession = e.EpisodeType == (int)SessionType.Clinical
+                        });
+                    // The first load is always sorted by date, whatever sort order was in use before.
+                    var sortedEpisodes = _sortHelper.Sort(episodesViewModels, SortPriority.ByDate);
+                    foreach (EpisodesViewModel episode in sortedEpisodes) {
+                        EpisodesList.Add(episode);
+                    }
 
-                HaveEpisodes             = EpisodesList.Count > 0;
-                // This counts only episodes that passed FileIsNotCorrupt, so filtered rows never
-                // count as pending.
-                NumEpisodesNotUploaded   = EpisodesList.Count(e => e.IsUploaded == false);
-                // The singular text is used only for exactly one episode; zero and every larger
-                // count use the plural form.
-                EpisodeStatusText        = NumEpisodesNotUploaded == 1 ? string.Format(Localization.EpisodeNotTransferred, NumEpisodesNotUploaded) : string.Format(Localization.EpisodesNotTransferred, NumEpisodesNotUploaded);
-                HasUnUploadedEpisodes    = NumEpisodesNotUploaded > 0;
-                HasUnreadEpisodes?.Invoke(this, HasUnUploadedEpisodes);
-                NoInternetAccess         = !App.IsConnectedToInternet();
-                SetHasInfoToShowAsync();
-                App.StartEpisodeUploadIfLoggedIn();
+                    HaveEpisodes             = EpisodesList.Count > 0;
+                    // This counts only episodes that passed FileIsNotCorrupt, so filtered rows never
+                    // count as pending.
+                    NumEpisodesNotUploaded   = EpisodesList.Count(e => e.IsUploaded == false);
+                    // The singular text is used only for exactly one episode; zero and every larger
+                    // count use the plural form.
+                    EpisodeStatusText        = NumEpisodesNotUploaded == 1 ? string.Format(Localization.EpisodeNotTransferred, NumEpisodesNotUploaded) : string.Format(Localization.EpisodesNotTransferred, NumEpisodesNotUploaded);
+                    HasUnUploadedEpisodes    = NumEpisodesNotUploaded > 0;
+                    HasUnreadEpisodes?.Invoke(this, HasUnUploadedEpisodes);
+                    NoInternetAccess         = !App.IsConnectedToInternet();
+                    SetHasInfoToShowAsync();
+                    App.StartEpisodeUploadIfLoggedIn();
+                });
             });
         }
 

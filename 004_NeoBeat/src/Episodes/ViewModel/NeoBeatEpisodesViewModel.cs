@@ -27,8 +27,7 @@ namespace NeoBeat.Episodes.ViewModel
     {
         public readonly ObservableCollection<NeoBeatFileInfoModel> FileInfoList;
         /// <summary>
-        /// Only ever appended to, in GetUnreadEpisodes; a second call adds the same files again,
-        /// since nothing here clears it.
+        /// Cleared and filled again by each GetUnreadEpisodes call.
         /// </summary>
         public List<NeoBeatFileInfoModel> AllFilesCollectionCache = new List<NeoBeatFileInfoModel>();
         private readonly NeoBeatEpisodeSortHelper _sortHelper;
@@ -168,16 +167,17 @@ namespace NeoBeat.Episodes.ViewModel
         }
         /// <summary>
         /// Completes with true when at least one New episode is listed. The work runs on a pool
-        /// thread, so property changes and FileInfoList updates are raised off the UI thread.
+        /// thread, so property changes are raised off the UI thread; FileInfoList is filled on it.
         /// </summary>
         public Task<bool> GetUnreadEpisodes()
         {
             FileInfoList.Clear();
+            AllFilesCollectionCache.Clear();
             IsFetchingFiles = true;
             var completionSource = new TaskCompletionSource<bool>();
 
             // The order is firmware query, clock set, local lookup, then listing. If any step
-            // throws, the result is never set and the returned task never completes.
+            // throws, fetching ends and the returned task faults with its exception.
             Task.Run(async () =>
             {
                 // Get firmware version
@@ -221,21 +221,28 @@ namespace NeoBeat.Episodes.ViewModel
                     AllFilesCollectionCache.Add(newFileInfo);
                 }
 
-                // The first view shows only never-transferred files, sorted by date, whatever the
-                // filter switch says.
-                var neverTransmittedFiles = AllFilesCollectionCache.Where(f => f.FileStatus == FileStatus.NeverTransferred);
-                foreach (var fileInfo in _sortHelper.Sort(neverTransmittedFiles, SortPriority.ByDate))
+                Device.BeginInvokeOnMainThread(() =>
                 {
-                    FileInfoList.Add(fileInfo);
-                }
+                    // The first view shows only never-transferred files, sorted by date, whatever the
+                    // filter switch says.
+                    var neverTransmittedFiles = AllFilesCollectionCache.Where(f => f.FileStatus == FileStatus.NeverTransferred);
+                    foreach (var fileInfo in _sortHelper.Sort(neverTransmittedFiles, SortPriority.ByDate))
+                    {
+                        FileInfoList.Add(fileInfo);
+                    }
 
-                UpdateNumberOfEpisodesToDownload(FileInfoList.ToList());
-                UpdateNeverTransferredEpisodes(FileInfoList.ToList());
+                    UpdateNumberOfEpisodesToDownload(FileInfoList.ToList());
+                    UpdateNeverTransferredEpisodes(FileInfoList.ToList());
 
+                    IsFetchingFiles = false;
+                    Log.Debug("File info received.", nameof(GetUnreadEpisodes));
+                    completionSource.SetResult(FileInfoList.Count > 0);
+                });
+            }).ContinueWith(task =>
+            {
                 IsFetchingFiles = false;
-                Log.Debug("File info received.", nameof(GetUnreadEpisodes));
-                completionSource.SetResult(FileInfoList.Count > 0);
-            });
+                completionSource.SetException(task.Exception.InnerExceptions);
+            }, TaskContinuationOptions.OnlyOnFaulted);
             return completionSource.Task;
         }
 

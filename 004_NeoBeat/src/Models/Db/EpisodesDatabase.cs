@@ -93,14 +93,14 @@ namespace NeoBeat.Models.Db
             Zalrevel.BLE.Log.Debug("Updated NeoBeat alias");
             var episodes = await _database.Table<DbEpisode>().Where(e => e.NeoBeatSerialNo == serialNumber).ToListAsync();
 
-            episodes.ForEach(async (ep) =>
+            foreach (var ep in episodes)
             {
                 ep.NeoBeatAlias = alias;
                 // A renamed episode is marked not uploaded again so it is sent again carrying the
                 // new alias, and it counts as pending again.
                 ep.IsUploaded = false;
                 await _database.UpdateAsync(ep);
-            });
+            }
         }
 
         public async Task<Dictionary<string, int>> GetNotUploadedEpisodesPerDeviceAsync()
