@@ -188,7 +188,7 @@ namespace NeoBeat.Tests
 		}
 
 		[Fact]
-		public void A_NeoBeat_in_DFU_mode_is_listed_off_the_stand_and_kept_when_it_goes_quiet()
+		public void A_NeoBeat_in_DFU_mode_is_listed_off_the_stand_kept_when_it_goes_quiet_and_asked_again_after_a_failed_connect()
 		{
 			using var phone = new Phone(new { mac = "C0:FF:EE:00:11:40", serial = "NBLIST0041", firmware = "1.2.5.0", dfu = true, onStand = false });
 			phone.Allow();
@@ -205,6 +205,16 @@ namespace NeoBeat.Tests
 			phone.Host.WaitFor("! alert: Firmware update needed");
 			phone.Host.Do("answer Cancel");
 			Assert.Contains("#NeoInDfuModeSymbol#1", phone.Host.Screen());
+
+			// Updated while out of range, the connect fails; back in range, it is found and asked again.
+			phone.Host.Do("tap row 1");
+			phone.Host.WaitFor("! alert: Firmware update needed");
+			phone.Host.Do("answer OK");
+			phone.Host.WaitFor("Could not connect to the NeoBeat.", 40);
+			phone.Host.Do("answer OK");
+			phone.Host.Do("device NBLIST0041 offstand");
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			Assert.Empty(phone.Host.Errors);
 		}
 
 		[Fact]

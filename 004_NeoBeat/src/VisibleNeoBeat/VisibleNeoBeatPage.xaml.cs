@@ -260,7 +260,7 @@ namespace NeoBeat.VisibleNeoBeat
             DisplayAlert(Localization.FirmwareUpdateNeededTitle
                                     , text
                                     , Localization.Ok
-                                    , Localization.Cancel).ContinueWith(async answer =>
+                                    , Localization.Cancel).ContinueWith(answer => Device.BeginInvokeOnMainThread(async () =>
                                     {
                                         if (answer.Result)
                                         {
@@ -269,11 +269,20 @@ namespace NeoBeat.VisibleNeoBeat
                                             // connected directly.
                                             _viewModel.Dispose();
 
-                                            var dfuDevice = await device.Adapter.ConnectToDeviceAsync(device);
-                                            Log.Info("firmware.ugrade.dfu.connected-to-device", tag: nameof(AskForDfuUpgrade));
+                                            IDevice dfuDevice = null;
+                                            try
+                                            {
+                                                dfuDevice = await device.Adapter.ConnectToDeviceAsync(device);
+                                                Log.Info("firmware.ugrade.dfu.connected-to-device", tag: nameof(AskForDfuUpgrade));
+                                            }
+                                            catch (Exception exc)
+                                            {
+                                                Log.Error("Failed to connect to NeoBeat in DFU mode", exc, "NCNCT03");
+                                            }
 
                                             // The upgrade starts only after a connection succeeds.
-                                            // Otherwise the user is told the connection failed.
+                                            // Otherwise the user is told the connection failed and
+                                            // discovery starts again.
                                             if (dfuDevice != null)
                                             {
                                                 Log.Info("firmware.ugrade.dfu.start-upgrade", tag: nameof(AskForDfuUpgrade));
@@ -282,10 +291,11 @@ namespace NeoBeat.VisibleNeoBeat
                                             else
                                             {
                                                 await DisplayAlert(Localization.FirmwareUpdateTitle, Localization.FirmwareConnectFailed, Localization.Ok);
+                                                _viewModel.InitNeoBeatDiscovery();
                                             }
                                         }
                                         _viewModel.IsAskingForDfuUpgrade = false;
-                                    });
+                                    }));
 
         }
 

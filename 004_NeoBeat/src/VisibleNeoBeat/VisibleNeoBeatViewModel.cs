@@ -57,12 +57,15 @@ namespace NeoBeat.VisibleNeoBeat
 
         public void UpdateIsConnecting()
         {
-            lock (objectlock)
+            // The loop runs on the main thread, where the list is changed, so a change cannot
+            // land in the middle of it.
+            Device.BeginInvokeOnMainThread(() =>
             {
-                // The lock guards the loop from concurrent calls to this method, but not from list
-                // changes made elsewhere without the lock.
-                VisibleNeoBeats.ForEach(obj => { obj.IsConnecting = _isConnecting; });
-            }
+                lock (objectlock)
+                {
+                    VisibleNeoBeats.ForEach(obj => { obj.IsConnecting = _isConnecting; });
+                }
+            });
         }
 
         public bool IsConnecting => _isConnecting;
@@ -267,64 +270,71 @@ namespace NeoBeat.VisibleNeoBeat
                 }, nameof(CheckNeoBeatFirmware));
                 chargingNeoBeat.Connect().ContinueWith(async (task) =>
                 {
-                    _connectionTasks.Add(task);
-                    if (task.Exception == null)
+                    try
                     {
-                        Log.Info("update_neobeat.check_neobeat_firmware.neobeat_connected", new Dictionary<string, string>()
+                        _connectionTasks.Add(task);
+                        if (task.Status == TaskStatus.RanToCompletion)
                         {
-                            {"serial_number", chargingNeoBeat.DiscoveredNeobeat?.SerialNumber}
-                        }, nameof(CheckNeoBeatFirmware));
-                        try
-                        {
-                            var firmwareVersion = await chargingNeoBeat.ReadFirmwareAsync();
-                            var latestFirmwareVersion = DependencyService.Get<IPlatformFirmwareUpgrader>().GetLatestFirmwareVersion();
-                            Log.Info("update_neobeat.check_neobeat_firmware.read_neobeat_firmware_complete", new Dictionary<string, string>()
+                            Log.Info("update_neobeat.check_neobeat_firmware.neobeat_connected", new Dictionary<string, string>()
                             {
-                                {"serial_number", neobeat.SerialNumber},
-                                {"neobeat_firmware", firmwareVersion?.ToString()},
-                                {"latest_firmware", latestFirmwareVersion?.ToString()}
+                                {"serial_number", chargingNeoBeat.DiscoveredNeobeat?.SerialNumber}
                             }, nameof(CheckNeoBeatFirmware));
-                            // Reading the version first and then comparing lets the result be
-                            // cached by serial number, so a rediscovered device is not connected
-                            // again just to check firmware.
-                            neobeatViewModel.FirmwareUpdateIsAvailable = firmwareVersion < latestFirmwareVersion;
-                            FirmwareCheckedManager.Add(neobeat.SerialNumber, neobeatViewModel.FirmwareUpdateIsAvailable);
+                            try
+                            {
+                                var firmwareVersion = await chargingNeoBeat.ReadFirmwareAsync();
+                                var latestFirmwareVersion = DependencyService.Get<IPlatformFirmwareUpgrader>().GetLatestFirmwareVersion();
+                                Log.Info("update_neobeat.check_neobeat_firmware.read_neobeat_firmware_complete", new Dictionary<string, string>()
+                                {
+                                    {"serial_number", neobeat.SerialNumber},
+                                    {"neobeat_firmware", firmwareVersion?.ToString()},
+                                    {"latest_firmware", latestFirmwareVersion?.ToString()}
+                                }, nameof(CheckNeoBeatFirmware));
+                                // Reading the version first and then comparing lets the result be
+                                // cached by serial number, so a rediscovered device is not connected
+                                // again just to check firmware.
+                                neobeatViewModel.FirmwareUpdateIsAvailable = firmwareVersion < latestFirmwareVersion;
+                                FirmwareCheckedManager.Add(neobeat.SerialNumber, neobeatViewModel.FirmwareUpdateIsAvailable);
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Error($"Reading firmware from NeoBeat({neobeat.SerialNumber}) failed", e, "UT502");
+                            }
                         }
-                        catch (Exception e)
+                        else
                         {
-                            Log.Error($"Reading firmware from NeoBeat({neobeat.SerialNumber}) failed", e, "UT502");
+                            Log.Error($"Connecting with NeoBeat({chargingNeoBeat.DiscoveredNeobeat?.SerialNumber}) failed", task.Exception, "CF501");
+                            // A failed connect drops the stored bond, so NeedToSetNeoBeatTime returns
+                            // false until a later successful connect records a new bond time.
+                            App.Settings.RemoveBondedNeoBeat(chargingNeoBeat.DiscoveredNeobeat.SerialNumber);
+                            var visibleNeoBeat = VisibleNeoBeats.FirstOrDefault(n => n.SerialNumber == chargingNeoBeat.DiscoveredNeobeat.SerialNumber);
+                            if (visibleNeoBeat != null)
+                            {
+                                visibleNeoBeat.HasBeenLinked = false;
+                            }
+                            // Forgetting the cached result makes the next discovery of this serial try
+                            // the firmware check again instead of reusing a stale answer.
+                            FirmwareCheckedManager.Remove(neobeat.SerialNumber);
                         }
-                    }
-                    else
-                    {
-                        Log.Error($"Connecting with NeoBeat({chargingNeoBeat.DiscoveredNeobeat?.SerialNumber}) failed", task.Exception, "CF501");
-                        // A failed connect drops the stored bond, so NeedToSetNeoBeatTime returns
-                        // false until a later successful connect records a new bond time.
-                        App.Settings.RemoveBondedNeoBeat(chargingNeoBeat.DiscoveredNeobeat.SerialNumber);
-                        var visibleNeoBeat = VisibleNeoBeats.FirstOrDefault(n => n.SerialNumber == chargingNeoBeat.DiscoveredNeobeat.SerialNumber);
-                        if (visibleNeoBeat != null)
-                        {
-                            visibleNeoBeat.HasBeenLinked = false;
-                        }
-                        // Forgetting the cached result makes the next discovery of this serial try
-                        // the firmware check again instead of reusing a stale answer.
-                        FirmwareCheckedManager.Remove(neobeat.SerialNumber);
-                    }
 
-                    chargingNeoBeat.Disconnect();
-                    await Task.Delay(25);
-                    Log.Info("update_neobeat.check_neobeat_firmware.neobeat_disconnected", new Dictionary<string, string>()
+                        chargingNeoBeat.Disconnect();
+                        await Task.Delay(25);
+                        Log.Info("update_neobeat.check_neobeat_firmware.neobeat_disconnected", new Dictionary<string, string>()
+                        {
+                            {"serial_number", neobeat.SerialNumber}
+                        }, nameof(CheckNeoBeatFirmware));
+                    }
+                    finally
                     {
-                        {"serial_number", neobeat.SerialNumber}
-                    }, nameof(CheckNeoBeatFirmware));
-                    _isConnecting = false;
-                    UpdateIsConnecting();
-                    // The release comes only after disconnect and the 25 ms pause, so the next
-                    // session never starts while this link is still being torn down.
-                    BLESemaphore.Release();
-                    // The awaiting caller resumes here, which lets its continuation set the clock
-                    // only after the firmware read has finished and the semaphore is free.
-                    readFirmwareCompletion.SetResult(true);
+                        _isConnecting = false;
+                        UpdateIsConnecting();
+                        // The release comes only after disconnect and the 25 ms pause, so the next
+                        // session never starts while this link is still being torn down; a failure
+                        // in this continuation still reaches it, so later sessions are not blocked.
+                        BLESemaphore.Release();
+                        // The awaiting caller resumes here, which lets its continuation set the clock
+                        // only after the firmware read has finished and the semaphore is free.
+                        readFirmwareCompletion.SetResult(true);
+                    }
                 });
             });
             await readFirmwareCompletion.Task;
@@ -369,90 +379,95 @@ namespace NeoBeat.VisibleNeoBeat
                     }, nameof(UpdateNeoBeatTime));
                     chargingNeoBeat.ConnectAndSetupCommandCharacteristicsAsync().ContinueWith(async (task) =>
                     {
-                        _connectionTasks.Add(task);
-                        if (!task.IsCompleted)
+                        try
                         {
-                            return;
-                        }
-                        if (task.Exception == null)
-                        {
-                            Log.Info("update_neobeat.update_neobeat_time.neobeat_connected", new Dictionary<string, string>()
+                            _connectionTasks.Add(task);
+                            if (!task.IsCompleted)
                             {
-                                {"serial_number", chargingNeoBeat.DiscoveredNeobeat?.SerialNumber}
-                            }, nameof(UpdateNeoBeatTime));
-                            // A successful connect renews the bond time, which
-                            // NeedToSetNeoBeatTime uses to allow at most one clock update per 24
-                            // hours.
-                            App.Settings.MarkNeoBeatAsHasBonded(serialNumber, DateTime.Now.Ticks);
-                            var visibleNeoBeat = VisibleNeoBeats.FirstOrDefault(n => n.SerialNumber == serialNumber);
-                            if (visibleNeoBeat != null)
-                            {
-                                visibleNeoBeat.HasBeenLinked = true;
+                                return;
                             }
-                            try
+                            if (task.Status == TaskStatus.RanToCompletion)
                             {
-                                // The phone's local time is written to the device real-time clock,
-                                // waiting up to 35 seconds for the reply.
-                                var neoBeatTime = await BLECommand.SendCommandWithValueAsync<DateTime, DateTime>(ConfigCommands.SetRTCDateTime, chargingNeoBeat, DateTime.Now, null, 35000);
-                                Log.Info("update_neobeat.update_neobeat_time.time_set_value_write_complete", new Dictionary<string, string>()
+                                Log.Info("update_neobeat.update_neobeat_time.neobeat_connected", new Dictionary<string, string>()
                                 {
-                                    {"serial_number", chargingNeoBeat.DiscoveredNeobeat?.SerialNumber},
-                                    {"neobeat_time", neoBeatTime.ToString(CultureInfo.InvariantCulture)}
+                                    {"serial_number", chargingNeoBeat.DiscoveredNeobeat?.SerialNumber}
                                 }, nameof(UpdateNeoBeatTime));
-                            }
-                            catch (Exception e)
-                            {
-                                Log.Error($"Setting time on NeoBeat({serialNumber}) failed", e, "UT303");
-                                // A device that rejects the clock write is taken off the list; it
-                                // comes back when it is discovered again.
-                                RemoveNeoBeat(viewModel);
-                            }
-                        }
-                        else
-                        {
-                            Log.Error($"Bonding with NeoBeat({serialNumber}) failed", task.Exception, "UT301");
-                            App.Settings.RemoveBondedNeoBeat(serialNumber);
-                            var visibleNeoBeat = VisibleNeoBeats.FirstOrDefault(n => n.SerialNumber == serialNumber);
-                            if (visibleNeoBeat != null)
-                            {
-                                visibleNeoBeat.HasBeenLinked = false;
-                            }
-                        }
-
-                        // When the graceful disconnect fails, the plain Disconnect is tried as a
-                        // fallback; either way the flag and semaphore are reset in this
-                        // continuation.
-                        await chargingNeoBeat.DisconnectAsync().ContinueWith(async disconnectTask =>
-                        {
-                            await Task.Delay(25);
-                            if (disconnectTask.Exception == null)
-                            {
-                                Log.Info("update_neobeat.update_neobeat_time.neobeat_disconnected", new Dictionary<string, string>()
+                                // A successful connect renews the bond time, which
+                                // NeedToSetNeoBeatTime uses to allow at most one clock update per 24
+                                // hours.
+                                App.Settings.MarkNeoBeatAsHasBonded(serialNumber, DateTime.Now.Ticks);
+                                var visibleNeoBeat = VisibleNeoBeats.FirstOrDefault(n => n.SerialNumber == serialNumber);
+                                if (visibleNeoBeat != null)
                                 {
-                                    {"serial_number", serialNumber}
-                                }, nameof(UpdateNeoBeatTime));
+                                    visibleNeoBeat.HasBeenLinked = true;
+                                }
+                                try
+                                {
+                                    // The phone's local time is written to the device real-time clock,
+                                    // waiting up to 35 seconds for the reply.
+                                    var neoBeatTime = await BLECommand.SendCommandWithValueAsync<DateTime, DateTime>(ConfigCommands.SetRTCDateTime, chargingNeoBeat, DateTime.Now, null, 35000);
+                                    Log.Info("update_neobeat.update_neobeat_time.time_set_value_write_complete", new Dictionary<string, string>()
+                                    {
+                                        {"serial_number", chargingNeoBeat.DiscoveredNeobeat?.SerialNumber},
+                                        {"neobeat_time", neoBeatTime.ToString(CultureInfo.InvariantCulture)}
+                                    }, nameof(UpdateNeoBeatTime));
+                                }
+                                catch (Exception e)
+                                {
+                                    Log.Error($"Setting time on NeoBeat({serialNumber}) failed", e, "UT303");
+                                    // A device that rejects the clock write is taken off the list; it
+                                    // comes back when it is discovered again.
+                                    Device.BeginInvokeOnMainThread(() => RemoveNeoBeat(viewModel));
+                                }
                             }
                             else
                             {
-                                Log.Error($"Disconnecting form NeoBeat({serialNumber}) failed", disconnectTask.Exception, "UT302");
-                                try
+                                Log.Error($"Bonding with NeoBeat({serialNumber}) failed", task.Exception, "UT301");
+                                App.Settings.RemoveBondedNeoBeat(serialNumber);
+                                var visibleNeoBeat = VisibleNeoBeats.FirstOrDefault(n => n.SerialNumber == serialNumber);
+                                if (visibleNeoBeat != null)
                                 {
-                                    chargingNeoBeat.Disconnect();
+                                    visibleNeoBeat.HasBeenLinked = false;
+                                }
+                            }
+                        }
+                        finally
+                        {
+                            // When the graceful disconnect fails, the plain Disconnect is tried as a
+                            // fallback; either way the flag and semaphore are reset in this
+                            // continuation.
+                            await chargingNeoBeat.DisconnectAsync().ContinueWith(async disconnectTask =>
+                            {
+                                await Task.Delay(25);
+                                if (disconnectTask.Exception == null)
+                                {
                                     Log.Info("update_neobeat.update_neobeat_time.neobeat_disconnected", new Dictionary<string, string>()
                                     {
                                         {"serial_number", serialNumber}
                                     }, nameof(UpdateNeoBeatTime));
                                 }
-                                catch (Exception e)
+                                else
                                 {
-                                    Log.Error($"Disconnecting form NeoBeat({serialNumber}) failed", e, "UT304");
+                                    Log.Error($"Disconnecting form NeoBeat({serialNumber}) failed", disconnectTask.Exception, "UT302");
+                                    try
+                                    {
+                                        chargingNeoBeat.Disconnect();
+                                        Log.Info("update_neobeat.update_neobeat_time.neobeat_disconnected", new Dictionary<string, string>()
+                                        {
+                                            {"serial_number", serialNumber}
+                                        }, nameof(UpdateNeoBeatTime));
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        Log.Error($"Disconnecting form NeoBeat({serialNumber}) failed", e, "UT304");
+                                    }
+                                    await Task.Delay(25);
                                 }
-                                await Task.Delay(25);
-                            }
-                            _isConnecting = false;
-                            UpdateIsConnecting();
-                            BLESemaphore.Release();
-                        });
+                                _isConnecting = false;
+                                UpdateIsConnecting();
+                                BLESemaphore.Release();
+                            });
+                        }
                     });
                 }
                 catch (Exception e)
@@ -485,7 +500,7 @@ namespace NeoBeat.VisibleNeoBeat
                         // is only forwarded while the connect result is being handled, and for the
                         // forced call on failure.
                         App.CurrentNeoBeat.Disconnected += _currentChargingNeoBeat_Disconnected;
-                        if (task.Exception == null)
+                        if (task.Status == TaskStatus.RanToCompletion)
                         {
                             long tickTime = DateTime.Now.Ticks;
                             App.Settings.MarkNeoBeatAsHasBonded(discoveredNeobeatViewModel.SerialNumber, tickTime);
@@ -499,7 +514,7 @@ namespace NeoBeat.VisibleNeoBeat
                         }
                         else
                         {
-                            Log.Debug(task.Exception != null
+                            Log.Debug(task.IsCanceled
                                 ? $"Bonding with NeoBeat({discoveredNeobeatViewModel.SerialNumber}) CANCELLED"
                                 : $"Bonding with NeoBeat({discoveredNeobeatViewModel.SerialNumber}) FAILED", task.Exception);
                             App.Settings.RemoveBondedNeoBeat(discoveredNeobeatViewModel.SerialNumber);
@@ -525,8 +540,9 @@ namespace NeoBeat.VisibleNeoBeat
             catch (Exception e)
             {
                 Log.Error("connect_failed", e, "CNCT03");
-                // If the connect throws before the continuation runs, the promise is never
-                // completed and the await below does not return.
+                // A throw from the connect or its continuation completes the promise with it, so
+                // the await below throws instead of waiting forever.
+                connectionPromise.TrySetException(e);
                 InitNeoBeatDiscovery();
             }
             return await connectionPromise.Task;
