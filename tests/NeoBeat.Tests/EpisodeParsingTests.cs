@@ -54,6 +54,7 @@ namespace NeoBeat.Tests
 		{
 			var withUnknown = Tlv(0x7F, 0x01, 0x05).Concat(Tlv(8, BitConverter.GetBytes((ushort)500))).ToArray();
 			Assert.Equal("500", EventDataParser.Parse(withUnknown).Single().Value);
+			Assert.Equal("500", EventDataFlipper.ParseWithoutByteFlipping(withUnknown).Single().Value);
 
 			var twice = Tlv(8, 250, 0).Concat(Tlv(8, 244, 1)).ToArray();
 			Assert.Throws<ArgumentException>(() => new EventData(twice));

@@ -444,13 +444,23 @@ namespace NeoBeat.Tests
 			host.WaitFor("(EpisodeDetailsPage)");
 			Assert.Contains("\"ECG\"", host.Do("toggle Switch"));
 
-			// The heart-rate chart, without a plot, follows the ECG's time window and Reset as a no-op.
+			// The charts of the parameter data, without a plot, follow the ECG's time window and Reset as a no-op.
 			MainLooper.Invoke(() =>
 			{
 				var charts = Descendants(Application.Current.MainPage.Navigation.NavigationStack.Last()).ToList();
+				var axis = charts.OfType<Episodes.EpisodeDetails.Graph.Ecg.EcgChart>().Single().EcgPlot.XAxis;
 				var heartRate = charts.OfType<Episodes.EpisodeDetails.Graph.HeartRate.HeartRateChart>().Single();
-				heartRate.SetScale(charts.OfType<Episodes.EpisodeDetails.Graph.Ecg.EcgChart>().Single().EcgPlot.XAxis);
+				heartRate.SetScale(axis);
 				heartRate.ReSetScale();
+				var activity = charts.OfType<Episodes.EpisodeDetails.Graph.Motion.ActivityChart>().Single();
+				activity.SetScale(axis);
+				activity.ReSetScale();
+				var orientation = charts.OfType<Episodes.EpisodeDetails.Graph.Orientation.OrientationChart>().Single();
+				orientation.SetScale(axis);
+				orientation.ReSetScale();
+				var signalQuality = charts.OfType<Episodes.EpisodeDetails.Graph.SignalQuality.SignalQualityChart>().Single();
+				signalQuality.SetScale(axis);
+				signalQuality.ReSetScale();
 			});
 			Assert.Equal(ExportName(Jan1, "pdf"), Path.GetFileName(Assert.Single(Shared(host, "tap ShareIcon", 1))));
 			Assert.Empty(host.Errors);

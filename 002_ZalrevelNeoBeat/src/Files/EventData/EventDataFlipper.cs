@@ -36,8 +36,8 @@ namespace Zalrevel.NeoBeat.Files.EventData
 			int currentIndex = 0;
 			while (currentIndex + 1 < byteContent.Length)
 			{
-				// Records are a length byte then a type byte. Unknown types advance by 2 bytes
-				// only, because their length cannot be trusted.
+				// Records are a length byte then a type byte; unknown types are skipped by their
+				// length too, as EventDataParser.Parse does.
 				if (Enum.IsDefined(typeof(EventDataType), (int)byteContent[currentIndex + 1]))
 				{
 					EventDataType eventDataType = (EventDataType)byteContent[currentIndex + 1];
@@ -60,7 +60,7 @@ namespace Zalrevel.NeoBeat.Files.EventData
 				else
 				{
 					// Skip if unknown data
-					currentIndex += 2;
+					currentIndex += 2 + byteContent[currentIndex];
 				}
 			}
 

@@ -178,8 +178,8 @@ namespace NeoBeat.Episodes.EpisodeDetails
         }
 
         /// <summary>
-        /// Charts of an episode without samples of their kind have no plot, and their scale
-        /// methods then throw.
+        /// Charts of an episode without samples of their kind have no plot; their scale
+        /// methods then do nothing, and any that still throws is ignored here.
         /// </summary>
         private static void RunIgnoringMissingPlot(Action action)
         {

@@ -188,6 +188,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
                             {
                                 {"command_description", _writeCommand.Description}
                             });
+                        throw;
                     }
                 };
                 // Keyed by the read command's id, so a later change or reset for the same row

@@ -28,19 +28,22 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
 		}
 
 		/// <summary>
-		/// ActivityPlot is only created when samples exist, so this and ReSetScale throw
-		/// NullReferenceException for an episode with no parameter data.
+		/// ActivityPlot is only created when samples exist, so this and ReSetScale do nothing
+		/// for an episode with no parameter data.
 		/// </summary>
 		public void SetScale(LinearAxis linearAxis)
         {
-            SetScale(linearAxis, ActivityPlot.PlotModel, ActivityPlot.XAxis);
+            if (ActivityPlot != null) SetScale(linearAxis, ActivityPlot.PlotModel, ActivityPlot.XAxis);
         }
 
 		public void ReSetScale()
 		{
-			ActivityPlot.ResetAxis();
-			ActivityPlot.PlotModel.ResetAllAxes();
-			ActivityPlot.PlotModel.InvalidatePlot(false);
+			if (ActivityPlot != null)
+			{
+				ActivityPlot.ResetAxis();
+				ActivityPlot.PlotModel.ResetAllAxes();
+				ActivityPlot.PlotModel.InvalidatePlot(false);
+			}
 		}
 
 		Grid GetGanttGrid(DbEpisode session, bool measureLables = false, double zoomFactor = 1)

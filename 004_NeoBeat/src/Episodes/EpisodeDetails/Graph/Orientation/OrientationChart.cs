@@ -30,22 +30,25 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Orientation
 
         public void SetScale(LinearAxis linearAxis)
         {
-            SetScale(linearAxis, this.OrientationPlot.PlotModel, this.OrientationPlot.XAxis);
+            if (this.OrientationPlot != null) SetScale(linearAxis, this.OrientationPlot.PlotModel, this.OrientationPlot.XAxis);
         }
 
         public void ReSetScale()
         {
-            this.OrientationPlot.ResetAxis();
-            this.OrientationPlot.PlotModel.ResetAllAxes();
-            this.OrientationPlot.PlotModel.InvalidatePlot(false);
+            if (this.OrientationPlot != null)
+            {
+                this.OrientationPlot.ResetAxis();
+                this.OrientationPlot.PlotModel.ResetAllAxes();
+                this.OrientationPlot.PlotModel.InvalidatePlot(false);
+            }
         }
 
         Grid GetGanttGrid(DbEpisode session, bool measureLabels = false, double zoomFactor = 1)
         {
             var ganttGrid = GetGanttGrid(Localization.Orientation);
 
-            // With no parameter records OrientationPlot stays null, and SetScale or ReSetScale
-            // will then throw.
+            // With no parameter records OrientationPlot stays null, and SetScale and ReSetScale
+            // then do nothing.
             if (HeartRates.Any())
 			{
                 // Seconds are turned into milliseconds for the plot.

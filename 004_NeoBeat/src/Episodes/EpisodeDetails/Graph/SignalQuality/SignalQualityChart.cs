@@ -33,7 +33,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
 
         public void SetScale(LinearAxis linearAxis)
         {
-            SetScale(linearAxis, this.SignalQualityPlot.PlotModel, this.SignalQualityPlot.XAxis);
+            if (this.SignalQualityPlot != null) SetScale(linearAxis, this.SignalQualityPlot.PlotModel, this.SignalQualityPlot.XAxis);
         }
 
         /// <summary>
@@ -42,9 +42,12 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
         /// </summary>
         public void ReSetScale()
         {
-            this.SignalQualityPlot.ResetAxis();
-            this.SignalQualityPlot.PlotModel.ResetAllAxes();
-            this.SignalQualityPlot.PlotModel.InvalidatePlot(false);
+            if (this.SignalQualityPlot != null)
+            {
+                this.SignalQualityPlot.ResetAxis();
+                this.SignalQualityPlot.PlotModel.ResetAllAxes();
+                this.SignalQualityPlot.PlotModel.InvalidatePlot(false);
+            }
         }
 
         Grid GetGanttGrid(DbEpisode session, bool measureLabels = false, double zoomFactor = 1)
@@ -52,7 +55,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
             var ganttGrid = GetGanttGrid(Localization.SignalQuality);
 
             // Without heart-rate records no plot is made and SignalQualityPlot stays null, so
-            // SetScale, ReSetScale and Refresh then throw.
+            // SetScale, ReSetScale and Refresh then do nothing.
             if (HeartRates.Any())
 			{
 				var ecgDataName = EventDataNames.GetName(EventDataType.ECG_RATE);
@@ -90,7 +93,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
 
         internal void Refresh()
         {
-            SignalQualityPlot.PlotModel.InvalidatePlot(false);
+            SignalQualityPlot?.PlotModel.InvalidatePlot(false);
         }
     }
 }
