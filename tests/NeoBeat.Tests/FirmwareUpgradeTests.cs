@@ -106,5 +106,51 @@ namespace NeoBeat.Tests
 			Assert.Equal((0, Latest), (device.FailUploads, device.Firmware));
 			Assert.Empty(phone.Host.Errors);
 		}
+
+		[Fact]
+		public void A_NeoBeat_lost_during_the_upload_is_reported_and_offered_again_when_back()
+		{
+			using var phone = new Phone(new { mac = "C0:FF:EE:00:16:40", serial = "NBFWUP0040", firmware = "1.2.5.0", dfu = true });
+			var device = phone.Device("NBFWUP0040");
+			phone.Allow();
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			phone.Host.Do("answer OK");
+			// Out of range during the upload, it is not found again in DFU mode within the retry's 20 s.
+			phone.Host.Do("device NBFWUP0040 gone");
+			var screen = phone.Host.WaitFor("! alert: Error", 60);
+			Assert.Contains("DFU DEVICE DISCONNECTED", screen);
+			phone.Host.Do("answer OK");
+
+			// Back on the stand it is offered again, and updated only when the user says so.
+			phone.Host.Do("device NBFWUP0040 onstand");
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			Assert.Equal((true, new Version(1, 2, 5, 0)), (device.InDfuMode, device.Firmware));
+			phone.Host.Do("answer OK");
+			phone.Host.WaitFor("! alert: Success", 60);
+			Assert.Equal(Latest, device.Firmware);
+			Assert.Empty(phone.Host.Errors);
+		}
+
+		[Fact]
+		public void A_retry_updates_only_the_first_NeoBeat_found_in_DFU_mode()
+		{
+			using var phone = new Phone(
+				new { mac = "C0:FF:EE:00:16:50", serial = "NBFWUP0050", firmware = "1.2.5.0", dfu = true, failUploads = 1 },
+				new { mac = "C0:FF:EE:00:16:60", serial = "NBFWUP0060", firmware = "1.2.5.0", dfu = true, failUploads = 1 });
+			var (first, second) = (phone.Device("NBFWUP0050"), phone.Device("NBFWUP0060"));
+			phone.Allow();
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			phone.Host.Do("answer OK");
+			// The upload breaks; the retry hears both NeoBeats in DFU mode at once and takes the first.
+			var screen = phone.Host.WaitFor("! alert: Success", 60);
+			Assert.DoesNotContain("! alert: Error", screen);
+			Assert.Equal((Latest, false), (first.Firmware, first.InDfuMode));
+			phone.Host.Do("answer OK");
+
+			// The other one is left alone, and offered next.
+			phone.Host.WaitFor("A NeoBeat waiting for a firmware update was found", 30);
+			Assert.Equal((new Version(1, 2, 5, 0), true, 1), (second.Firmware, second.InDfuMode, second.FailUploads));
+			Assert.Empty(phone.Host.Errors);
+		}
 	}
 }

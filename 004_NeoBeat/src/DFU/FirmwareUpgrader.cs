@@ -75,8 +75,8 @@ namespace NeoBeat.DFU
         }
 
         /// <summary>
-        /// Releases the semaphore taken in Start, then either retries or reports the error once
-        /// three retries are used up.
+        /// Releases the semaphore taken in Start or for a restart, then either retries or reports
+        /// the error once three retries are used up.
         /// </summary>
         private async void FwUpdater_DfuError(object sender, DfuErrorEvent e)
         {
@@ -95,6 +95,13 @@ namespace NeoBeat.DFU
                 // arriving meanwhile still see the old count.
                 await RediscoverDfuDevice(_device).ContinueWith(obj => {
                     _retries++;
+                    // Not found again in update mode, nothing retries any more, so the error ends
+                    // the update.
+                    if (obj.IsFaulted)
+                    {
+                        App.IsUpgradingFirmware = false;
+                        DfuError?.Invoke(this, e.Error);
+                    }
                 });
             }
             else
@@ -207,16 +214,19 @@ namespace NeoBeat.DFU
                     }
 
                     discoverer.StopScanning();
-                    tcs.SetResult(discoveredDevice);
+                    tcs.TrySetResult(discoveredDevice);
                 }
             };
 
             // noinspection CSharpUnawaitedMethodCall
             discoverer.CheckPermissionsAndStartScanning().SafeFireAndForget();
 
-            // TrySetException does nothing if the device was found first.
+            // TrySetException does nothing if the device was found first; the scan stops either way.
             Task.Delay(2 * 60 * 1000).ContinueWith(task =>
-                tcs.TrySetException(new TimeoutException("Gave up waiting for device to reboot after 2 minutes")));
+            {
+                discoverer.StopScanning();
+                tcs.TrySetException(new TimeoutException("Gave up waiting for device to reboot after 2 minutes"));
+            });
 
             return tcs.Task;
         }
@@ -229,10 +239,13 @@ namespace NeoBeat.DFU
         {
             var tcs = new TaskCompletionSource<DiscoveredNeobeatViewModel>();
             var discoverer = new Discoverer();
+            // Update-mode devices heard before the scan stopped are ignored after the first.
+            var found = false;
             discoverer.DeviceDiscovered += async (sender, discoveredDevice) =>
             {
-                if (discoveredDevice.IsInDfuMode)
+                if (discoveredDevice.IsInDfuMode && !found)
                 {
+                    found = true;
                     discoverer.StopScanning();
                     var device = discoveredDevice.Device;
                     // The adapter returning null counts as a failed connection.
@@ -244,16 +257,20 @@ namespace NeoBeat.DFU
                         _fwUpdater.DfuError += FwUpdater_DfuError;
                         _fwUpdater.DfuProgress += _fwUpdater_DfuProgress;
                         _fwUpdater.DfuStateChange += FwUpdater_DfuStateChange;
+                        // Taken for the restarted update as Start takes it; the error handler
+                        // releases it.
+                        await _bleSemaphore.WaitAsync();
                         _fwUpdater.Start(DfuOperationMode.NONE);
                     }
                     else
                     {
+                        App.IsUpgradingFirmware = false;
                         DfuError?.Invoke(this, "Reconnecting to NeoBeat timed out");
                     }
                     
-                    // Set whether or not the connection succeeded; a second update-mode device
-                    // arriving after the scan stops would make this throw.
-                    tcs.SetResult(discoveredDevice);
+                    // Set whether or not the connection succeeded; does nothing if the 20 second
+                    // timeout came first.
+                    tcs.TrySetResult(discoveredDevice);
                 }
             };
 
@@ -261,7 +278,10 @@ namespace NeoBeat.DFU
             discoverer.CheckPermissionsAndStartScanning().SafeFireAndForget();
 
             Task.Delay(20 * 1000).ContinueWith(task =>
-                tcs.TrySetException(new TimeoutException("Gave up waiting for device to reboot after 2 minutes")));
+            {
+                discoverer.StopScanning();
+                tcs.TrySetException(new TimeoutException("Gave up waiting for device to reboot after 2 minutes"));
+            });
 
             return tcs.Task;
         }

@@ -52,6 +52,7 @@ namespace NeoBeat.ViewComponents
                 ProgressBarContainer.Children.Add(_progressBar);
 
                 IsVisible = true;
+                ProgressBarEstimatedReaminingText.IsVisible = true;
 
                 // A new upgrader and new handler subscriptions are made on every call, so the
                 // handlers here see only this run's events.

@@ -23,7 +23,7 @@ namespace NeoBeat.ViewComponents
             set
             {
                 _iconHeight = value;
-                NeoOnChargerSymbol.HeightRequest = value;
+                NeoOnChargerSymbol.FontSize = value;
             }
         }
 
