@@ -164,7 +164,7 @@ namespace Zalrevel.BLE.Droid
 
 				// Runs only after the 150 ms wait or after failure, so the restored write type is
 				// not applied while the acknowledged write is still in progress.
-				_nativeCharacteristic.WriteType = (Android.Bluetooth.GattWriteType)writeType;
+				_nativeCharacteristic.WriteType = writeType;
 			});
 
 			return taskCompletionSource.Task;
@@ -305,14 +305,12 @@ namespace Zalrevel.BLE.Droid
 					switch (this._characteristicNotification)
 					{
 						case BleConstants.CharacteristicNotification.Notify:
-							var value = Android.Bluetooth.BluetoothGattDescriptor.EnableNotificationValue.ToArray();
-							descriptor.SetValue(value);
+							descriptor.SetValue(Android.Bluetooth.BluetoothGattDescriptor.EnableNotificationValue.ToArray());
 							break;
 						case BleConstants.CharacteristicNotification.Indicate:
 						// Any mode other than Notify enables indications.
 						default:
-							var value_indication = Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray();
-							descriptor.SetValue(value_indication);
+							descriptor.SetValue(Android.Bluetooth.BluetoothGattDescriptor.EnableIndicationValue.ToArray());
 							await StartDelay();
 							break;
 					}
