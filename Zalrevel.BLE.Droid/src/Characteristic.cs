@@ -207,9 +207,9 @@ namespace Zalrevel.BLE.Droid
 			}
 
 			await StartDelay();
-			var resultReceived = _gatt.ReadCharacteristic(_nativeCharacteristic);
+			var readStarted = _gatt.ReadCharacteristic(_nativeCharacteristic);
 
-			if (!resultReceived)
+			if (!readStarted)
 			{
 				await StartDelay();
 			}
@@ -240,9 +240,9 @@ namespace Zalrevel.BLE.Droid
 			}
 
 			await StartDelay();
-			var resultReceived = _gatt.ReadCharacteristic(_nativeCharacteristic);
+			var readStarted = _gatt.ReadCharacteristic(_nativeCharacteristic);
 			
-			if (!resultReceived)
+			if (!readStarted)
 			{
 				await StartDelay();
 			}
@@ -383,9 +383,9 @@ namespace Zalrevel.BLE.Droid
 			// Waits before issuing the read; the handler is already attached, so an early response
 			// is not lost.
 			await StartDelay(); //delay before sending the request so the handler above can process the response
-			var resultStartedOkay = _gatt.ReadCharacteristic(_nativeCharacteristic);
+			var readStarted = _gatt.ReadCharacteristic(_nativeCharacteristic);
 
-			if (!resultStartedOkay)
+			if (!readStarted)
 			{
 				await StartDelay();
 
@@ -393,8 +393,8 @@ namespace Zalrevel.BLE.Droid
 				// depends only on the handler.
 				Task.Run(async () =>
 				{
-					resultStartedOkay = await ReadWithRetries();
-					if (!resultStartedOkay)
+					readStarted = await ReadWithRetries();
+					if (!readStarted)
 					{
 						//remove this event & handler at this point if we've failed to request the read, otherwise the response should trigger the handler in the task above
 						_adapter.CharacteristicRead -= handler;
