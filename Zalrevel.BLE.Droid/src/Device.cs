@@ -79,7 +79,7 @@ namespace Zalrevel.BLE.Droid
 		{
 			// The MAC bytes go into the last six of sixteen zeroed bytes. For example,
 			// 01:02:03:04:05:06 gives bytes 10 to 15 of 01 02 03 04 05 06 and zeros before.
-			byte[] trailingBytes = new byte[16];
+			byte[] guidBytes = new byte[16];
 			var macWithoutColons = device.Address.Replace(":", "");
 
 			var macBytes = Enumerable.Range(0, macWithoutColons.Length)
@@ -87,8 +87,8 @@ namespace Zalrevel.BLE.Droid
 				.Select(x => Convert.ToByte(macWithoutColons.Substring(x, 2), 16))
 				.ToArray();
 
-			macBytes.CopyTo(trailingBytes, 10);
-			return new Guid(trailingBytes);
+			macBytes.CopyTo(guidBytes, 10);
+			return new Guid(guidBytes);
 		}
 
 		public override ManufacturerData ManufacturerData { get; set; }
@@ -193,9 +193,7 @@ namespace Zalrevel.BLE.Droid
 			// Counts as bootloader mode only when one of the two update services is present and
 			// there are at most four services, so a full application that also exposes update
 			// still counts as normal.
-			var isDeviceInBootloaderMode = _services.Count <= 4 && _services.Any(service => service.ID.Equals(NordicDeviceUpdateService) || service.ID.Equals(NordicSecureDFUService));
-
-			return (isDeviceInBootloaderMode);
+			return _services.Count <= 4 && _services.Any(service => service.ID.Equals(NordicDeviceUpdateService) || service.ID.Equals(NordicSecureDFUService));
 		}
 
 		public async Task<bool> isResusciMainCpuStateInvalidAsync()
