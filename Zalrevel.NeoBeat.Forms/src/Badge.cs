@@ -8,7 +8,7 @@ namespace Zalrevel.NeoBeat.Forms.Views
 
         private readonly Label _badgeCountLabel;
 
-        private BoxView _orangeCircle;
+        private BoxView _circle;
 
         public string Text
         {
@@ -18,8 +18,8 @@ namespace Zalrevel.NeoBeat.Forms.Views
 
         public Color BoxColor
         {
-            get => _orangeCircle.BackgroundColor;
-            set => _orangeCircle.BackgroundColor = value;
+            get => _circle.BackgroundColor;
+            set => _circle.BackgroundColor = value;
         }
 
         public Color BoxTextColor
@@ -36,7 +36,7 @@ namespace Zalrevel.NeoBeat.Forms.Views
 
             // Half the size as corner radius makes a circle; the int cast truncates, so size 25
             // gives radius 12.
-            _orangeCircle = new BoxView
+            _circle = new BoxView
             {
                 CornerRadius = (int)(size / 2),
                 WidthRequest = size,
@@ -44,7 +44,7 @@ namespace Zalrevel.NeoBeat.Forms.Views
                 InputTransparent = true
             };
 
-            Children.Add(_orangeCircle);
+            Children.Add(_circle);
 
             _badgeCountLabel = new Label
             {
