@@ -44,8 +44,8 @@ namespace Zalrevel.NeoBeat.Commands
 				{typeof(EmptyReturnValue), (bytes, version) =>new EmptyReturnValue()},
 				{typeof(Files.FileInfo), (bytes, version) => new Files.FileInfo(bytes)},
 				{typeof(LifeTimeData), (bytes, version) => new LifeTimeData(bytes)},
-				{typeof(Files.ErrorEvent), (bytes, verion) => new Files.ErrorEvent(bytes)},
-				{typeof(PostErrorList), (bytes, verion) => new PostErrorList(bytes[0])},
+				{typeof(Files.ErrorEvent), (bytes, version) => new Files.ErrorEvent(bytes)},
+				{typeof(PostErrorList), (bytes, version) => new PostErrorList(bytes[0])},
 			};
 
 			ToByteArrayParsers = new Dictionary<Type, Func<object, byte[]>>()
@@ -60,11 +60,11 @@ namespace Zalrevel.NeoBeat.Commands
 				{typeof(DateTime), (value) => BitConverter.GetBytes(TimestampParser.GetTimestampFromDateTime((DateTime)value))},
 				{typeof(TransferParameters), (value) =>
 					{
-						var testValue = (TransferParameters)value;
+						var parameters = (TransferParameters)value;
 						var bytes = new List<byte>();
-						bytes.AddRange(BitConverter.GetBytes(testValue.FileId));
-						bytes.Add(testValue.NumberOfPackagesPerTransmission);
-						bytes.Add((byte) testValue.Filter);
+						bytes.AddRange(BitConverter.GetBytes(parameters.FileId));
+						bytes.Add(parameters.NumberOfPackagesPerTransmission);
+						bytes.Add((byte) parameters.Filter);
 						return bytes.ToArray();
 					}
 				},
