@@ -12,10 +12,10 @@ namespace Zalrevel.NeoBeat.Files.EventData
 			// rather than a partial one.
 			if (byteContent.Length % length == 0)
 			{
-				var tests = byteContent.Length / length;
-				for (var packageCounter = 0; packageCounter < tests; packageCounter++)
+				var recordCount = byteContent.Length / length;
+				for (var recordIndex = 0; recordIndex < recordCount; recordIndex++)
 				{
-					var offset = packageCounter * length;
+					var offset = recordIndex * length;
 					ret.Add(new AccelerationDataParametrized(byteContent, offset));
 				}
 			}

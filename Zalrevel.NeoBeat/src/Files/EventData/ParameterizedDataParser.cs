@@ -12,10 +12,10 @@ namespace Zalrevel.NeoBeat.Files.EventData
 			int length = HeartRateParametrized.GetLength(firmwareVersion);
 			if (byteContent.Length % length == 0)
 			{
-				int tests = byteContent.Length / length;
-				for (int packageCounter = 0; packageCounter < tests; packageCounter++)
+				int recordCount = byteContent.Length / length;
+				for (int recordIndex = 0; recordIndex < recordCount; recordIndex++)
 				{
-					int offset = packageCounter * length;
+					int offset = recordIndex * length;
 					ret.Add(new HeartRateParametrized(byteContent, firmwareVersion, offset));
 				}
 			}
