@@ -19,10 +19,10 @@ namespace Zalrevel.NeoBeat.Files.EventData
 		{
 			// ToDictionary throws on duplicate types, including two unrecognised names that both
 			// map to UNKNOWN.
-			var ret = EventDataParser.Parse(byteContent)
+			var values = EventDataParser.Parse(byteContent)
 				.ToDictionary(pair => EventDataNames.GetEventDataType(pair.Key), pair => pair.Value);
 
-			if (ret.TryGetValue(EventDataType.EPISODE_START_DATE_AND_TIME, out var startDate))
+			if (values.TryGetValue(EventDataType.EPISODE_START_DATE_AND_TIME, out var startDate))
 			{
 				try
 				{
@@ -35,33 +35,33 @@ namespace Zalrevel.NeoBeat.Files.EventData
 				}
 				
 			}
-			if (ret.TryGetValue(EventDataType.DEVICE_IDENTIFIER, out var deviceIdentifier))
+			if (values.TryGetValue(EventDataType.DEVICE_IDENTIFIER, out var deviceIdentifier))
 			{
 				DeviceIdentifier = deviceIdentifier;
 			}
 			// Version.Parse, int.Parse and the other parses below are not guarded and throw on
 			// malformed values.
-			if (ret.TryGetValue(EventDataType.SOFTWARE_VERSION, out var version))
+			if (values.TryGetValue(EventDataType.SOFTWARE_VERSION, out var version))
 			{
 				SoftwareVersion = Version.Parse(version);
 			}
-			if (ret.TryGetValue(EventDataType.POST_RESULT, out var postResult))
+			if (values.TryGetValue(EventDataType.POST_RESULT, out var postResult))
 			{
 				PostResult = postResult;
 			}
-			if (ret.TryGetValue(EventDataType.BATTERY_VOLTAGE_AT_START_OF_EPISODE, out var battery))
+			if (values.TryGetValue(EventDataType.BATTERY_VOLTAGE_AT_START_OF_EPISODE, out var battery))
 			{
 				BatteryVoltageAtStartOfEpisode = int.Parse(battery);
 			}
-			if (ret.TryGetValue(EventDataType.BLE_COMM_STATUS, out var liveStreaming))
+			if (values.TryGetValue(EventDataType.BLE_COMM_STATUS, out var liveStreaming))
 			{
 				LiveStreaming = (liveStreaming == "1");
 			}
-			if (ret.TryGetValue(EventDataType.ECG_RATE, out var ecgRate))
+			if (values.TryGetValue(EventDataType.ECG_RATE, out var ecgRate))
 			{
 				ECGRate = int.Parse(ecgRate);
 			}
-			if (ret.TryGetValue(EventDataType.TIMEOUT, out var timeout))
+			if (values.TryGetValue(EventDataType.TIMEOUT, out var timeout))
 			{
 				Timeout = int.Parse(timeout);
 			}

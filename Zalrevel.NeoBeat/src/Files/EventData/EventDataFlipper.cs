@@ -9,14 +9,14 @@ namespace Zalrevel.NeoBeat.Files.EventData
 		/// <summary>
 		/// The passed-in flag is returned unchanged when no firmware version entry is found.
 		/// </summary>
-		public static bool CheckIfByteFlippingIsRequired(List<KeyValuePair<string, string>> ret, bool requiresByteFlipping)
+		public static bool CheckIfByteFlippingIsRequired(List<KeyValuePair<string, string>> eventData, bool requiresByteFlipping)
 		{
-			string deviceFw = EventDataNames.GetName(EventDataType.SOFTWARE_VERSION);
+			string deviceFwName = EventDataNames.GetName(EventDataType.SOFTWARE_VERSION);
 
 			string deviceFwVersion = null;
-			foreach (var keyValuePair in ret)
+			foreach (var keyValuePair in eventData)
 			{
-				if (keyValuePair.Key == deviceFw)
+				if (keyValuePair.Key == deviceFwName)
 				{
 					deviceFwVersion = keyValuePair.Value;
 					break;

@@ -65,8 +65,8 @@ namespace Zalrevel.NeoBeat.Files.EventData
 					// Each byte is printed in decimal, not hex, despite the 0x prefix.
 					return string.Format("0x{0:0}{1:0}", byteContent[offset + 1], byteContent[offset + 0]);
 				case EventDataType.BATTERY_VOLTAGE_AT_START_OF_EPISODE:
-					ushort ret = BitConverter.ToUInt16(byteContent, offset);
-					return "" + ret;
+					ushort batteryVoltage = BitConverter.ToUInt16(byteContent, offset);
+					return "" + batteryVoltage;
 				case EventDataType.BLE_COMM_STATUS:
 					return byteContent[offset].ToString();
 				case EventDataType.ECG_RATE:
