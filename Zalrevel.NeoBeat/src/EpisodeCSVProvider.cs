@@ -23,18 +23,18 @@ namespace Zalrevel.NeoBeat
         /// </summary>
         public static StringBuilder GetCSV(byte[] eventData, byte[] parameterData, string episodeId = null, int episodeType = 0, string alias = null)
         {
-            List<KeyValuePair<string, string>> EventDataParsed = EventDataParser.Parse(eventData);
+            List<KeyValuePair<string, string>> eventDataParsed = EventDataParser.Parse(eventData);
 
             var stringBuilder = new StringBuilder();
-            AppendTimestamp(EventDataParsed, stringBuilder);
-            AppendSerialNumberAndAlias(alias, EventDataParsed, stringBuilder);
+            AppendTimestamp(eventDataParsed, stringBuilder);
+            AppendSerialNumberAndAlias(alias, eventDataParsed, stringBuilder);
             // The firmware string is kept because parsing the parameter data depends on the
             // version.
-            var firmware = AppendFirmware(EventDataParsed, stringBuilder);
-            AppendPostResult(EventDataParsed, stringBuilder);
-            AppendBatteryVoltage(EventDataParsed, stringBuilder);
-            AppendLiveStreaming(EventDataParsed, stringBuilder);
-            AppendEcgRate(episodeId, EventDataParsed, stringBuilder);
+            var firmware = AppendFirmware(eventDataParsed, stringBuilder);
+            AppendPostResult(eventDataParsed, stringBuilder);
+            AppendBatteryVoltage(eventDataParsed, stringBuilder);
+            AppendLiveStreaming(eventDataParsed, stringBuilder);
+            AppendEcgRate(episodeId, eventDataParsed, stringBuilder);
 
             // Only episode type 1 is marked as clinical use; every other value gives "No".
             string isClinicalSession = episodeType == 1 ? "Yes" : "No";
@@ -134,8 +134,8 @@ namespace Zalrevel.NeoBeat
         {
             try
             {
-                string postRestultDataName = EventDataNames.GetName(EventDataType.POST_RESULT);
-                string postResult = events.First(ed => ed.Key == postRestultDataName).Value;
+                string postResultDataName = EventDataNames.GetName(EventDataType.POST_RESULT);
+                string postResult = events.First(ed => ed.Key == postResultDataName).Value;
                 stringBuilder.AppendLine("00000.000,S,1004,POST result," + postResult);
             }
             catch (Exception e)

@@ -68,11 +68,11 @@ namespace Zalrevel.NeoBeat
             {
                 return null;
             }
-            string str = $"{scanRecord[16 + offset]}.{scanRecord[17 + offset]}.{scanRecord[18 + offset]}.{scanRecord[19 + offset]}";
+            string versionText = $"{scanRecord[16 + offset]}.{scanRecord[17 + offset]}.{scanRecord[18 + offset]}.{scanRecord[19 + offset]}";
             // A version of all zeros is reported as null, the same as a record that is too short.
-            if (!str.Equals("0.0.0.0"))
+            if (!versionText.Equals("0.0.0.0"))
             {
-                return new Version(str);
+                return new Version(versionText);
             }
             return null;
         }

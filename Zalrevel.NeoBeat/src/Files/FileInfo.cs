@@ -54,12 +54,12 @@ namespace Zalrevel.NeoBeat.Files
 			}
 		}
 
-		public FileInfo(uint timeStamp, uint fileSize, FileStatus status, ushort ecgSampleFrequencey, ushort accelerometerSampleFrequency, ushort episodeLength, ushort patientTime)
+		public FileInfo(uint timeStamp, uint fileSize, FileStatus status, ushort ecgSampleFrequency, ushort accelerometerSampleFrequency, ushort episodeLength, ushort patientTime)
 		{
 			this.TimeStamp = timeStamp;
 			this.FileSize = fileSize;
 			this.FileStatus = status;
-			ECGSampleFrequency = ecgSampleFrequencey;
+			ECGSampleFrequency = ecgSampleFrequency;
 			AccelerometerSampleFrequency = accelerometerSampleFrequency;
 			EpisodeLength = episodeLength;
 			PatientTime = patientTime;
