@@ -77,25 +77,25 @@ namespace NeoBeat.Droid
             {
                 // An empty grant array, which Android delivers when a request is interrupted,
                 // counts as a denial, so the waiting check is still answered.
-                case 203:
+                case DependencyService.PermissionHelper.LocationRequestCode:
                     this.LocationPermissionPromise.SetResult(grantResults.Length > 0 && grantResults[0] == Permission.Granted);
                     break;
 
-                case 202:
+                case DependencyService.PermissionHelper.StorageRequestCode:
                     this.StoragePermissionPromise.SetResult(grantResults.Length > 0 && grantResults[0] == Permission.Granted);
                     break;
             }
         }
 
         /// <summary>
-        /// Request 201 is the Bluetooth-enable result and the document-provider code is the file
-        /// pick; each returns early so only sign-in results reach the authentication helper below.
+        /// EnableBluetoothRequest is the Bluetooth-enable result and the document-provider code is
+        /// the file pick; each returns early so only sign-in results reach the authentication helper.
         /// </summary>
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Android.Content.Intent intent)
         {
             base.OnActivityResult(requestCode, resultCode, intent);
 
-            if (requestCode == 201)
+            if (requestCode == DependencyService.PermissionHelper.EnableBluetoothRequest)
             {
                 // The enable request answers OK without result data.
                 if (resultCode == Result.Ok)
