@@ -31,8 +31,8 @@ namespace NeoBeat.Droid.DependencyService
 
         public INordicDfu GetNordicUpdater(IDevice device)
         {
-            // The number is passed through as given; changing it changes what the updater uses.
-            return new NordicDfu(2131623936, device);
+            // The updater reads the bundled firmware file by its raw resource id.
+            return new NordicDfu(Resource.Raw.fw_neb_1_2_8_26, device);
         }
 
         public void ResetAdapter(IDevice device)
