@@ -1,5 +1,5 @@
-// Registers 005's platform services and renderers with Xamarin.Forms, and 004's settings, which
-// App fetches through DependencyService.
+// Registers the Android platform services and renderers with Xamarin.Forms, and the app's settings,
+// which App fetches through DependencyService.
 [assembly: Xamarin.Forms.Dependency(typeof(NeoBeat.NeoBeatSettings))]
 [assembly: Xamarin.Forms.Dependency(typeof(NeoBeat.Droid.DependencyService.AdapterProvider))]
 [assembly: Xamarin.Forms.Dependency(typeof(NeoBeat.Droid.DependencyService.AlertMessagePopupLoader))]
