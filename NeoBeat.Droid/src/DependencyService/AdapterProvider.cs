@@ -12,13 +12,13 @@ namespace NeoBeat.Droid.DependencyService
     {
         private static Adapter _adapter;
 
-        public IAdapter GetCurrentAdapter(List<string> _scanFilterNameList)
+        public IAdapter GetCurrentAdapter(List<string> scanFilterNameList)
         {
             // Only the first call's filter list is used; later lists are ignored once the adapter
             // exists.
             if (_adapter == null)
             {
-                _adapter = new Adapter(global::Android.Bluetooth.LE.ScanMode.LowLatency, _scanFilterNameList);
+                _adapter = new Adapter(global::Android.Bluetooth.LE.ScanMode.LowLatency, scanFilterNameList);
             }
 
             return _adapter;

@@ -375,7 +375,7 @@ namespace NeoBeat.Droid.DependencyService
             else if ("content".Equals(uri.Scheme, StringComparison.InvariantCultureIgnoreCase))
             {
                 // Return the remote address
-                if (isGooglePhotosUri(uri))
+                if (IsGooglePhotosUri(uri))
                     return uri.LastPathSegment;
 
                 return GetDataColumn(context, uri, null, null);
@@ -393,7 +393,7 @@ namespace NeoBeat.Droid.DependencyService
          * @param uri The Uri to check.
          * @return Whether the Uri authority is Google Photos.
          */
-        private bool isGooglePhotosUri(Uri uri)
+        private bool IsGooglePhotosUri(Uri uri)
         {
             return "com.google.android.apps.photos.content".Equals(uri.Authority);
         }

@@ -26,21 +26,19 @@ namespace NeoBeat.Droid.DependencyService
         public async Task<string> ConvertFormsToNativeAsync(Xamarin.Forms.View view, DbEpisode episode, string timeStamp, float width, float height)
         {
             var bounds = new Rectangle(0, 0, width, height);
-            var vRenderer = Platform.CreateRendererWithContext(view, MainActivity.Instance);
-            var visualView = vRenderer.View;
+            var renderer = Platform.CreateRendererWithContext(view, MainActivity.Instance);
+            var visualView = renderer.View;
 
             // Layout must run on both the Forms element and the native view. Without it the native
             // view has zero size and draws blank.
-            vRenderer.Tracker.UpdateLayout();
+            renderer.Tracker.UpdateLayout();
             
             var layoutParams = new ViewGroup.LayoutParams((int)bounds.Width, (int)bounds.Height);
             visualView.LayoutParameters = layoutParams;
             view.Layout(bounds);
             visualView.Layout(0, 0, (int)bounds.Width, (int)bounds.Height);
             
-            var retString = await SaveDocumentToPdf(visualView, episode, timeStamp);
-
-            return retString;
+            return await SaveDocumentToPdf(visualView, episode, timeStamp);
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace NeoBeat.Droid.Renderers
 {
     public class TouchableGridRenderer : VisualElementRenderer<TouchableGrid>, global::Android.Views.View.IOnClickListener
     {
-        TouchableGrid _touchableLayout;
+        TouchableGrid _touchableGrid;
 
         public TouchableGridRenderer(Context context) : base(context)
         {
@@ -21,9 +21,9 @@ namespace NeoBeat.Droid.Renderers
 
         public void OnClick(global::Android.Views.View v)
         {
-            if (_touchableLayout != null)
+            if (_touchableGrid != null)
             {
-                _touchableLayout.OnClick?.Invoke(_touchableLayout, null);
+                _touchableGrid.OnClick?.Invoke(_touchableGrid, null);
             }
         }
 
@@ -32,7 +32,7 @@ namespace NeoBeat.Droid.Renderers
         {
             base.OnElementChanged(e);
 
-            _touchableLayout = e.NewElement;
+            _touchableGrid = e.NewElement;
             Clickable = true;
             var typedValue = new TypedValue();
             MainActivity.Instance.Theme.ResolveAttribute(Android.Resource.Attribute.SelectableItemBackground, typedValue, true);
