@@ -25,8 +25,7 @@ namespace NeoBeat.Droid.DependencyService
             MainActivity.Instance.StartActivityForResult(intent, DOCUMENT_PROVIDER_REQUEST_CODE);
             // Waits until the activity result completes the promise; the string is whatever
             // MainActivity sets.
-            var promiseResult = await MainActivity.Instance.SAFPromise.Task;
-            return promiseResult;
+            return await MainActivity.Instance.SAFPromise.Task;
         }
     }
 }

@@ -53,8 +53,7 @@ namespace NeoBeat.Droid.DependencyService
             // This must be assigned before the activity result arrives. Otherwise the result
             // handler finds no source to complete and the await never returns.
             MainActivity.Instance.BluetoothEnablePromise = new TaskCompletionSource<bool>();
-            var enabled = await MainActivity.Instance.BluetoothEnablePromise.Task;
-            return enabled;
+            return await MainActivity.Instance.BluetoothEnablePromise.Task;
         }
 
         public Task<bool> CheckForBluetoothPermissionAsync()
@@ -84,8 +83,7 @@ namespace NeoBeat.Droid.DependencyService
 
             ActivityCompat.RequestPermissions(MainActivity.Instance, new[] {Manifest.Permission.WriteExternalStorage, Manifest.Permission.ReadExternalStorage}, StorageRequestCode);
             MainActivity.Instance.StoragePermissionPromise = new TaskCompletionSource<bool>();
-            var granted = await MainActivity.Instance.StoragePermissionPromise.Task;
-            return granted;
+            return await MainActivity.Instance.StoragePermissionPromise.Task;
         }
     }
 }

@@ -33,8 +33,7 @@ namespace NeoBeat.Droid.Renderers
             if(e.NewElement is CustomSwitch)
             {
                 _customSwitch = (CustomSwitch)e.NewElement;
-                var color = _customSwitch.TintColor;
-                _tintColor = color.ToAndroid();
+                _tintColor = _customSwitch.TintColor.ToAndroid();
                 // The handler is removed first so a reused renderer holds it once; the tint
                 // colours are applied to the current state, and again on each checked change.
                 Control.CheckedChange -= OnCheckedChange;
