@@ -73,7 +73,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
                 // Episode length and inactivity are in seconds and converted to ms for the plot.
                 AccelerationPlot = new AccEnergyPlot(session.EpisodeLength * 1000,
                     AccelerationData, ecgRate, session.Inactivity * 1000, measureLabels);
-                AccelerationPlot.AxisChanged += OrientationPlot_AxisChanged;
+                AccelerationPlot.AxisChanged += AccelerationPlot_AxisChanged;
                 AccelerationPlot.TouchCompleted += AccelerationPlot_TouchCompleted;
                 AccelerationPlot.TouchStarted += AccelerationPlot_TouchStarted;
 
@@ -93,7 +93,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
             TouchCompleted?.Invoke(sender, e);
         }
 
-        private void OrientationPlot_AxisChanged(object sender, EventArgs e)
+        private void AccelerationPlot_AxisChanged(object sender, EventArgs e)
         {
             AxisChanged?.Invoke(sender, e);
         }

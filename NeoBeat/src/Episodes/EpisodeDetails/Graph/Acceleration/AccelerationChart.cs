@@ -70,7 +70,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
                 // inactivity time in ms.
                 AccelerationPlot = new AccelerationPlot(session.EpisodeLength * 1000,
                     AccelerationData, measureLabels, session.Inactivity * 1000);
-                AccelerationPlot.AxisChanged += OrientationPlot_AxisChanged;
+                AccelerationPlot.AxisChanged += AccelerationPlot_AxisChanged;
                 AccelerationPlot.TouchCompleted += AccelerationPlot_TouchCompleted;
                 AccelerationPlot.TouchStarted += AccelerationPlot_TouchStarted;
 
@@ -90,7 +90,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
             TouchCompleted?.Invoke(sender, e);
         }
 
-        private void OrientationPlot_AxisChanged(object sender, EventArgs e)
+        private void AccelerationPlot_AxisChanged(object sender, EventArgs e)
         {
             AxisChanged?.Invoke(sender, e);
         }

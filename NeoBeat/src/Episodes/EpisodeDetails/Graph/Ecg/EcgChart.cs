@@ -61,8 +61,8 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Ecg
                 // and the rate then falls back to "250", passed as a string.
                 string measurementFrequency = EventData.FirstOrDefault(ed => ed.Key == name).Value ?? "250";
                 EcgPlot = new EcgPlot(session.EpisodeLength * 1000, EcgData, measurementFrequency, session.Inactivity * 1000);
-                EcgPlot.AxisChanged += OrientationPlot_AxisChanged;
-                EcgPlot.TouchCompleted += AccelerationPlot_TouchCompleted;
+                EcgPlot.AxisChanged += EcgPlot_AxisChanged;
+                EcgPlot.TouchCompleted += EcgPlot_TouchCompleted;
                 EcgPlot.TouchStarted += EcgPlot_TouchStarted;
                 grid.Children.Add(EcgPlot, 1, 0);
             }
@@ -75,12 +75,12 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Ecg
             TouchStarted?.Invoke(sender, e);
         }
 
-        void AccelerationPlot_TouchCompleted(object sender, System.EventArgs e)
+        void EcgPlot_TouchCompleted(object sender, System.EventArgs e)
         {
             TouchCompleted?.Invoke(sender, e);
         }
 
-        void OrientationPlot_AxisChanged(object sender, System.EventArgs e)
+        void EcgPlot_AxisChanged(object sender, System.EventArgs e)
         {
             AxisChanged?.Invoke(sender, e);
         }

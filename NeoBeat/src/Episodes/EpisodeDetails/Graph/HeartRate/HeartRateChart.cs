@@ -55,8 +55,8 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.HeartRate
                 // Times are converted from seconds to milliseconds for the plot base class, in the
                 // same way as the other charts.
                 HeartRatePlot = new HeartRatePlot(session.EpisodeLength * 1000, HeartRates, session.Inactivity * 1000, measureLabels);
-                HeartRatePlot.AxisChanged += OrientationPlot_AxisChanged;
-                HeartRatePlot.TouchCompleted += AccelerationPlot_TouchCompleted;
+                HeartRatePlot.AxisChanged += HeartRatePlot_AxisChanged;
+                HeartRatePlot.TouchCompleted += HeartRatePlot_TouchCompleted;
                 HeartRatePlot.TouchStarted += HeartRatePlot_TouchStarted;
                 grid.Children.Add(HeartRatePlot, 1, 0);
             }
@@ -74,12 +74,12 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.HeartRate
             TouchStarted?.Invoke(sender, e);
         }
 
-        void AccelerationPlot_TouchCompleted(object sender, System.EventArgs e)
+        void HeartRatePlot_TouchCompleted(object sender, System.EventArgs e)
         {
             TouchCompleted?.Invoke(sender, e);
         }
 
-        void OrientationPlot_AxisChanged(object sender, System.EventArgs e)
+        void HeartRatePlot_AxisChanged(object sender, System.EventArgs e)
         {
             AxisChanged?.Invoke(sender, e);
         }

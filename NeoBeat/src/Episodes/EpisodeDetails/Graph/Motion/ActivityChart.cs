@@ -46,7 +46,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
 			}
 		}
 
-		Grid GetGanttGrid(DbEpisode session, bool measureLables = false, double zoomFactor = 1)
+		Grid GetGanttGrid(DbEpisode session, bool measureLabels = false, double zoomFactor = 1)
         {
             var grid = GetGanttGrid(AppResources.Localization.Activity);
 
@@ -54,9 +54,9 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
             {
                 // Episode length and inactivity are multiplied by 1000 into milliseconds for the
                 // plot base class; for example, a 90 s episode gives 90000.
-                ActivityPlot = new ActivityPlot(session.EpisodeLength * 1000, HeartRates, session.Inactivity * 1000, measureLables);
-                ActivityPlot.AxisChanged += OrientationPlot_AxisChanged;
-                ActivityPlot.TouchCompleted += AccelerationPlot_TouchCompleted;
+                ActivityPlot = new ActivityPlot(session.EpisodeLength * 1000, HeartRates, session.Inactivity * 1000, measureLabels);
+                ActivityPlot.AxisChanged += ActivityPlot_AxisChanged;
+                ActivityPlot.TouchCompleted += ActivityPlot_TouchCompleted;
                 ActivityPlot.TouchStarted += ActivityPlot_TouchStarted;
                 grid.Children.Add(ActivityPlot, 1, 0);
             }
@@ -69,12 +69,12 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
             TouchStarted?.Invoke(sender, e);
         }
 
-        void AccelerationPlot_TouchCompleted(object sender, System.EventArgs e)
+        void ActivityPlot_TouchCompleted(object sender, System.EventArgs e)
         {
             TouchCompleted?.Invoke(sender, e);
         }
 
-        void OrientationPlot_AxisChanged(object sender, System.EventArgs e)
+        void ActivityPlot_AxisChanged(object sender, System.EventArgs e)
         {
             AxisChanged?.Invoke(sender, e);
         }

@@ -21,7 +21,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
 
         public LinearAxis XAxis;
 
-        public ActivityPlot(int sessionEndMs, List<Zalrevel.NeoBeat.HeartRateParametrized> heartRates, int timeout, bool measureLables)
+        public ActivityPlot(int sessionEndMs, List<Zalrevel.NeoBeat.HeartRateParametrized> heartRates, int timeout, bool measureLabels)
             : base(sessionEndMs, timeout)
         {
             AreaSeries activityPlot = new AreaSeries { StrokeThickness = 2, Color = StyleGuideBase.DarkerBlue.ToOxyColor(), InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline };

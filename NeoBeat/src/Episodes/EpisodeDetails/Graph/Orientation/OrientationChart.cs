@@ -56,7 +56,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Orientation
                 // Plot axis and touch events are re-raised from this chart so sibling charts can
                 // stay in step.
                 OrientationPlot.AxisChanged += OrientationPlot_AxisChanged;
-                OrientationPlot.TouchCompleted += AccelerationPlot_TouchCompleted;
+                OrientationPlot.TouchCompleted += OrientationPlot_TouchCompleted;
                 OrientationPlot.TouchStarted += OrientationPlot_TouchStarted;
 				ganttGrid.Children.Add(OrientationPlot, 1, 0);
 			}
@@ -69,7 +69,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Orientation
             TouchStarted?.Invoke(sender, e);
         }
 
-        void AccelerationPlot_TouchCompleted(object sender, EventArgs e)
+        void OrientationPlot_TouchCompleted(object sender, EventArgs e)
         {
             TouchCompleted?.Invoke(sender, e);
         }

@@ -67,8 +67,8 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
 				SignalQualityPlot = new SignalQualityPlot(session.EpisodeLength * 1000, EcgData, ecg, session.Inactivity * 1000, measureLabels);
                 // Plot events are re-raised from this chart so a parent can keep the charts in
                 // sync.
-                SignalQualityPlot.AxisChanged += OrientationPlot_AxisChanged;
-                SignalQualityPlot.TouchCompleted += AccelerationPlot_TouchCompleted;
+                SignalQualityPlot.AxisChanged += SignalQualityPlot_AxisChanged;
+                SignalQualityPlot.TouchCompleted += SignalQualityPlot_TouchCompleted;
                 SignalQualityPlot.TouchStarted += SignalQualityPlot_TouchStarted;
 				ganttGrid.Children.Add(SignalQualityPlot, 1, 0);
 			}
@@ -81,12 +81,12 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
             TouchStarted?.Invoke(sender, e);
         }
 
-        void AccelerationPlot_TouchCompleted(object sender, EventArgs e)
+        void SignalQualityPlot_TouchCompleted(object sender, EventArgs e)
         {
             TouchCompleted?.Invoke(sender, e);
         }
 
-        void OrientationPlot_AxisChanged(object sender, EventArgs e)
+        void SignalQualityPlot_AxisChanged(object sender, EventArgs e)
         {
             AxisChanged?.Invoke(sender, e);
         }

@@ -90,8 +90,8 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.TimeLine
       // The time plot spans the right column only, aligned with the 0.9-star plot column of the
       // other charts.
       TimeLinePlot = new TimeLinePlot(timeLineEpisodeLength, 1, session.Inactivity);
-      TimeLinePlot.AxisChanged += OrientationPlot_AxisChanged;
-      TimeLinePlot.TouchCompleted += AccelerationPlot_TouchCompleted;
+      TimeLinePlot.AxisChanged += TimeLinePlot_AxisChanged;
+      TimeLinePlot.TouchCompleted += TimeLinePlot_TouchCompleted;
       TimeLinePlot.TouchStarted += TimeLinePlot_TouchStarted;
       _grid.Children.Add(TimeLinePlot, 1, 0);
       Grid.SetRowSpan(TimeLinePlot, _grid.RowDefinitions.Count);
@@ -112,12 +112,12 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.TimeLine
       TimeLinePlot.PlotModel.InvalidatePlot(false);
     }
 
-    private void AccelerationPlot_TouchCompleted(object sender, System.EventArgs e)
+    private void TimeLinePlot_TouchCompleted(object sender, System.EventArgs e)
     {
       TouchCompleted?.Invoke(sender, e);
     }
 
-    private void OrientationPlot_AxisChanged(object sender, System.EventArgs e)
+    private void TimeLinePlot_AxisChanged(object sender, System.EventArgs e)
     {
       AxisChanged?.Invoke(sender, e);
     }
