@@ -63,8 +63,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
             if (AccelerationData.Any())
             {
                 var name = EventDataNames.GetName(EventDataType.ECG_RATE);
-                // The rate is read from the event entry named for AccelerationEnergyAverage1; a
-                // missing key yields null.
+                // The rate is read from the ECG rate event entry; a missing key yields null.
                 var ecgRate = EventData.FirstOrDefault(ed => ed.Key == name).Value;
 
                 // Falls back to 250 Hz when the event data has no such entry.

@@ -33,17 +33,17 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
                 Color = ExtensionMethods.ToOxyColor(StyleGuideBase.NeoBeatBlue)
             };
 
-            var msStep = 0;
-            var accelerationDistancePerSecond = 50;
+            var sampleIndex = 0;
+            var samplesPerSecond = 50;
             // Integer division gives exactly 20 ms per sample before conversion to float.
-            float accelerationDistancePerMs = 1000 / accelerationDistancePerSecond;
+            float msPerSample = 1000 / samplesPerSecond;
 
             foreach (var item in accelerationData)
             {
                 // Seconds on the X axis: sample 50 lands at 50 * 20 / 1000 = 1.0 s.
-                var step = accelerationDistancePerMs * msStep / 1000;
-                accEnergyline.Points.Add(new DataPoint(step, item.accelerationEnergy));
-                msStep++;
+                var seconds = msPerSample * sampleIndex / 1000;
+                accEnergyline.Points.Add(new DataPoint(seconds, item.accelerationEnergy));
+                sampleIndex++;
             }
 
             // Throws on an empty list; the chart only creates this plot when samples exist.

@@ -23,7 +23,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
         public AccelerationPlot(int sessionEndMs, List<AccelerationDataParametrized> accelerationData,
             bool measureLabels, int inactivity) : base(sessionEndMs, inactivity)
         {
-            var orientationLineX = new LineSeries
+            var accelerationLineX = new LineSeries
             {
                 StrokeThickness = 2,
                 MarkerStrokeThickness = 2,
@@ -31,7 +31,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
                 Color = ExtensionMethods.ToOxyColor(StyleGuideBase.DarkerGreen)
             };
 
-            var orientationLineY = new LineSeries
+            var accelerationLineY = new LineSeries
             {
                 StrokeThickness = 2,
                 MarkerStrokeThickness = 2,
@@ -39,7 +39,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
                 Color = ExtensionMethods.ToOxyColor(StyleGuideBase.DarkerBlue)
             };
 
-            var orientationLineZ = new LineSeries
+            var accelerationLineZ = new LineSeries
             {
                 StrokeThickness = 2,
                 MarkerStrokeThickness = 2,
@@ -47,22 +47,22 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
                 Color = ExtensionMethods.ToOxyColor(StyleGuideBase.DarkBrownGray)
             };
 
-            var msStep = 0;
-            var accelerationDistancePerSecond = 50;
+            var sampleIndex = 0;
+            var samplesPerSecond = 50;
             // 1000 / 50 is integer division, giving exactly 20 ms per sample.
-            float accelerationDistancePerMs = 1000 / accelerationDistancePerSecond;
+            float msPerSample = 1000 / samplesPerSecond;
 
             foreach (var item in accelerationData)
             {
                 // X in seconds; sample 25 is at 25 * 20 / 1000 = 0.5 s.
-                var step = accelerationDistancePerMs * msStep / 1000;
+                var seconds = msPerSample * sampleIndex / 1000;
 
                 // The three axes share one X value per sample so their lines stay aligned.
-                orientationLineX.Points.Add(new DataPoint(step, item.accelerationX));
-                orientationLineY.Points.Add(new DataPoint(step, item.accelerationY));
-                orientationLineZ.Points.Add(new DataPoint(step, item.accelerationZ));
+                accelerationLineX.Points.Add(new DataPoint(seconds, item.accelerationX));
+                accelerationLineY.Points.Add(new DataPoint(seconds, item.accelerationY));
+                accelerationLineZ.Points.Add(new DataPoint(seconds, item.accelerationZ));
 
-                msStep++;
+                sampleIndex++;
             }
 
             // Fixed range of ±2100 so ±2000 ticks sit inside the plot area.
@@ -93,9 +93,9 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Acceleration
                 TouchStarted?.Invoke(XAxis, null);
             };
 
-            PlotModel.Series.Add(orientationLineX);
-            PlotModel.Series.Add(orientationLineY);
-            PlotModel.Series.Add(orientationLineZ);
+            PlotModel.Series.Add(accelerationLineX);
+            PlotModel.Series.Add(accelerationLineY);
+            PlotModel.Series.Add(accelerationLineZ);
 
             var plotView = new PlotView
             {

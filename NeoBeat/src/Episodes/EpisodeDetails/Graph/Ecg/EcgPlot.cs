@@ -37,18 +37,17 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Ecg
                 MarkerSize = 2,
             };
 
-            var msStep = 0;
+            var sampleIndex = 0;
 
-            var distancePerSecond = is250 ? 250f : 500f;
+            var samplesPerSecond = is250 ? 250f : 500f;
 
             // Milliseconds per sample: 1000 / 250 = 4 ms, or 1000 / 500 = 2 ms.
-            var distancePerMs = 1000f / distancePerSecond;
+            var msPerSample = 1000f / samplesPerSecond;
 
             foreach (EcgData item in ecgData)
             {
-                // Despite its name, msStep counts samples, so this is the sample's time in ms;
-                // sample 100 at 250 Hz sits at 400 ms.
-                var step = distancePerMs * msStep;
+                // The sample's time in ms; sample 100 at 250 Hz sits at 400 ms.
+                var sampleMs = msPerSample * sampleIndex;
 
                 // A beat sample is not drawn on the line; it becomes a marker placed back on an
                 // earlier sample, so the line has a gap there.
@@ -58,24 +57,24 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Ecg
 
                     // The delay in samples converted to ms; a delay of 10 samples at 250 Hz is 40
                     // ms.
-                    var delayMs = delayFactor * 1000f / distancePerSecond;
+                    var delayMs = delayFactor * 1000f / samplesPerSecond;
 
                     // A beat flagged within the first delayFactor samples refers to a sample
                     // before the recording, so it gets no marker.
-                    if (msStep >= delayFactor)
+                    if (sampleIndex >= delayFactor)
                     {
-                        var oldEcg = ecgData[msStep - delayFactor];
+                        var oldEcg = ecgData[sampleIndex - delayFactor];
                         // X is in seconds, matching the line series, so the marker lines up with
                         // the sample it refers to.
-                        markerSeries.Points.Add(new ScatterPoint((step - delayMs) / 1000f, oldEcg.DifferentialMilliVolt));
+                        markerSeries.Points.Add(new ScatterPoint((sampleMs - delayMs) / 1000f, oldEcg.DifferentialMilliVolt));
                     }
                 }
                 else
                 {
-                    lineSeries.Points.Add(new DataPoint(step / 1000f, item.DifferentialMilliVolt));
+                    lineSeries.Points.Add(new DataPoint(sampleMs / 1000f, item.DifferentialMilliVolt));
                 }
 
-                msStep++;
+                sampleIndex++;
             }
 
             // Fixed range of -8 to 8 with a step of 4, whatever the data holds.

@@ -24,11 +24,11 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
         public ActivityPlot(int sessionEndMs, List<Zalrevel.NeoBeat.HeartRateParametrized> heartRates, int timeout, bool measureLabels)
             : base(sessionEndMs, timeout)
         {
-            AreaSeries activityPlot = new AreaSeries { StrokeThickness = 2, Color = StyleGuideBase.DarkerBlue.ToOxyColor(), InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline };
+            AreaSeries activitySeries = new AreaSeries { StrokeThickness = 2, Color = StyleGuideBase.DarkerBlue.ToOxyColor(), InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline };
 
             foreach (var heartRate in heartRates)
             {
-                activityPlot.Points.Add(new DataPoint(heartRate.TimeStamp, heartRate.AccelerateEnergy));
+                activitySeries.Points.Add(new DataPoint(heartRate.TimeStamp, heartRate.AccelerateEnergy));
             }
 
             // Max throws on an empty list; ActivityChart only constructs this plot after checking
@@ -64,7 +64,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.Motion
 
             PlotModel.Axes.Add(yAxis);
             PlotModel.Axes.Add(XAxis);
-            PlotModel.Series.Add(activityPlot);
+            PlotModel.Series.Add(activitySeries);
 
             var content = new PlotView
             {

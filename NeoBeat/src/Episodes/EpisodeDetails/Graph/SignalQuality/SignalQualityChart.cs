@@ -59,12 +59,12 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
             if (HeartRates.Any())
 			{
 				var ecgDataName = EventDataNames.GetName(EventDataType.ECG_RATE);
-                // Falls back to "250" when the event data has no EFrame32 entry, which selects the
+                // Falls back to "250" when the event data has no ECG rate entry, which selects the
                 // 250 Hz time step in the plot.
-                var ecg = EventData.FirstOrDefault(ed => ed.Key == ecgDataName).Value ?? "250";
+                var ecgRate = EventData.FirstOrDefault(ed => ed.Key == ecgDataName).Value ?? "250";
 
 				// Episode length and inactivity come in seconds and are passed on in milliseconds.
-				SignalQualityPlot = new SignalQualityPlot(session.EpisodeLength * 1000, EcgData, ecg, session.Inactivity * 1000, measureLabels);
+				SignalQualityPlot = new SignalQualityPlot(session.EpisodeLength * 1000, EcgData, ecgRate, session.Inactivity * 1000, measureLabels);
                 // Plot events are re-raised from this chart so a parent can keep the charts in
                 // sync.
                 SignalQualityPlot.AxisChanged += SignalQualityPlot_AxisChanged;

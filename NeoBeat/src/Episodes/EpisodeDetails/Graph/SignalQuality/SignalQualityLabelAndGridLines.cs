@@ -32,11 +32,11 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
 
                 // Copies are taken so each lambda keeps its own value instead of the loop
                 // variable.
-                var lineWidth = numLines;
+                var lineCount = numLines;
                 var lineNum = i;
                 Children.Add(line,
                              Constraint.RelativeToParent((parent) => { return parent.X + Plot.Y_AXIS_LABEL_PADDING_LEFT; }),
-                             Constraint.RelativeToParent((parent) => { return GetLineYOffset(parent, lineNum, lineWidth); }),
+                             Constraint.RelativeToParent((parent) => { return GetLineYOffset(parent, lineNum, lineCount); }),
                              Constraint.RelativeToParent((parent) => { return parent.Width - Plot.Y_AXIS_LABEL_PADDING_LEFT - Plot.Y_AXIS_LABEL_PADDING_RIGHT; }),
                              Constraint.RelativeToParent((parent) => { return 1; })
                 );

@@ -72,7 +72,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
             var idx = 0;
             // Milliseconds per sample: 4 at 250 Hz, 2 at 500 Hz.
             var timeStep = _ecgRateIs250 ? 1000f / 250 : 1000f / 500;
-            bool first = false;
+            bool firstPointAdded = false;
             for (int i = 0; i < ecgData.Count; i++)
             {
                 EcgData ed = ecgData[i];
@@ -86,11 +86,11 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.SignalQuality
                 // between.
                 if (i > 0)
                 {
-                    if (!first || ed.SigQual != ecgData[i - 1].SigQual)
+                    if (!firstPointAdded || ed.SigQual != ecgData[i - 1].SigQual)
                     {
                         // Timestamps are turned into seconds to match the time axis.
                         lineSeries.Points.Add(new DataPoint(timestamp / 1000, ed.SigQual));
-                        first = true;
+                        firstPointAdded = true;
                     }
                 }
             }

@@ -40,10 +40,10 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.TimeLine
             // zoom 1 this is 572, which is over 300, so points are placed every 60 s.
             var axisDivisions = ((sessionEndMs / 1000 - timeout + 2) * zoomFactor);
             // Spacing between points: 60 s above 300 divisions, 30 s above 90, otherwise 10 s.
-            var x = axisDivisions > 5 * 60 ? 60 : axisDivisions > 90 ? 30 : 10;
+            var stepSeconds = axisDivisions > 5 * 60 ? 60 : axisDivisions > 90 ? 30 : 10;
             // The loop runs to the base class's session end, not to the axis maximum, so points
             // can lie past the visible range.
-            for (int i = 0; i < _sessionEndSeconds; i += x)
+            for (int i = 0; i < _sessionEndSeconds; i += stepSeconds)
             {
                 lineSeries.Points.Add(new DataPoint(i, 0));
             }
