@@ -37,8 +37,8 @@ namespace NeoBeat.Episodes
         private const string StatusColumnId = "StatusColumnId";
 
         private Label _sortByDateTimeLabel;
-        private Label _sortyByOnPatientTime;
-        private Label _sortyByEpisodeStatus;
+        private Label _sortByOnPatientTimeLabel;
+        private Label _sortByEpisodeStatusLabel;
         private RemainingTimeEstimator _remainingTimeEstimator;
         private NeoBeat.ViewComponents.ProgressBar _progressBar;
 
@@ -217,7 +217,7 @@ namespace NeoBeat.Episodes
         {
             var headerContainer = new StackLayout
             {
-                HeightRequest = (double)LocalEpisodeViewCell.RowHeight * 0.66,
+                HeightRequest = LocalEpisodeViewCell.RowHeight * 0.66,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Orientation = StackOrientation.Vertical
@@ -242,16 +242,16 @@ namespace NeoBeat.Episodes
             dateTimeColumnLabel.Children.Add(_sortByDateTimeLabel);
 
             var durationOnPatientColumnLabel = GetColumnHeaderContainer(OnPatientTimeColumnId);
-            _sortyByOnPatientTime = GetSortIcon();
+            _sortByOnPatientTimeLabel = GetSortIcon();
 
             durationOnPatientColumnLabel.Children.Add(GetLabel(AppResources.Localization.EpisodesColumHeaderDurationPatientTime));
-            durationOnPatientColumnLabel.Children.Add(_sortyByOnPatientTime);
+            durationOnPatientColumnLabel.Children.Add(_sortByOnPatientTimeLabel);
 
             var statusColumnLabel = GetColumnHeaderContainer(StatusColumnId);
-            _sortyByEpisodeStatus = GetSortIcon();
+            _sortByEpisodeStatusLabel = GetSortIcon();
 
             statusColumnLabel.Children.Add(GetLabel(AppResources.Localization.EpisodeColumnHeaderStatus));
-            statusColumnLabel.Children.Add(_sortyByEpisodeStatus);
+            statusColumnLabel.Children.Add(_sortByEpisodeStatusLabel);
             
             headerGrid.Children.Add(dateTimeColumnLabel, 0, 0);
             headerGrid.Children.Add(durationOnPatientColumnLabel, 1, 0);
@@ -283,8 +283,8 @@ namespace NeoBeat.Episodes
         private void ResetSortLabels()
         {
             _sortByDateTimeLabel.IsVisible = false;
-            _sortyByOnPatientTime.IsVisible = false;
-            _sortyByEpisodeStatus.IsVisible = false;
+            _sortByOnPatientTimeLabel.IsVisible = false;
+            _sortByEpisodeStatusLabel.IsVisible = false;
         }
 
         private Label GetSortIcon()
@@ -325,8 +325,8 @@ namespace NeoBeat.Episodes
                 {
                     // A column id that is not for on-patient time or status falls back to the date
                     // label.
-                    var sortLabel = stackLayout.ClassId == OnPatientTimeColumnId ? _sortyByOnPatientTime
-                        : stackLayout.ClassId == StatusColumnId ? _sortyByEpisodeStatus
+                    var sortLabel = stackLayout.ClassId == OnPatientTimeColumnId ? _sortByOnPatientTimeLabel
+                        : stackLayout.ClassId == StatusColumnId ? _sortByEpisodeStatusLabel
                         : _sortByDateTimeLabel;
 
                     var iconForSortPriority = _viewModel.GetIconForSortPriority(sortPriority.ToString());
