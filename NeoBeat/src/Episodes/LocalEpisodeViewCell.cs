@@ -24,7 +24,7 @@ namespace NeoBeat.Episodes
         public Label DateLabel;
         public Label TimeLabel;
         public Label OnPatientTimeLabel;
-        public StackLayout NeoBeatIdContaner;
+        public StackLayout NeoBeatIdContainer;
         public Label SerialNumberLabel;
         public Label NeoBeatNameLabel;
         public Label EpisodeIdLabel;
@@ -72,14 +72,14 @@ namespace NeoBeat.Episodes
 
             SerialNumberLabel = GetLabel();
             NeoBeatNameLabel = GetLabel();
-            NeoBeatIdContaner = new StackLayout
+            NeoBeatIdContainer = new StackLayout
             {
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Spacing = 0
             };
-            NeoBeatIdContaner.Children.Add(SerialNumberLabel);
-            NeoBeatIdContaner.Children.Add(NeoBeatNameLabel);
+            NeoBeatIdContainer.Children.Add(SerialNumberLabel);
+            NeoBeatIdContainer.Children.Add(NeoBeatNameLabel);
 
             EpisodeIdLabel = GetLabel();
             ClinicalSessionLabel = GetLabel();
@@ -113,7 +113,7 @@ namespace NeoBeat.Episodes
             this.ContentGrid.Children.Add(CircleCheckbox, 0, 0);
             this.ContentGrid.Children.Add(DateTimeContainer, 1, 0);
             this.ContentGrid.Children.Add(OnPatientTimeLabel, 2, 0);
-            this.ContentGrid.Children.Add(NeoBeatIdContaner, 3, 0);
+            this.ContentGrid.Children.Add(NeoBeatIdContainer, 3, 0);
             this.ContentGrid.Children.Add(EpisodeIdLabel, 4, 0);
             this.ContentGrid.Children.Add(ClinicalSessionLabel, 5, 0);
 
