@@ -199,8 +199,7 @@ namespace NeoBeat.Episodes
 			{
 				var index = _viewModel.EpisodesList.IndexOf(episodeViewModel);
 				// The changed record replaces the old list entry with a freshly built view model
-				// at the same index, so the row shows the edited values. EpisodeType 1 marks a
-				// clinical session.
+				// at the same index, so the row shows the edited values.
 				_viewModel.EpisodesList[index] = new EpisodesViewModel(dbEpisode)
 				{
 					Id = dbEpisode.Id,
@@ -210,7 +209,7 @@ namespace NeoBeat.Episodes
 					NeoBeatSerialNo = dbEpisode.NeoBeatSerialNo,
 					NeoBeatAlias = DependencyService.Get<NeoBeatSettings>().GetAlias(dbEpisode.NeoBeatSerialNo),
 					IsUploaded = dbEpisode.IsUploaded,
-					IsClinicalSession = dbEpisode.EpisodeType == 1
+					IsClinicalSession = dbEpisode.EpisodeType == EpisodeType.ClinicalSignOff
 				};
 			}
 			_viewModel.UpdateUI();
@@ -467,25 +466,25 @@ namespace NeoBeat.Episodes
 
 		private object CreateViewTemplate()
 		{
-			var dataTemplate = new LocalEpisodeViewCell();
+			var cell = new LocalEpisodeViewCell();
 			// Each binding resolves against the EpisodesViewModel the ListView assigns to the
 			// cell. The property names must exist on that type, or the field will stay empty.
-			dataTemplate.ContentGrid.SetBinding(Xamarin.Forms.Grid.BackgroundColorProperty, nameof(EpisodesViewModel.ContentGridBackgroundColor));
-			dataTemplate.DateLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.Date));
-			dataTemplate.TimeLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.Time));
-			dataTemplate.OnPatientTimeLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.OnPatientTimeDisplayable));
-			dataTemplate.SerialNumberLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.NeoBeatSerialNo));
-			dataTemplate.NeoBeatNameLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.NeoBeatAlias));
-			dataTemplate.NeoBeatNameLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.HaveNeoBeatAlias));
-			dataTemplate.EpisodeIdLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.EpisodeId));
-			dataTemplate.UploadStatus.NotUploadedView.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.HasNotUploadedEpisodes));
-			dataTemplate.UploadStatus.UploadedView.SetBinding(VisualElement.IsVisibleProperty, nameof(EpisodesViewModel.AllUploadedEpisodes));
-			dataTemplate.CircleCheckbox.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.IsInEditMode));
-			dataTemplate.ClinicalSessionLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.IsClinicalSession));
+			cell.ContentGrid.SetBinding(Xamarin.Forms.Grid.BackgroundColorProperty, nameof(EpisodesViewModel.ContentGridBackgroundColor));
+			cell.DateLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.Date));
+			cell.TimeLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.Time));
+			cell.OnPatientTimeLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.OnPatientTimeDisplayable));
+			cell.SerialNumberLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.NeoBeatSerialNo));
+			cell.NeoBeatNameLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.NeoBeatAlias));
+			cell.NeoBeatNameLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.HaveNeoBeatAlias));
+			cell.EpisodeIdLabel.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(EpisodesViewModel.EpisodeId));
+			cell.UploadStatus.NotUploadedView.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.HasNotUploadedEpisodes));
+			cell.UploadStatus.UploadedView.SetBinding(VisualElement.IsVisibleProperty, nameof(EpisodesViewModel.AllUploadedEpisodes));
+			cell.CircleCheckbox.SetBinding(Xamarin.Forms.Image.IsVisibleProperty, nameof(EpisodesViewModel.IsInEditMode));
+			cell.ClinicalSessionLabel.SetBinding(Xamarin.Forms.Label.IsVisibleProperty, nameof(EpisodesViewModel.IsClinicalSession));
 			// Each created cell subscribes here, so toggling a single row's checkbox updates the
 			// selection count and header actions.
-			dataTemplate.EditModeStateChanged += EpisodeCell_EditModeStateChanged;
-			return dataTemplate;
+			cell.EditModeStateChanged += EpisodeCell_EditModeStateChanged;
+			return cell;
 		}
 
 		private void EpisodeCell_EditModeStateChanged(object sender, System.EventArgs args)
@@ -495,7 +494,6 @@ namespace NeoBeat.Episodes
 
 		private async void DeleteEpisodesClicked(object sender, EventArgs args)
 		{
-			var deletionPromise = new TaskCompletionSource<bool>();
 			// Two 50 ms colour transitions give tap feedback before the confirmation dialog
 			// appears.
 			if (sender is View stackLayout)
@@ -517,9 +515,8 @@ namespace NeoBeat.Episodes
 
 			var result = await Application.Current.MainPage.DisplayAlert(Localization.DeleteEpisodePrompt, null,
 				Localization.Yes, Localization.No);
-			deletionPromise.SetResult(result);
 			// Only the selected episodes are deleted, and only after the user confirms with Yes.
-			if (await deletionPromise.Task)
+			if (result)
 			{
 				_viewModel.DeleteSelectedEpisodes();
 			}
@@ -546,8 +543,8 @@ namespace NeoBeat.Episodes
 				var selectedEpisodes = _viewModel.EpisodesList.Where(e => e.IsInEditMode).Select(e => e.Episode).ToList();
 				// The page is passed as the ILoadingVisibilityCallback so the helper can toggle
 				// the overlay while it works.
-				var viewModel = new FileShareHelper(selectedEpisodes, this);
-				await viewModel.CreateAndShareZipFile();
+				var fileShareHelper = new FileShareHelper(selectedEpisodes, this);
+				await fileShareHelper.CreateAndShareZipFile();
 			}
 			catch (Exception e)
 			{
