@@ -215,7 +215,7 @@ namespace NeoBeat.Episodes.ViewModel
                         PatientTime = fileInfo.PatientTime,
                         FileStatus = fileInfo.FileStatus,
                         EpisodeExistsLocally = exists,
-                        EpisodeDurationOnPatientDisplayable = $"{Formatter.FormatSecondsToMinutesAndSeconds((double)fileInfo.PatientTime)} / {Formatter.FormatSecondsToMinutesAndSeconds((double)fileInfo.EpisodeLength)}"
+                        EpisodeDurationOnPatientDisplayable = $"{Formatter.FormatSecondsToMinutesAndSeconds(fileInfo.PatientTime)} / {Formatter.FormatSecondsToMinutesAndSeconds(fileInfo.EpisodeLength)}"
                     };
 
                     AllFilesCollectionCache.Add(newFileInfo);

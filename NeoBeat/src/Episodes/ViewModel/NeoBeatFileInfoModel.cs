@@ -75,12 +75,12 @@ namespace NeoBeat.Episodes.ViewModel
             set { _episodeLengthDisplayable = value; }
         }
 
-        private ushort _patentTime;
+        private ushort _patientTime;
 
         public ushort PatientTime
         {
-            get => _patentTime;
-            set { _patentTime = value; }
+            get => _patientTime;
+            set { _patientTime = value; }
         }
         private string _patientTimeDisplayable;
 
