@@ -15,7 +15,7 @@ namespace NeoBeat.Episodes.EpisodeDetails
     /// </summary>
     public class EpisodeDetailsViewModel : BindableObject
     {
-        public const int ClinicalEpisodeType = 1;
+        public const int ClinicalEpisodeType = EpisodeType.ClinicalSignOff;
 
         private string _savedEpisodeId;
         private bool _savedIsClinicalUse;
