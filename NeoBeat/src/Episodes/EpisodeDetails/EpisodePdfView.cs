@@ -452,7 +452,7 @@ namespace NeoBeat.Episodes.EpisodeDetails
             // each value must use the same row index in column 1 to sit beside its caption.
             grid.Children.Add(firmwareLabel, 0, 0);
 
-            Label devicIdLabel = new Label()
+            Label deviceIdLabel = new Label()
             {
                 FontSize = EpisodeDetailsPageStyle.SmallFontSize,
                 TextColor = EpisodeDetailsPageStyle.DarkGreyText,
@@ -461,7 +461,7 @@ namespace NeoBeat.Episodes.EpisodeDetails
                 WidthRequest = _calc.CalculateWidth(Localization.DeviceId, (float) EpisodeDetailsPageStyle.SmallFontSize),
             };
 
-            grid.Children.Add(devicIdLabel, 0, 1);
+            grid.Children.Add(deviceIdLabel, 0, 1);
 
             Label batteryVoltageLabel = new Label()
             {
@@ -511,7 +511,7 @@ namespace NeoBeat.Episodes.EpisodeDetails
 
             // Values start here in column 1, in the same row order as the captions: firmware,
             // device id, battery voltage, live streaming, ECG rate, timeout.
-            Label firmwareStatusVersion = new Label()
+            Label firmwareVersionStatusLabel = new Label()
             {
                 FontSize = EpisodeDetailsPageStyle.SmallFontSize,
                 TextColor = EpisodeDetailsPageStyle.DarkGreyText,
@@ -521,7 +521,7 @@ namespace NeoBeat.Episodes.EpisodeDetails
             };
 
             // Row 0 pairs with the firmware caption.
-            grid.Children.Add(firmwareStatusVersion, 1, 0);
+            grid.Children.Add(firmwareVersionStatusLabel, 1, 0);
 
             Label deviceIdStatusLabel = new Label()
             {
