@@ -247,8 +247,8 @@ namespace NeoBeat.Episodes.ViewModel
         }
 
         /// <summary>
-        /// When showNeverTransferred is false, every cached file is shown. The third Sort argument
-        /// differs from the first listing's call.
+        /// When showNeverTransferred is false, every cached file is shown. The list is sorted by
+        /// date in the direction last applied, without toggling it.
         /// </summary>
         internal void ToggleEpisodeList(bool showNeverTransferred)
         {
