@@ -215,7 +215,7 @@ namespace NeoBeat.Episodes.ViewModel
                         PatientTime = fileInfo.PatientTime,
                         FileStatus = fileInfo.FileStatus,
                         EpisodeExistsLocally = exists,
-                        EpisodeDurationOnPatientDisplayable = $"{Formatter.FormatSecondsToMinutesAndSeconds((double)fileInfo.PatientTime)} / {Formatter.FormatSecondsToMinutesAndSeconds((double)fileInfo.EpisodeLength)}"
+                        EpisodeDurationOnPatientDisplayable = $"{Formatter.FormatSecondsToMinutesAndSeconds(fileInfo.PatientTime)} / {Formatter.FormatSecondsToMinutesAndSeconds(fileInfo.EpisodeLength)}"
                     };
 
                     AllFilesCollectionCache.Add(newFileInfo);
@@ -247,8 +247,8 @@ namespace NeoBeat.Episodes.ViewModel
         }
 
         /// <summary>
-        /// When showNeverTransferred is false, every cached file is shown. The third Sort argument
-        /// differs from the first listing's call.
+        /// When showNeverTransferred is false, every cached file is shown. The list is sorted by
+        /// date in the direction last applied, without toggling it.
         /// </summary>
         internal void ToggleEpisodeList(bool showNeverTransferred)
         {

@@ -63,8 +63,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
             if (AccelerationData.Any())
             {
                 var name = EventDataNames.GetName(EventDataType.ECG_RATE);
-                // The rate is read from the event entry named for AccelerationEnergyAverage1; a
-                // missing key yields null.
+                // The rate is read from the ECG rate event entry; a missing key yields null.
                 var ecgRate = EventData.FirstOrDefault(ed => ed.Key == name).Value;
 
                 // Falls back to 250 Hz when the event data has no such entry.
@@ -73,7 +72,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
                 // Episode length and inactivity are in seconds and converted to ms for the plot.
                 AccelerationPlot = new AccEnergyPlot(session.EpisodeLength * 1000,
                     AccelerationData, ecgRate, session.Inactivity * 1000, measureLabels);
-                AccelerationPlot.AxisChanged += OrientationPlot_AxisChanged;
+                AccelerationPlot.AxisChanged += AccelerationPlot_AxisChanged;
                 AccelerationPlot.TouchCompleted += AccelerationPlot_TouchCompleted;
                 AccelerationPlot.TouchStarted += AccelerationPlot_TouchStarted;
 
@@ -93,7 +92,7 @@ namespace NeoBeat.Episodes.EpisodeDetails.Graph.AccEnergy
             TouchCompleted?.Invoke(sender, e);
         }
 
-        private void OrientationPlot_AxisChanged(object sender, EventArgs e)
+        private void AccelerationPlot_AxisChanged(object sender, EventArgs e)
         {
             AxisChanged?.Invoke(sender, e);
         }
