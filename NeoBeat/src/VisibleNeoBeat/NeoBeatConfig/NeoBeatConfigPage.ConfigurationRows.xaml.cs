@@ -16,7 +16,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 {
     public partial class NeoBeatConfigPage : ContentPage, IValueChangeListener, IActionCallback, IndicatorStateCallback
     {
-        #region test-mode
+        #region Configuration rows
 
         /// <summary>
         /// Builds every settings, advanced and service row and places it in its container. Then, on
