@@ -45,13 +45,13 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 
         /// <summary>
         /// timeOut is in milliseconds and applies only to the command itself; entering test mode
-        /// uses its own 35000 ms limit. shutdownNeoBeatCallback handles both the configuration
+        /// uses its own 35000 ms limit. actionCallback handles both the configuration
         /// reload and the page pop, so without it neither happens.
         /// </summary>
         public CommandActionRow(Zalrevel.NeoBeat.Commands.Command<T> command, Z value, ChargingNeoBeat chargingNeoBeat, string rowText,
             bool sendValue, IndicatorStateCallback taskStateCallback, Version firmwareVersion,
             bool isLongRunningTask = false, int timeOut = 5000, SimpleDisplayMessage displayMessage = null,
-            IActionCallback shutdownNeoBeatCallback = null,  string progressMessage = "", 
+            IActionCallback actionCallback = null,  string progressMessage = "", 
             bool isInTestMode = false) : base(firmwareVersion)
         {
             this.command = command;
@@ -62,7 +62,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             this._isLongRunningTask = isLongRunningTask;
             this._timeOut = timeOut;
             this._simpleDisplayMessage = displayMessage;
-            this._actionCallback = shutdownNeoBeatCallback;
+            this._actionCallback = actionCallback;
             this._taskStateCallback = taskStateCallback;
             this._progressMessage = progressMessage;
             this._isInTestMode = isInTestMode;
@@ -137,16 +137,16 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
         private async void SendCommand()
         {
             TaskCompletionSource<bool> commandCompletionPromise = new TaskCompletionSource<bool>();
-            TaskCompletionSource<bool> deletionPromise = new TaskCompletionSource<bool>();
+            TaskCompletionSource<bool> confirmationPromise = new TaskCompletionSource<bool>();
 
             CommandStateTextLabel.Text = Localization.Waiting;
             
             var hasDisplayableResponse = HasDisplayableResponse();
-            var responseCommand = "";
+            var responseText = "";
 
             if (ShouldPromptUser())
             {
-                var deleteKeysResult = await Application.Current.MainPage?.DisplayAlert(
+                var confirmed = await Application.Current.MainPage?.DisplayAlert(
                     _simpleDisplayMessage.Title,
                     _simpleDisplayMessage.Message,
                     _simpleDisplayMessage.PositiveButtonText,
@@ -154,21 +154,21 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 
                 // A declined prompt clears the "waiting" text and sends nothing, not even the
                 // test-mode entry.
-                if (!deleteKeysResult)
+                if (!confirmed)
                 {
                     CommandStateTextLabel.Text = "";
                     return;
                 }
 
-                deletionPromise.SetResult(deleteKeysResult);
+                confirmationPromise.SetResult(confirmed);
             }
             else
             {
-                deletionPromise.SetResult(true);
+                confirmationPromise.SetResult(true);
             }
             
             // Both branches above have already set the result, so this await returns at once.
-            await deletionPromise.Task;
+            await confirmationPromise.Task;
 
             if (_isLongRunningTask)
             {
@@ -180,10 +180,10 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             {
                 try
                 {
-                    var updateTestMode = RequiresTestModeEnter();
+                    var requiresTestModeEnter = RequiresTestModeEnter();
                     var requiresTestModeExit = RequiresTestModeExit();
                     
-                    if (updateTestMode)
+                    if (requiresTestModeEnter)
                     {
                        // A failed entry into test mode is only logged. The command below is still
                        // sent and reports its own success or failure.
@@ -221,7 +221,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                                         {
                                             // Response text is kept only for commands listed in
                                             // HasDisplayableResponse; other results are dropped.
-                                            responseCommand = task.Result.ToString();
+                                            responseText = task.Result.ToString();
                                         }
                                         commandCompletionPromise.SetResult(true);
                                         Log.Info("config.command_action_row.value_send_success",
@@ -232,7 +232,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                                     }
                                     else
                                     {
-                                        responseCommand = "";
+                                        responseText = "";
                                         commandCompletionPromise.SetResult(false);
                                         Log.Error("config.command_action_row.value_send_error", task.Exception, "CR403",
                                             new Dictionary<string, string>
@@ -251,7 +251,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                                 {
                                     if (hasDisplayableResponse)
                                     {
-                                        responseCommand = task.Result.ToString();
+                                        responseText = task.Result.ToString();
                                     }
                                     commandCompletionPromise.SetResult(true);
                                     Log.Info("config.command_action_row.value_read_success",
@@ -262,7 +262,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                                 }
                                 else
                                 {
-                                    responseCommand = "";
+                                    responseText = "";
                                     commandCompletionPromise.SetResult(false);
                                     Log.Error("config.command_action_row.value_read_error",
                                         task.Exception, "CR402",
@@ -317,9 +317,9 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             // text is replaced only by a non-empty response, the previous response stays on
             // screen.
             CommandResponseLabel.IsVisible = hasDisplayableResponse;
-            if (!responseCommand.Equals(""))
+            if (!responseText.Equals(""))
             {
-                CommandResponseLabel.Text = responseCommand;
+                CommandResponseLabel.Text = responseText;
             }
 
             // Change Row UI accordingly

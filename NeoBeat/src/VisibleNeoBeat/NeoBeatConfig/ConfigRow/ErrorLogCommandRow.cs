@@ -105,36 +105,34 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
             // can pick the status colour in one place.
             var commandCompletionPromise = new TaskCompletionSource<bool>();
             _commandStateTextLabel.Text = Localization.Waiting;
-            var responseCommand = "";
+            var responseText = "";
             try
             {
                 // The transfer runs off the UI thread. Labels are only touched after the await
                 // returns.
                 await Task.Run(async () =>
                 {
-                    var readCommand = await BLECommand.SendCommandAsync<ErrorEvent>
+                    var errorEvent = await BLECommand.SendCommandAsync<ErrorEvent>
                         (DataTransferCommands.GetFirstErrorEvent, _chargingNeoBeat, FirmwareVersion);
 
                     Zalrevel.BLE.Log.Info("config.error_log_command_row.read_value_success", new Dictionary<string, string>
                     {
-                        {"command_value", readCommand.ToString()},
+                        {"command_value", errorEvent.ToString()},
                         {"command_description", DataTransferCommands.GetFirstErrorEvent.Description}
                     });
-                    var i = 0;
                     var errorEventList = new List<ErrorEvent>();
                     // An entry with ErrorState.NoError ends the walk and is not stored. If the
                     // first entry is NoError, the list stays empty.
-                    while (readCommand.ErrorState != ErrorState.NoError)
+                    while (errorEvent.ErrorState != ErrorState.NoError)
                     {
-                        errorEventList.Add(readCommand);
-                        readCommand = await BLECommand.SendCommandAsync<ErrorEvent>(
+                        errorEventList.Add(errorEvent);
+                        errorEvent = await BLECommand.SendCommandAsync<ErrorEvent>(
                             DataTransferCommands.GetNextErrorEvent, _chargingNeoBeat, FirmwareVersion);
                         Zalrevel.BLE.Log.Info("config.error_log_command_row.read_value_success", new Dictionary<string, string>
                         {
-                            {"command_value", readCommand.ToString()},
+                            {"command_value", errorEvent.ToString()},
                             {"command_description", DataTransferCommands.GetNextErrorEvent.Description}
                         });
-                        i++;
                     }
 
                     // Entries stamped later than the current local time are dropped. The rest are
@@ -144,12 +142,12 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
                         .GetDateWithOffsetFromTimeStamp(e.TimeStamp, 0).ToLocalTime() < DateTime.Now).Reverse().Take(ErrorEventLimit).ToList();
                     if (displayedErrorEvents.Any())
                     {
-                        responseCommand = string.Join("\n\n", displayedErrorEvents);
+                        responseText = string.Join("\n\n", displayedErrorEvents);
                     }
                     else
                     {
                         // Shown when nothing was read or every entry was filtered out.
-                        responseCommand = "No logged errors";
+                        responseText = "No logged errors";
                     }
                     commandCompletionPromise.SetResult(true);
                 });
@@ -162,9 +160,9 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
             _commandResponseLabel.IsVisible = true;
             // After a failure the string is still empty, so the label keeps whatever text the
             // previous tap left there.
-            if (!responseCommand.Equals(""))
+            if (!responseText.Equals(""))
             {
-                _commandResponseLabel.Text = responseCommand;
+                _commandResponseLabel.Text = responseText;
             }
             if (await commandCompletionPromise.Task)
             {
