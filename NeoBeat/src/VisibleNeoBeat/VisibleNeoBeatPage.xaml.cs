@@ -25,7 +25,7 @@ namespace NeoBeat.VisibleNeoBeat
         private const int _retriesWithinIntervalConstraint = 3;
         private const int _scanRefreshIntervalSeconds      = 30;
         
-        private DateTime _lastScannTimeStamp               = DateTime.Now;
+        private DateTime _lastScanTimeStamp                = DateTime.Now;
         private int _scanCount                             = 0;
 
         public VisibleNeoBeatPage()
@@ -71,21 +71,21 @@ namespace NeoBeat.VisibleNeoBeat
                     // and 15 s, and the 20 s pull is ignored. The timestamp moves with every
                     // accepted pull, so the 30 s window slides. The first window is measured from
                     // page construction.
-                    var timeSpan = DateTime.Now.Subtract(_lastScannTimeStamp);
+                    var timeSpan = DateTime.Now.Subtract(_lastScanTimeStamp);
                     if(timeSpan.TotalSeconds > _scanRefreshIntervalSeconds)
                     {
                         // Discovery is disposed before it is started again, so two scans never run
                         // side by side.
                         _viewModel.Dispose();
                         _viewModel.InitNeoBeatDiscovery();
-                        _lastScannTimeStamp = DateTime.Now;
+                        _lastScanTimeStamp = DateTime.Now;
                         _scanCount = 0;
                     }
                     else if(_scanCount < _retriesWithinIntervalConstraint)
                     {
                         _viewModel.Dispose();
                         _viewModel.InitNeoBeatDiscovery();
-                        _lastScannTimeStamp = DateTime.Now;
+                        _lastScanTimeStamp = DateTime.Now;
                         _scanCount++;
                     }
                 }

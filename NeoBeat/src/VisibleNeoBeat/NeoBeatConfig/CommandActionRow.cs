@@ -172,7 +172,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 
             if (_isLongRunningTask)
             {
-                _taskStateCallback?.SetInficatorState(true, _progressMessage);
+                _taskStateCallback?.SetIndicatorState(true, _progressMessage);
             }
 
             // Send the command
@@ -310,7 +310,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             // when it was shown.
             if (_isLongRunningTask)
             {
-                _taskStateCallback?.SetInficatorState(false, _progressMessage);
+                _taskStateCallback?.SetIndicatorState(false, _progressMessage);
             }
             
             // The label stays visible for displayable commands even after a failure. Because its

@@ -96,7 +96,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
         /// Called by the command rows to show or hide the full-page waiting overlay. The message
         /// replaces the label text even when the overlay is being hidden.
         /// </summary>
-        public void SetInficatorState(bool running, string message)
+        public void SetIndicatorState(bool running, string message)
         {
             IndicatorText.Text = message;
             ActivityIndicator.IsVisible = running;

@@ -5,6 +5,6 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
     /// </summary>
     public interface IndicatorStateCallback
     {
-        void SetInficatorState(bool running, string message);
+        void SetIndicatorState(bool running, string message);
     }
 }

@@ -221,7 +221,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig {
 			dfuUpgradeButtonText = new Label {
 				VerticalOptions = LayoutOptions.Center,
 				TextColor = Color.White,
-				FontSize = NeoBeatConfigPageStyle.NeoBeatFirmwareButtonTextSizeSize
+				FontSize = NeoBeatConfigPageStyle.NeoBeatFirmwareButtonTextSize
 			};
 
 			dfuUpgradeButton = new Frame {

@@ -62,7 +62,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 
 			_viewModel.ShowErrorMessage += ShowErrorMessage;
 			_viewModel.ShowSuccessMessage += ShowSuccessMessage;
-			_viewModel.ConfigurationsCommitted += ConfigurationsCommited;
+			_viewModel.ConfigurationsCommitted += ConfigurationsCommitted;
 
 			DropDownRow.OnClick += ExpandClicked;
 
@@ -203,7 +203,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 		#endregion
 
 		#region Populate Neobeat config
-		private void ConfigurationsCommited(object sender, EventArgs e)
+		private void ConfigurationsCommitted(object sender, EventArgs e)
 		{
 			ReloadConfiguration();
 		}
@@ -377,7 +377,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 			return Navigation.PopToRootAsync(true);
 		}
 
-		public void SetInficatorState(bool running, string message)
+		public void SetIndicatorState(bool running, string message)
 		{
 			IndicatorText.Text = message;
 			ActivityIndicator.IsVisible = running;

@@ -31,7 +31,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.Style
         public static double NeoBeatFirmwareButtonArrowIconSize => 16;
         public static double NeoBeatFirmwareButtonNeoBeatIconSize => 24;
         public static double NeoBeatFirmwareButtonSpacing => 8;
-        public static double NeoBeatFirmwareButtonTextSizeSize => 14;
+        public static double NeoBeatFirmwareButtonTextSize => 14;
         public static double NeoBeatImageSize => 40;
         public static double NeoBeatLabelFontSize => 14;
         public static double NeoBeatSectionTitleFontSize => 18;
@@ -41,7 +41,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.Style
         public static double SeparatorHeight => 1;
 
         public static Thickness EditIconMargin => new Thickness(8, 0, 0, 0);
-        public static Thickness FacoryTestModeSwitchMargin => new Thickness(0, 0, 16, 0);
+        public static Thickness FactoryTestModeSwitchMargin => new Thickness(0, 0, 16, 0);
         public static Thickness FactoryTestModeContainerMargin => new Thickness(0, 8);
         public static Thickness FactoryTestModeWaitingLabelMargin => new Thickness(0, 0, 16, 0);
         public static Thickness FirmwareUpgradeTitleMarginLabel => new Thickness(8, 4);
