@@ -50,7 +50,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
         /// </summary>
         public CommandActionRow(Zalrevel.NeoBeat.Commands.Command<T> command, Z value, ChargingNeoBeat chargingNeoBeat, string rowText,
             bool sendValue, IndicatorStateCallback taskStateCallback, Version firmwareVersion,
-            bool isLongRunningTask = false, int timeOut = 5000, SimpleDisplayMessage displayMessage = null,
+            bool isLongRunningTask = false, int timeOut = BLECommand.DefaultTimeoutMs, SimpleDisplayMessage displayMessage = null,
             IActionCallback actionCallback = null,  string progressMessage = "", 
             bool isInTestMode = false) : base(firmwareVersion)
         {

@@ -130,11 +130,11 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 Localization.No
             );
             
-            // A 5000 value is passed here, the same as for shutdown. The two delete rows pass
-            // 300000 instead, which fits their longer deletion work.
+            // The default command timeout is passed here, the same as for shutdown. The two
+            // delete rows pass 300000 instead, which fits their longer deletion work.
             var resetConfigRow = new CommandActionRow<bool, string>
                 (ConfigCommands.SetDefaultConfigurationValues, null ,_chargingNeoBeat,
-                Localization.RestoreDefaultPrompt, false, null, version, false, 5000, resetConfigDisplayWarning, this);
+                Localization.RestoreDefaultPrompt, false, null, version, false, BLECommand.DefaultTimeoutMs, resetConfigDisplayWarning, this);
             
             
             var deleteInternalBondsPopup = new SimpleDisplayMessage
@@ -211,7 +211,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 Localization.DeletBluetoothBondsPrompt, false, this, version, true, 300000, confirmDeleteBluetoothBondsPopup, null, Localization.Deleting, false);
 
             var shutdownRow = new CommandActionRow<bool, string>
-                (TestCommands.Shutdown, null, _chargingNeoBeat, Localization.ShutdownPrompt, false, null,  version, false, 5000, shutdownWarnPopup, this);
+                (TestCommands.Shutdown, null, _chargingNeoBeat, Localization.ShutdownPrompt, false, null,  version, false, BLECommand.DefaultTimeoutMs, shutdownWarnPopup, this);
 
     
             ServiceConfigContainerTopSection.Children.Add(postTestRow);
@@ -232,7 +232,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 );
                 var defaultRestoreRow = new CommandActionRow<bool, string>
                     (ConfigCommands.SetDefaultConfigurationValues, null, _chargingNeoBeat,
-                    Localization.RestoreDefaultPrompt, false, null, version, false, 5000, confirmDefaultRestorePopup, this);
+                    Localization.RestoreDefaultPrompt, false, null, version, false, BLECommand.DefaultTimeoutMs, confirmDefaultRestorePopup, this);
                 
                 ServiceConfigContainerTopSection.Children.Add(defaultRestoreRow);
             }

@@ -383,7 +383,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig {
 			// Hidden by default and nested in AdvancedConfigSection, which is also hidden, so both
 			// must be made visible before it can be seen. ClassId is a string id for this control.
 			FactoryTestModeButton = new TouchableStackLayout {
-				ClassId = "FactoryTestModeButtonId",
+				ClassId = ViewComponentClassId.FactoryTestModeButtonId,
 				Spacing = 0d,
 				IsVisible = false,
 				VerticalOptions = LayoutOptions.StartAndExpand,

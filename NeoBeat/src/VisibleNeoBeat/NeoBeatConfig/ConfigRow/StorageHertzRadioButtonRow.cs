@@ -206,15 +206,15 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
 
 
         /// <summary>
-        /// Reads the current rate within a 5000 timeout and checks the matching button. On failure
-        /// it only logs and leaves the buttons unset.
+        /// Reads the current rate within the default command timeout and checks the matching button.
+        /// On failure it only logs and leaves the buttons unset.
         /// </summary>
         public async Task ReadInitialValue()
         {
             try
             {
                 _originallySetTo250Hertz = await BLECommand.SendCommandAsync<bool>
-                    (_readCommand, _chargingNeoBeat, FirmwareVersion,5000);
+                    (_readCommand, _chargingNeoBeat, FirmwareVersion, BLECommand.DefaultTimeoutMs);
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     // Setting IsChecked can raise SelectedItemChanged. The baseline is already
