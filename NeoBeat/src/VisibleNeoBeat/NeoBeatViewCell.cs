@@ -115,7 +115,7 @@ namespace NeoBeat.VisibleNeoBeat
                 FontSize = AliasLabel.FontSize,
             };
 
-            var stepDevicesInfoStackLayout = new StackLayout() {
+            var deviceInfoStackLayout = new StackLayout() {
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 Margin = new Thickness(16, 0, 16, 0),
@@ -162,8 +162,7 @@ namespace NeoBeat.VisibleNeoBeat
                 Children = { EpisodeStatus, EpisodeStatusInterceptor }
             };
 
-            var configIconSize = episodeStatusIconSize;
-            ConfigStatus = new ConfigStatus(configIconSize, App.IsPhone) {
+            ConfigStatus = new ConfigStatus(episodeStatusIconSize, App.IsPhone) {
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
             };
@@ -177,7 +176,7 @@ namespace NeoBeat.VisibleNeoBeat
             };
 
             grid.Children.Add(neoBeatIconRelativeLayout, 0, 0);
-            grid.Children.Add(stepDevicesInfoStackLayout, 1, 0);
+            grid.Children.Add(deviceInfoStackLayout, 1, 0);
             grid.Children.Add(episodeStatusFrame, 2, 0);
             grid.Children.Add(ConfigStatus, 3, 0);
 

@@ -39,7 +39,7 @@ namespace NeoBeat.VisibleNeoBeat
         public event EventHandler<DiscoveredNeobeatViewModel> NeoBeatInDfuModeFound;
         public event EventHandler ConnectTimeout = delegate { };
         public event EventHandler<string> Disconnected = delegate { };
-        private object objectlock = new object();
+        private object _visibleNeoBeatsLock = new object();
 
         public VisibleNeoBeatViewModel()
         {
@@ -61,7 +61,7 @@ namespace NeoBeat.VisibleNeoBeat
             // land in the middle of it.
             Device.BeginInvokeOnMainThread(() =>
             {
-                lock (objectlock)
+                lock (_visibleNeoBeatsLock)
                 {
                     VisibleNeoBeats.ForEach(obj => { obj.IsConnecting = _isConnecting; });
                 }
@@ -350,9 +350,9 @@ namespace NeoBeat.VisibleNeoBeat
             // has connected to before.
             if (App.Settings.HasNeoBeatBeenBonded(serialNumber))
             {
-                long long1 = App.Settings.BondedNeoBeats[serialNumber];
-                DateTime d1 = new DateTime(long1);
-                TimeSpan span = DateTime.Now.Subtract(d1);
+                long bondedTicks = App.Settings.BondedNeoBeats[serialNumber];
+                DateTime bondedTime = new DateTime(bondedTicks);
+                TimeSpan span = DateTime.Now.Subtract(bondedTime);
                 // Duration makes the gap positive, so a stored time in the future, for example
                 // after the phone clock changed, still triggers an update once it is 24 hours
                 // away. Example: bonded 09:00 yesterday, now 09:00 today gives 86400 seconds, so
@@ -502,8 +502,7 @@ namespace NeoBeat.VisibleNeoBeat
                         App.CurrentNeoBeat.Disconnected += _currentChargingNeoBeat_Disconnected;
                         if (task.Status == TaskStatus.RanToCompletion)
                         {
-                            long tickTime = DateTime.Now.Ticks;
-                            App.Settings.MarkNeoBeatAsHasBonded(discoveredNeobeatViewModel.SerialNumber, tickTime);
+                            App.Settings.MarkNeoBeatAsHasBonded(discoveredNeobeatViewModel.SerialNumber, DateTime.Now.Ticks);
                             var visibleNeoBeat = VisibleNeoBeats.FirstOrDefault(n => n.SerialNumber == discoveredNeobeatViewModel.SerialNumber);
                             if (visibleNeoBeat != null)
                             {

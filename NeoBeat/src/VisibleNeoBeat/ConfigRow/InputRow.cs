@@ -213,8 +213,8 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
 				}
 				// The listener is keyed by the read command id, both when a change is registered
 				// and when it is reset.
-				var data = Tuple.Create<int, CommandRow>(_readCommand.CommandId, this);
-				_changeListener.FutureActionValueChanged(data);
+				var futureAction = Tuple.Create<int, CommandRow>(_readCommand.CommandId, this);
+				_changeListener.FutureActionValueChanged(futureAction);
 			}
 			else
 			{

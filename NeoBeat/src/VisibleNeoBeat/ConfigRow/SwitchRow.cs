@@ -88,19 +88,19 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
             AbsoluteLayout.SetLayoutBounds(_toggleSwitch, new Rectangle(0, 0, 1, 1));
             AbsoluteLayout.SetLayoutFlags(_toggleSwitch, AbsoluteLayoutFlags.All);
 
-            var placeholderView = new StackLayout
+            var touchOverlay = new StackLayout
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Children = { _toggleSwitch }
             };
 
-            AbsoluteLayout.SetLayoutBounds(placeholderView, new Rectangle(0, 0, 1, 1));
-            AbsoluteLayout.SetLayoutFlags(placeholderView, AbsoluteLayoutFlags.All);
+            AbsoluteLayout.SetLayoutBounds(touchOverlay, new Rectangle(0, 0, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(touchOverlay, AbsoluteLayoutFlags.All);
 
             // The overlay is added after the switch with the same full bounds, so it sits on top
             // and takes taps and swipes. The switch is only flipped in code.
-            placeholderView.GestureRecognizers.Add(new TapGestureRecognizer
+            touchOverlay.GestureRecognizers.Add(new TapGestureRecognizer
             {
                 Command = new Xamarin.Forms.Command(() =>
                 {
@@ -108,14 +108,14 @@ namespace NeoBeat.VisibleNeoBeat.ConfigRow
                 }),
             });
 
-            new SwipeListener(placeholderView, this, App.DisplayScreenWidth);
+            new SwipeListener(touchOverlay, this, App.DisplayScreenWidth);
 
             var switchView = new AbsoluteLayout
             {
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 WidthRequest = CommandRowHeight * 2,
-                Children = { _toggleSwitch, placeholderView }
+                Children = { _toggleSwitch, touchOverlay }
             };
 
             _contentContainer = new StackLayout

@@ -10,7 +10,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig {
             // Null or non-numeric text returns null here, before Trim can throw on null. The
             // invariant format treats ',' as a group separator, so "1,5" passes this check and
             // becomes "1.5" below.
-            if (!double.TryParse(Convert.ToString(textValue),
+            if (!double.TryParse(textValue,
                 NumberStyles.Any,
                 NumberFormatInfo.InvariantInfo,
                 out _)) {
@@ -37,7 +37,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig {
                 textValue = textValue.Remove(textValue.Length - 1);
             }
 
-            if (IsShort(commandId)) {
+            if (IsUshort(commandId)) {
                 // Truncates rather than rounds: "12.9" becomes 12. Negative or too-large values
                 // make Parse throw OverflowException, for example "-1" here or "300" for a byte.
                 textValue = RemoveDecimals(textValue);
@@ -95,7 +95,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig {
                 || commandId == ConfigCommands.SetMaxLEDIntensityLevel.CommandId;
         }
 
-        private static bool IsShort(int commandId) {
+        private static bool IsUshort(int commandId) {
             return commandId == ConfigCommands.SetMinimumKeepEpisodeFileTime.CommandId
                 || commandId == ConfigCommands.SetInactivityTimeBeforeEndOfEpisodeFirstPatient.CommandId
                 || commandId == ConfigCommands.SetInactivityTimeBeforeEndOfEpisodeAnyPatient.CommandId

@@ -115,7 +115,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 (ConfigCommands.GetMaxLEDIntensityLevel, ConfigCommands.SetMaxLEDIntensityLevel, _chargingNeoBeat,
                 Localization.MaxLedIntensitivityPrompt, this, version);
 
-            var motionActivateThreshold = new InputRow<short>
+            var motionActivateThresholdRow = new InputRow<short>
                 (ConfigCommands.GetMotionActivateTreshold, ConfigCommands.SetMotionActivateTreshold, _chargingNeoBeat,
                 Localization.MotionActivatePrompt, this, version);
             
@@ -168,7 +168,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             AdvancedConfigContainer.Children.Add(lowBatteryVoltageThresholdRow);
             AdvancedConfigContainer.Children.Add(criticalBatteryVoltageThresholdRow);
             AdvancedConfigContainer.Children.Add(maxLedIntensityLevelRow);
-            AdvancedConfigContainer.Children.Add(motionActivateThreshold);
+            AdvancedConfigContainer.Children.Add(motionActivateThresholdRow);
             AdvancedConfigContainer.Children.Add(resetConfigRow);
             AdvancedConfigContainer.Children.Add(deleteInternalBondsRow);
 
@@ -261,7 +261,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 // The lifetime statistics are read directly, not through a row. The result is used
                 // without a null check, so a failed read surfaces as an exception inside the
                 // main-thread callback.
-                var result =
+                var lifeTimeData =
                     await BLECommand.SendCommandAsync<LifeTimeData>(DataTransferCommands.GetDeviceLifetimeData, _chargingNeoBeat);
 
                 // Rows can only be added to the layout on the UI thread. The background task waits
@@ -273,31 +273,31 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                     // in the expandable section.
                     LifeTimeDataSection.Children.Add
                     (
-                        new ReadOnlyRow(GetFormattedDuration(result.AccumulatedClinicalRunTime),
+                        new ReadOnlyRow(GetFormattedDuration(lifeTimeData.AccumulatedClinicalRunTime),
                             Localization.AccumulatedClinicalRunTimePrompt, version)
                     );
                     
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(GetFormattedDuration(result.AccumulatedTimeOnPatient),
+                        new ReadOnlyRow(GetFormattedDuration(lifeTimeData.AccumulatedTimeOnPatient),
                             Localization.AccumulatedTimeOnPatientPrompt, version)
                     );
 
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(result.NumberOfInacivityTimeouts.ToString(),
+                        new ReadOnlyRow(lifeTimeData.NumberOfInacivityTimeouts.ToString(),
                             Localization.NumberOfInactivityYimeoutsPrompt, version)
                     );
 
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(result.NumberOfExitsDueToChargeMode.ToString(),
+                        new ReadOnlyRow(lifeTimeData.NumberOfExitsDueToChargeMode.ToString(),
                             Localization.NumberOfExitsToChargeModePrompt, version)
                     );
 
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(result.NumberOfExitsDueToLowBatter.ToString(),
+                        new ReadOnlyRow(lifeTimeData.NumberOfExitsDueToLowBatter.ToString(),
                             Localization.NumberOfExitsDueToLowBatteryPrompt, version)
                     );
 
@@ -337,7 +337,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 await Task.Delay(25);
 
                 // No delay follows the last read before the clock is set.
-                await motionActivateThreshold.SendCommand();
+                await motionActivateThresholdRow.SendCommand();
                 // Sets the device clock to the phone's local time, not UTC. This always runs last,
                 // after all the reads. It uses the view model's device reference instead of
                 // _chargingNeoBeat.

@@ -163,8 +163,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 		#region Edit Alias
 		private void EditClicked(object sender, EventArgs e)
 		{
-			var nbId = _viewModel.NeoBeatNumber;
-			var alias = App.Settings.GetAlias(nbId);
+			var alias = App.Settings.GetAlias(_viewModel.NeoBeatNumber);
 			alias = !string.IsNullOrEmpty(alias) ? alias : "";
 			var popup = new InputBoxDefinition(AppResources.Localization.EditAlias, null, AppResources.Localization.Save, AppResources.Localization.Cancel, false, false, placeholder: alias);
 			popup.PopupClosed += async (s, eventArgs) =>
@@ -177,10 +176,9 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 						// the device object and in the database.
 						if (trimmedName.Equals(""))
 						{
-							string neoBeatName = AppResources.Localization.AddAlias;
 							_viewModel.NeoBeatName = new FormattedString
 							{
-								Spans = {new Span {Text = neoBeatName, FontAttributes = FontAttributes.Italic}}
+								Spans = {new Span {Text = AppResources.Localization.AddAlias, FontAttributes = FontAttributes.Italic}}
 							};
 						}
 						else

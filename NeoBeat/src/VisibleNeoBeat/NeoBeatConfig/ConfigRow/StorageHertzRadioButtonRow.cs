@@ -193,8 +193,8 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
                 };
                 // Keyed by the read command's id, so a later change or reset for the same row
                 // replaces the earlier entry.
-                var tuple = Tuple.Create(_readCommand.CommandId, (CommandRow) this);
-                _changeListener.FutureActionValueChanged(tuple);
+                var futureAction = Tuple.Create(_readCommand.CommandId, (CommandRow) this);
+                _changeListener.FutureActionValueChanged(futureAction);
                 // The tinted background marks a pending change. White marks none.
                 Device.BeginInvokeOnMainThread(() => { BackgroundColor = StyleGuideBase.NeoBeatBlueOpacity10; });
                 return;
