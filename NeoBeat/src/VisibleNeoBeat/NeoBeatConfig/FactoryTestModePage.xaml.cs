@@ -60,43 +60,43 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             var version = new Version(_viewModel.Firmware);
             // Rows are shown in the order they are added. Each row shares this page as its
             // indicator callback and receives the parsed firmware version.
-            CommandRowContainer.Children.Add(new CommandActionRow<PostErrorList, string>(TestCommands.PerformPost, null, chargingNeoBeat, Localization.PowerOnTestPrompt, false, this, version, false, 5000, null, null, "", true));
+            CommandRowContainer.Children.Add(new CommandActionRow<PostErrorList, string>(TestCommands.PerformPost, null, chargingNeoBeat, Localization.PowerOnTestPrompt, false, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", true));
             CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.DeleteAllDataEpisodes, null, chargingNeoBeat, Localization.DeleteAllDataPrompt, false, this, version, true, 300000, new SimpleDisplayMessage(Localization.AppName, Localization.ConfirmAllEpisodeDeletion, Localization.Yes, Localization.No), null, Localization.Deleting, false));
             CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.DeleteErrorLog, null, chargingNeoBeat, Localization.DeleteErrorLogPrompt, false, this, version, true, 300000, new SimpleDisplayMessage(Localization.AppName, Localization.ConfirmErrorLogDeletion, Localization.Yes, Localization.No), null, Localization.Deleting, false));
             CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.DeleteBluetoothBonds, null, chargingNeoBeat, Localization.DeletBluetoothBondsPrompt, false, this, version, true, 300000, new SimpleDisplayMessage(Localization.AppName, Localization.ConfirmBluetoothBondsDeletion, Localization.Yes, Localization.No), null, Localization.Deleting, false));
             CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.PerformAccelerometerSelfTest, null, chargingNeoBeat, Localization.AcclerometerTestPrompt, false, this, version, false, 10000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<ECGMeasurement, string>(TestCommands.MeasureECGFor3Seconds, null, chargingNeoBeat, Localization.ECGMaxMin, false, this, version, true, 5000, null, null, Localization.Measuring, false));
-            CommandRowContainer.Children.Add(new CommandActionRow<HeartRateParametrized, string>(TestCommands.GetCurrentParametrizedData, null, chargingNeoBeat, Localization.CurrentDataPrompt, false, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<BatteryVoltageAndExtPowerStatus, string>(TestCommands.GetBatteryVoltageAndPowerIndicator, null, chargingNeoBeat, Localization.BatteryVoltageExtPowerPrompt, false, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<uint, string>(TestCommands.GetLightSensorOutput, null, chargingNeoBeat, Localization.LightSensorOutputPrompt, false, this, version, false, 5000, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<ECGMeasurement, string>(TestCommands.MeasureECGFor3Seconds, null, chargingNeoBeat, Localization.ECGMaxMin, false, this, version, true, BLECommand.DefaultTimeoutMs, null, null, Localization.Measuring, false));
+            CommandRowContainer.Children.Add(new CommandActionRow<HeartRateParametrized, string>(TestCommands.GetCurrentParametrizedData, null, chargingNeoBeat, Localization.CurrentDataPrompt, false, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<BatteryVoltageAndExtPowerStatus, string>(TestCommands.GetBatteryVoltageAndPowerIndicator, null, chargingNeoBeat, Localization.BatteryVoltageExtPowerPrompt, false, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<uint, string>(TestCommands.GetLightSensorOutput, null, chargingNeoBeat, Localization.LightSensorOutputPrompt, false, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
 
             // One command covers all six LED matrix patterns. Only the byte argument, 0 to 5,
             // changes between these rows.
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 0, chargingNeoBeat, Localization.LedMatrixOffPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 1, chargingNeoBeat, Localization.LedMatrixOnPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 2, chargingNeoBeat, Localization.LedMatrixSnowstormPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 3, chargingNeoBeat, Localization.LedMatrixQuestionmarkPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 4, chargingNeoBeat, Localization.LedMatrixNumbersPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 5, chargingNeoBeat, Localization.LedMatrixNumbersQuestionablePrompt, true, this, version, false, 5000, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 0, chargingNeoBeat, Localization.LedMatrixOffPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 1, chargingNeoBeat, Localization.LedMatrixOnPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 2, chargingNeoBeat, Localization.LedMatrixSnowstormPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 3, chargingNeoBeat, Localization.LedMatrixQuestionmarkPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 4, chargingNeoBeat, Localization.LedMatrixNumbersPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetLEDMatrixGui, 5, chargingNeoBeat, Localization.LedMatrixNumbersQuestionablePrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
 
             // The status and warning LED rows follow the same scheme, with bytes 0 to 5 selecting
             // each state.
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 0, chargingNeoBeat, Localization.LedWarningStatusOffPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 1, chargingNeoBeat, Localization.LedWarningStatusOnPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 2, chargingNeoBeat, Localization.LedWarningStatusErrorPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 3, chargingNeoBeat, Localization.LedWarningStatusBluetoothPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 4, chargingNeoBeat, Localization.LedWarningStatusBatteryRedPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 5, chargingNeoBeat, Localization.LedWarningStatusBatteryGreenPrompt, true, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.TestMotionActivation, null, chargingNeoBeat, Localization.MotionActivationPrompt, false, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.TestPatientContact, null, chargingNeoBeat, Localization.PatientContactPrompt, false, this, version, false, 5000, null, null, "", false));
-            CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.TestDarknessDetection, null, chargingNeoBeat, Localization.DarknessDetectionPrompt, false, this, version, false, 5000, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 0, chargingNeoBeat, Localization.LedWarningStatusOffPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 1, chargingNeoBeat, Localization.LedWarningStatusOnPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 2, chargingNeoBeat, Localization.LedWarningStatusErrorPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 3, chargingNeoBeat, Localization.LedWarningStatusBluetoothPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 4, chargingNeoBeat, Localization.LedWarningStatusBatteryRedPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<byte, byte>(TestCommands.SetStatusAndWarningLED, 5, chargingNeoBeat, Localization.LedWarningStatusBatteryGreenPrompt, true, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.TestMotionActivation, null, chargingNeoBeat, Localization.MotionActivationPrompt, false, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.TestPatientContact, null, chargingNeoBeat, Localization.PatientContactPrompt, false, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
+            CommandRowContainer.Children.Add(new CommandActionRow<bool, string>(TestCommands.TestDarknessDetection, null, chargingNeoBeat, Localization.DarknessDetectionPrompt, false, this, version, false, BLECommand.DefaultTimeoutMs, null, null, "", false));
         }
 
         /// <summary>
         /// Called by the command rows to show or hide the full-page waiting overlay. The message
         /// replaces the label text even when the overlay is being hidden.
         /// </summary>
-        public void SetInficatorState(bool running, string message)
+        public void SetIndicatorState(bool running, string message)
         {
             IndicatorText.Text = message;
             ActivityIndicator.IsVisible = running;

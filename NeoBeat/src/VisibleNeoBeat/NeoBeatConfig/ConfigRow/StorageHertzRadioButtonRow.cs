@@ -193,8 +193,8 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
                 };
                 // Keyed by the read command's id, so a later change or reset for the same row
                 // replaces the earlier entry.
-                var tuple = Tuple.Create(_readCommand.CommandId, (CommandRow) this);
-                _changeListener.FutureActionValueChanged(tuple);
+                var futureAction = Tuple.Create(_readCommand.CommandId, (CommandRow) this);
+                _changeListener.FutureActionValueChanged(futureAction);
                 // The tinted background marks a pending change. White marks none.
                 Device.BeginInvokeOnMainThread(() => { BackgroundColor = StyleGuideBase.NeoBeatBlueOpacity10; });
                 return;
@@ -206,15 +206,15 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig.ConfigRow
 
 
         /// <summary>
-        /// Reads the current rate within a 5000 timeout and checks the matching button. On failure
-        /// it only logs and leaves the buttons unset.
+        /// Reads the current rate within the default command timeout and checks the matching button.
+        /// On failure it only logs and leaves the buttons unset.
         /// </summary>
         public async Task ReadInitialValue()
         {
             try
             {
                 _originallySetTo250Hertz = await BLECommand.SendCommandAsync<bool>
-                    (_readCommand, _chargingNeoBeat, FirmwareVersion,5000);
+                    (_readCommand, _chargingNeoBeat, FirmwareVersion, BLECommand.DefaultTimeoutMs);
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     // Setting IsChecked can raise SelectedItemChanged. The baseline is already

@@ -16,7 +16,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
 {
     public partial class NeoBeatConfigPage : ContentPage, IValueChangeListener, IActionCallback, IndicatorStateCallback
     {
-        #region test-mode
+        #region Configuration rows
 
         /// <summary>
         /// Builds every settings, advanced and service row and places it in its container. Then, on
@@ -115,7 +115,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 (ConfigCommands.GetMaxLEDIntensityLevel, ConfigCommands.SetMaxLEDIntensityLevel, _chargingNeoBeat,
                 Localization.MaxLedIntensitivityPrompt, this, version);
 
-            var motionActivateThreshold = new InputRow<short>
+            var motionActivateThresholdRow = new InputRow<short>
                 (ConfigCommands.GetMotionActivateTreshold, ConfigCommands.SetMotionActivateTreshold, _chargingNeoBeat,
                 Localization.MotionActivatePrompt, this, version);
             
@@ -130,11 +130,11 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 Localization.No
             );
             
-            // A 5000 value is passed here, the same as for shutdown. The two delete rows pass
-            // 300000 instead, which fits their longer deletion work.
+            // The default command timeout is passed here, the same as for shutdown. The two
+            // delete rows pass 300000 instead, which fits their longer deletion work.
             var resetConfigRow = new CommandActionRow<bool, string>
                 (ConfigCommands.SetDefaultConfigurationValues, null ,_chargingNeoBeat,
-                Localization.RestoreDefaultPrompt, false, null, version, false, 5000, resetConfigDisplayWarning, this);
+                Localization.RestoreDefaultPrompt, false, null, version, false, BLECommand.DefaultTimeoutMs, resetConfigDisplayWarning, this);
             
             
             var deleteInternalBondsPopup = new SimpleDisplayMessage
@@ -168,7 +168,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
             AdvancedConfigContainer.Children.Add(lowBatteryVoltageThresholdRow);
             AdvancedConfigContainer.Children.Add(criticalBatteryVoltageThresholdRow);
             AdvancedConfigContainer.Children.Add(maxLedIntensityLevelRow);
-            AdvancedConfigContainer.Children.Add(motionActivateThreshold);
+            AdvancedConfigContainer.Children.Add(motionActivateThresholdRow);
             AdvancedConfigContainer.Children.Add(resetConfigRow);
             AdvancedConfigContainer.Children.Add(deleteInternalBondsRow);
 
@@ -211,7 +211,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 Localization.DeletBluetoothBondsPrompt, false, this, version, true, 300000, confirmDeleteBluetoothBondsPopup, null, Localization.Deleting, false);
 
             var shutdownRow = new CommandActionRow<bool, string>
-                (TestCommands.Shutdown, null, _chargingNeoBeat, Localization.ShutdownPrompt, false, null,  version, false, 5000, shutdownWarnPopup, this);
+                (TestCommands.Shutdown, null, _chargingNeoBeat, Localization.ShutdownPrompt, false, null,  version, false, BLECommand.DefaultTimeoutMs, shutdownWarnPopup, this);
 
     
             ServiceConfigContainerTopSection.Children.Add(postTestRow);
@@ -232,7 +232,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 );
                 var defaultRestoreRow = new CommandActionRow<bool, string>
                     (ConfigCommands.SetDefaultConfigurationValues, null, _chargingNeoBeat,
-                    Localization.RestoreDefaultPrompt, false, null, version, false, 5000, confirmDefaultRestorePopup, this);
+                    Localization.RestoreDefaultPrompt, false, null, version, false, BLECommand.DefaultTimeoutMs, confirmDefaultRestorePopup, this);
                 
                 ServiceConfigContainerTopSection.Children.Add(defaultRestoreRow);
             }
@@ -261,7 +261,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 // The lifetime statistics are read directly, not through a row. The result is used
                 // without a null check, so a failed read surfaces as an exception inside the
                 // main-thread callback.
-                var result =
+                var lifeTimeData =
                     await BLECommand.SendCommandAsync<LifeTimeData>(DataTransferCommands.GetDeviceLifetimeData, _chargingNeoBeat);
 
                 // Rows can only be added to the layout on the UI thread. The background task waits
@@ -273,31 +273,31 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                     // in the expandable section.
                     LifeTimeDataSection.Children.Add
                     (
-                        new ReadOnlyRow(GetFormattedDuration(result.AccumulatedClinicalRunTime),
+                        new ReadOnlyRow(GetFormattedDuration(lifeTimeData.AccumulatedClinicalRunTime),
                             Localization.AccumulatedClinicalRunTimePrompt, version)
                     );
                     
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(GetFormattedDuration(result.AccumulatedTimeOnPatient),
+                        new ReadOnlyRow(GetFormattedDuration(lifeTimeData.AccumulatedTimeOnPatient),
                             Localization.AccumulatedTimeOnPatientPrompt, version)
                     );
 
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(result.NumberOfInacivityTimeouts.ToString(),
+                        new ReadOnlyRow(lifeTimeData.NumberOfInacivityTimeouts.ToString(),
                             Localization.NumberOfInactivityYimeoutsPrompt, version)
                     );
 
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(result.NumberOfExitsDueToChargeMode.ToString(),
+                        new ReadOnlyRow(lifeTimeData.NumberOfExitsDueToChargeMode.ToString(),
                             Localization.NumberOfExitsToChargeModePrompt, version)
                     );
 
                     LifeTimeDataExpandSection.Children.Add
                     (
-                        new ReadOnlyRow(result.NumberOfExitsDueToLowBatter.ToString(),
+                        new ReadOnlyRow(lifeTimeData.NumberOfExitsDueToLowBatter.ToString(),
                             Localization.NumberOfExitsDueToLowBatteryPrompt, version)
                     );
 
@@ -337,7 +337,7 @@ namespace NeoBeat.VisibleNeoBeat.NeoBeatConfig
                 await Task.Delay(25);
 
                 // No delay follows the last read before the clock is set.
-                await motionActivateThreshold.SendCommand();
+                await motionActivateThresholdRow.SendCommand();
                 // Sets the device clock to the phone's local time, not UTC. This always runs last,
                 // after all the reads. It uses the view model's device reference instead of
                 // _chargingNeoBeat.
