@@ -13,7 +13,7 @@ namespace NeoBeat.Settings.User
         private ISettings AppSettings => CrossSettings.Current;
         private readonly bool _isTest = new NeoBeatSettings().IsInDebugMode;
 
-        // The first commit names no tenant, client or server: these defaults are placeholders.
+        // No tenant, client or server is named here: these defaults are placeholders.
         public string Authority => Get("B2CAuthority", "https://neobeat.b2clogin.com/tfp/neobeat.onmicrosoft.com/B2C_1_SignUpSignIn", "https://neobeattest.b2clogin.com/tfp/neobeattest.onmicrosoft.com/B2C_1_SignUpSignIn");
 
         public string ClientId => Get("B2CClientId", "00000000-0000-0000-0000-000000000000", "00000000-0000-0000-0000-000000000000");
