@@ -244,7 +244,7 @@ namespace NeoBeat.Tests
 			var backedUp = new List<DbEpisode> { Episode(0, Jan1), Episode(1, Jan2) };
 			var json = Path.Combine(s.Root, "episodes.json");
 			File.WriteAllText(json, JsonConvert.SerializeObject(backedUp));
-			var backup = AESFileCryptographyHelper.EnryptFile(json, "secret", Path.Combine(s.Root, "NEOB_BACKUP_2025-01-03_120000.json"));
+			var backup = AESFileCryptographyHelper.EncryptFile(json, "secret", Path.Combine(s.Root, "NEOB_BACKUP_2025-01-03_120000.json"));
 			// One in about 256 wrong passwords passes AES's padding check and gives garbage instead: take one that does not.
 			var wrong = Enumerable.Range(0, 20).Select(i => "wrong" + i).First(p => !Decrypts(backup, p));
 			var kept = Store(0, Jan1, "KEPT");
@@ -324,8 +324,8 @@ namespace NeoBeat.Tests
 				var plain = Path.Combine(root, "db.json");
 				var bytes = Encoding.UTF8.GetBytes(new string('e', 40) + "ÆØÅ" + string.Join(",", Enumerable.Range(0, 3000)));
 				File.WriteAllBytes(plain, bytes);
-				var first = AESFileCryptographyHelper.EnryptFile(plain, "pass word", Path.Combine(root, "first"));
-				var second = AESFileCryptographyHelper.EnryptFile(plain, "pass word", Path.Combine(root, "again"));
+				var first = AESFileCryptographyHelper.EncryptFile(plain, "pass word", Path.Combine(root, "first"));
+				var second = AESFileCryptographyHelper.EncryptFile(plain, "pass word", Path.Combine(root, "again"));
 				Assert.Equal(Path.Combine(root, "again.aes"), second);
 				// A new random salt each time: the same file and password never give the same bytes.
 				Assert.NotEqual(File.ReadAllBytes(first).Take(32), File.ReadAllBytes(second).Take(32));

@@ -201,7 +201,7 @@ namespace NeoBeat.Settings
                 passwordInputBox.Show();
                 // The spinner is switched on only after the password popup is shown. Every exit
                 // must switch it off again: cancel does this in the else branch, and the helper
-                // does it through OnPasswordCorrect, OnPasswordIncorred or OnError.
+                // does it through OnPasswordCorrect, OnPasswordIncorrect or OnError.
                 IsRestoring(true);
             }
             catch
@@ -231,7 +231,7 @@ namespace NeoBeat.Settings
         /// This is the helper's callback when decryption fails. It clears the spinner and shows the
         /// failure message.
         /// </summary>
-        public void OnPasswordIncorred()
+        public void OnPasswordIncorrect()
         {
             IsRestoring(false);
 

@@ -35,7 +35,7 @@ namespace NeoBeat.Util
         /// The output path always gets the .aes extension appended; the returned string is the full
         /// path written.
         /// </summary>
-        public static string EnryptFile(string sourceFile, string password, string destination = "AES_encrypted_file")
+        public static string EncryptFile(string sourceFile, string password, string destination = "AES_encrypted_file")
         {
            
             byte[] salt = GenerateRandomSalt();

@@ -57,7 +57,7 @@ namespace NeoBeat.Models.Db
                 // the extension.
                 string newPath = path.Replace(currntName, filePath);
 
-                string bPath = AESFileCryptographyHelper.EnryptFile(
+                string bPath = AESFileCryptographyHelper.EncryptFile(
                     file.Path,
                     password,
                     newPath
@@ -173,7 +173,7 @@ namespace NeoBeat.Models.Db
             }
             catch (System.Security.Cryptography.CryptographicException errr)
             {
-                callback.OnPasswordIncorred();
+                callback.OnPasswordIncorrect();
                 Log.Error("db_backup.restore.decrypted_file_path_error", errr, "EK432");
             }
             catch (Exception ex)

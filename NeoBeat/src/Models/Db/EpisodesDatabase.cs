@@ -25,10 +25,10 @@ namespace NeoBeat.Models.Db
         public EpisodesDatabase(string dbPath)
         {
             _dbPath = dbPath;
-            Initalize(_dbPath);
+            Initialize(_dbPath);
         }
 
-        private async Task Initalize(string dbPath)
+        private async Task Initialize(string dbPath)
         {
             _database = new SQLiteAsyncConnection(dbPath);
 
@@ -176,7 +176,7 @@ namespace NeoBeat.Models.Db
         internal async Task Reload()
         {
             // Opens a new connection on the same path and re-creates the table if it is missing.
-            await Initalize(_dbPath);
+            await Initialize(_dbPath);
         }
 
         internal async Task CloseAsync()

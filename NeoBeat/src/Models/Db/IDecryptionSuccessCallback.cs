@@ -8,7 +8,7 @@ namespace NeoBeat.Models.Db
     {
         void OnPasswordCorrect();
 
-        void OnPasswordIncorred();
+        void OnPasswordIncorrect();
 
         void OnError(string title, string message = "");
 
