@@ -45,26 +45,26 @@ namespace NeoBeat.Models.Db
             try
             {
                 string path = file.Path;
-                string folderName = "NEOB_BACKUP";
+                string namePrefix = "NEOB_BACKUP";
                 string now = DateTime.Now.ToString("yyyy-MM-dd");
                 string nowTime = DateTime.Now.ToString("HHmmss");
-                string currntName = Path.GetFileNameWithoutExtension(path);
-                string filePath = folderName + "_" + now + "_" + nowTime;
+                string currentName = Path.GetFileNameWithoutExtension(path);
+                string backupName = namePrefix + "_" + now + "_" + nowTime;
 
                 // This swaps the temp file's stem for the backup name. For example,
                 // ".../backup_tmp/db_tmp.json" becomes
                 // ".../backup_tmp/NEOB_BACKUP_yyyy-MM-dd_HHmmss.json", which keeps the folder and
                 // the extension.
-                string newPath = path.Replace(currntName, filePath);
+                string newPath = path.Replace(currentName, backupName);
 
-                string bPath = AESFileCryptographyHelper.EncryptFile(
+                string encryptedFilePath = AESFileCryptographyHelper.EncryptFile(
                     file.Path,
                     password,
                     newPath
                 );
 
                 // A null path means encryption produced no file, so nothing is shared.
-                if (bPath != null)
+                if (encryptedFilePath != null)
                 {
                     // The busy flag is cleared before the share request is awaited, because that
                     // await can last as long as the share sheet stays open.
@@ -73,7 +73,7 @@ namespace NeoBeat.Models.Db
                     var shareFileRequest = new ShareFileRequest
                     {
                         Title = "Share database backup",
-                        File = new ShareFile(bPath)
+                        File = new ShareFile(encryptedFilePath)
                     };
 
                     if (Device.RuntimePlatform == Device.iOS && Device.Idiom == TargetIdiom.Tablet)
@@ -116,7 +116,7 @@ namespace NeoBeat.Models.Db
                 var folder = await PCLStorage.FileSystem.Current.LocalStorage.CreateFolderAsync("backup_tmp", CreationCollisionOption.ReplaceExisting);
                 // The file shares the database's name but receives decrypted JSON and is never
                 // opened as a database.
-                var tmpFile = await folder.CreateFileAsync("EpisodeSQLite.db3", CreationCollisionOption.ReplaceExisting);
+                var tmpFile = await folder.CreateFileAsync(EpisodeDatabaseProvider.DB_FILE_NAME, CreationCollisionOption.ReplaceExisting);
                 Log.Info("db_backup.restore.temp_file_created", new Dictionary<string, string> { { "temp_file_path", tmpFile.Path } });
 
                 string decryptedFilePath = AESFileCryptographyHelper.DecryptFile(
@@ -129,10 +129,10 @@ namespace NeoBeat.Models.Db
                 {
                     Log.Info("db_backup.restore.decrypted_file_path", new Dictionary<string, string> { { "decrypted_file_path", decryptedFilePath } });
 
-                    var array = File.ReadAllText(decryptedFilePath);
+                    var json = File.ReadAllText(decryptedFilePath);
                     // If the JSON text is "null" this returns null, and the Count check below then
                     // throws. The general catch handles that case.
-                    List<DbEpisode> importedEpisodes = JsonConvert.DeserializeObject<List<DbEpisode>>(array);
+                    List<DbEpisode> importedEpisodes = JsonConvert.DeserializeObject<List<DbEpisode>>(json);
 
                     // A backup with no episodes is treated as a failure, and nothing is imported.
                     if (importedEpisodes.Count == 0)
@@ -171,10 +171,10 @@ namespace NeoBeat.Models.Db
                     Log.Info("db_backup.restore.decrypted_file_path_is_empty");
                 }
             }
-            catch (System.Security.Cryptography.CryptographicException errr)
+            catch (System.Security.Cryptography.CryptographicException ex)
             {
                 callback.OnPasswordIncorrect();
-                Log.Error("db_backup.restore.decrypted_file_path_error", errr, "EK432");
+                Log.Error("db_backup.restore.decrypted_file_path_error", ex, "EK432");
             }
             catch (Exception ex)
             {
