@@ -149,9 +149,9 @@ namespace NeoBeat.Models.Db
             try
             {
                 const EventDataType postResultType = EventDataType.POST_RESULT;
-                var postRestultDataName = EventDataNames.GetName(postResultType);
+                var postResultDataName = EventDataNames.GetName(postResultType);
 
-                var value = eventData.First(ed => ed.Key == postRestultDataName).Value;
+                var value = eventData.First(ed => ed.Key == postResultDataName).Value;
 
                 // The value is parsed as hex, so "1F" gives 31. A missing or non-hex value gives
                 // -1.
@@ -206,9 +206,9 @@ namespace NeoBeat.Models.Db
 
                 // A missing entry yields null here, so TryParse fails and Inactivity becomes 0,
                 // not -1. Only an exception gives -1.
-                string ss = eventData.Find(ed => ed.Key == inactivityData).Value;
+                string inactivityValue = eventData.Find(ed => ed.Key == inactivityData).Value;
 
-                if (int.TryParse(ss, out temp))
+                if (int.TryParse(inactivityValue, out temp))
                 {
                     Inactivity = temp;
                 }

@@ -35,11 +35,11 @@ namespace NeoBeat.Models.Db
             // The table must exist before the count query below runs against it.
             _database.CreateTableAsync<DbEpisode>().Wait();
 
-            var c = await _database.Table<DbEpisode>().CountAsync();
+            var rowCount = await _database.Table<DbEpisode>().CountAsync();
 
             Zalrevel.BLE.Log.Info("db.initialized", new Dictionary<string, string>
             {
-                ["row_count"] = c.ToString(),
+                ["row_count"] = rowCount.ToString(),
             });
         }
 
@@ -126,32 +126,32 @@ namespace NeoBeat.Models.Db
 
         internal void GetRecentlyUploadedEpisodeAndPublish(string id)
         {
-            GetEpisodeById(id).ContinueWith(episde =>
+            GetEpisodeById(id).ContinueWith(episodeTask =>
             {
                 // The continuation may run off the UI thread, so subscribers must marshal any UI
                 // work themselves.
-                MessagingCenter.Send(_database, EpisodeRecentlyUploaded, episde.Result);
+                MessagingCenter.Send(_database, EpisodeRecentlyUploaded, episodeTask.Result);
             });
         }
 
-        internal void SubscribeToUploadedEpisode(Action<SQLiteAsyncConnection, DbEpisode> episode)
+        internal void SubscribeToUploadedEpisode(Action<SQLiteAsyncConnection, DbEpisode> episodeUploaded)
         {
-            MessagingCenter.Subscribe(_database, EpisodeRecentlyUploaded, episode);
+            MessagingCenter.Subscribe(_database, EpisodeRecentlyUploaded, episodeUploaded);
         }
 
         internal void ReadNumberOfNotUploadedEpisodesAndPublishResult()
         {
-            GetNotUploadedEpisodesAsync().ContinueWith(countTask =>
+            GetNotUploadedEpisodesAsync().ContinueWith(episodesTask =>
              {
                  // Carries the full pending list, not a count, despite the message id; subscribers
                  // are typed to List<DbEpisode>.
-                 MessagingCenter.Send(_database, NumberOfNotUploadedEpisodesMessageId, countTask.Result);
+                 MessagingCenter.Send(_database, NumberOfNotUploadedEpisodesMessageId, episodesTask.Result);
              });
         }
 
-        internal void SubscribeNumberOfNotUploadedEpisodes(Action<SQLiteAsyncConnection, List<DbEpisode>> epsode)
+        internal void SubscribeNumberOfNotUploadedEpisodes(Action<SQLiteAsyncConnection, List<DbEpisode>> episodesChanged)
         {
-            MessagingCenter.Subscribe(_database, NumberOfNotUploadedEpisodesMessageId, epsode);
+            MessagingCenter.Subscribe(_database, NumberOfNotUploadedEpisodesMessageId, episodesChanged);
             // Subscribing before publishing means this subscriber receives the current list at
             // once, and no later change is missed in between.
             ReadNumberOfNotUploadedEpisodesAndPublishResult();
