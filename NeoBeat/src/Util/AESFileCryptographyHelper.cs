@@ -61,23 +61,23 @@ namespace NeoBeat.Util
             // the ciphertext.
             fileStreamEncrypted.Write(salt, 0, salt.Length);
 
-            CryptoStream cs = new CryptoStream(fileStreamEncrypted,
+            CryptoStream cryptoStream = new CryptoStream(fileStreamEncrypted,
                AES.CreateEncryptor(),
                CryptoStreamMode.Write);
 
             // The source is opened only after the output file exists, so a missing source leaves
             // an output file holding only the salt.
-            FileStream fsIn = new FileStream(sourceFile, FileMode.Open);
+            FileStream fileStreamSource = new FileStream(sourceFile, FileMode.Open);
 
             byte[] buffer = new byte[1048576]; // 1 MB, must be a multiple of (16 byte Rijndael  block size / 8 = 128 / 8 = 16) * 100
             try
             { 
                 int read;
-                while ((read = fsIn.Read(buffer, 0, buffer.Length)) > 0)
+                while ((read = fileStreamSource.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    cs.Write(buffer, 0, read);
+                    cryptoStream.Write(buffer, 0, read);
                 }
-                fsIn.Close();
+                fileStreamSource.Close();
             }
             catch (Exception ex)
             {
@@ -88,7 +88,7 @@ namespace NeoBeat.Util
             {
                 // Closing the CryptoStream flushes the final padded block; it must happen before
                 // the underlying file is closed.
-                cs.Close();
+                cryptoStream.Close();
                 fileStreamEncrypted.Close();
             }
             return destination + AesFileExtension;
@@ -124,21 +124,21 @@ namespace NeoBeat.Util
             AES.Padding = PaddingMode.PKCS7;
             AES.Mode = CipherMode.CFB;
 
-            // Create decrpyto
-            CryptoStream cse2 = new CryptoStream(fileStreamInput, AES.CreateDecryptor(),
+            // Create the decrypting stream
+            CryptoStream cryptoStream = new CryptoStream(fileStreamInput, AES.CreateDecryptor(),
                                  CryptoStreamMode.Read);
 
             // write out decrypted content to the output file
             FileStream fsDecrypted = new FileStream(outputFile,
                                  FileMode.Create);
-            int data;
+            int read;
             // Create a buffer.
             byte[] buffer = new byte[1048576];  // 1 MB, must be a multiple of (16 byte Rijndael  block size / 8 = 128 / 8 = 16) * 100
             try
             {
-                while ((data = cse2.Read(buffer, 0, buffer.Length)) > 0)
+                while ((read = cryptoStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    fsDecrypted.Write(buffer, 0, data);
+                    fsDecrypted.Write(buffer, 0, read);
                 }
             }
             catch (CryptographicException err)
@@ -160,7 +160,7 @@ namespace NeoBeat.Util
             {
                 // Closing the decrypting stream can throw when the final block is invalid, which
                 // can signal a wrong password or damaged file.
-                cse2.Close();
+                cryptoStream.Close();
             }
             catch (Exception ex)
             {
