@@ -70,7 +70,7 @@ namespace NeoBeat.DFU
             RemainingTimeEstimator = new RemainingTimeEstimator(Localization.CancellingFileTransfer, 
                 Localization.FirmwareTimeRemaining, estimateAtProgress: 1.0);
             _fwUpdater.DfuError += FwUpdater_DfuError;
-            _fwUpdater.DfuProgress += _fwUpdater_DfuProgress;
+            _fwUpdater.DfuProgress += FwUpdater_DfuProgress;
             _fwUpdater.DfuStateChange += FwUpdater_DfuStateChange;
         }
 
@@ -87,7 +87,7 @@ namespace NeoBeat.DFU
                 // Handlers are detached before disposing so the old updater raises nothing more;
                 // the rediscovered updater attaches its own.
                 _fwUpdater.DfuError -= FwUpdater_DfuError;
-                _fwUpdater.DfuProgress -= _fwUpdater_DfuProgress;
+                _fwUpdater.DfuProgress -= FwUpdater_DfuProgress;
                 _fwUpdater.DfuStateChange -= FwUpdater_DfuStateChange;
                 Dispose();
 
@@ -111,11 +111,11 @@ namespace NeoBeat.DFU
             }
         }
 
-        private void _fwUpdater_DfuProgress(object sender, DfuProgress progressEvent)
+        private void FwUpdater_DfuProgress(object sender, DfuProgress progressEvent)
         {
             // Converts percent to a fraction, e.g. 45 becomes 0.45.
-            var pp = (double)(progressEvent.ProgressPercent / 100.0);
-            RemainingTimeEstimator.UpdateRealProgress(pp);
+            var progress = progressEvent.ProgressPercent / 100.0;
+            RemainingTimeEstimator.UpdateRealProgress(progress);
         }
 
         private void FwUpdater_DfuStateChange(object sender, DfuState dfuState)
@@ -205,7 +205,7 @@ namespace NeoBeat.DFU
                 Log.Debug($"Looking for ID: {device.ID} SN: {_serialNumber}, Found ID: {discoveredDevice.Id} SN: {discoveredDevice}");
                 if (discoveredDevice.SerialNumber == _serialNumber
                     || (string.IsNullOrEmpty(_serialNumber) || string.IsNullOrEmpty(discoveredDevice.SerialNumber))
-                    && (discoveredDevice.Id == device.ID || IsOneBitApart(discoveredDevice.Id, device.ID)))
+                    && (discoveredDevice.Id == device.ID || IsOneApart(discoveredDevice.Id, device.ID)))
                 {
                     // An ID change after flashing is logged but still accepted.
                     if (discoveredDevice.Id != device.ID)
@@ -255,7 +255,7 @@ namespace NeoBeat.DFU
                         var fwUpdaterGetter = DependencyService.Get<IPlatformFirmwareUpgrader>();
                         _fwUpdater = fwUpdaterGetter.GetNordicUpdater(device);
                         _fwUpdater.DfuError += FwUpdater_DfuError;
-                        _fwUpdater.DfuProgress += _fwUpdater_DfuProgress;
+                        _fwUpdater.DfuProgress += FwUpdater_DfuProgress;
                         _fwUpdater.DfuStateChange += FwUpdater_DfuStateChange;
                         // Taken for the restarted update as Start takes it; the error handler
                         // releases it.
@@ -301,9 +301,9 @@ namespace NeoBeat.DFU
         /// <summary>
         /// True when the IDs differ by exactly one, treating the GUID as a single 128-bit number.
         /// </summary>
-        private bool IsOneBitApart(Guid guida, Guid guidb)
+        private bool IsOneApart(Guid first, Guid second)
         {
-            return Increment(guida) == guidb || guida == Increment(guidb);
+            return Increment(first) == second || first == Increment(second);
         }
 
         /// <summary>
