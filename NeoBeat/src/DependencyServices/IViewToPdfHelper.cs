@@ -9,10 +9,6 @@ namespace NeoBeat.DependencyServices
     /// </summary>
     public interface IViewToPdfHelper
     {
-        /// <summary>
-        /// The new modifier hides no inherited member here, since the interface has no base
-        /// interface.
-        /// </summary>
-        new Task<string> ConvertFormsToNativeAsync(View view, DbEpisode episode, string timeStamp, float width, float height);
+        Task<string> ConvertFormsToNativeAsync(View view, DbEpisode episode, string timeStamp, float width, float height);
     }
 }
