@@ -84,7 +84,7 @@ namespace NeoBeat.ViewComponents
                     VerticalOptions = LayoutOptions.CenterAndExpand
             };
 
-            var toolbar = (new StackLayout
+            var toolbar = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -93,7 +93,7 @@ namespace NeoBeat.ViewComponents
                 Padding = new Thickness(0, 0, 16, 0),
                 BackgroundColor = Color.White,
                 Children = { leftHalf, SwitchLabel, Switch }
-            });
+            };
 
             Children.Add(toolbar);
             Children.Add(new BoxView { BackgroundColor = StyleGuideBase.DarkGreyText, HeightRequest = 1, HorizontalOptions = LayoutOptions.FillAndExpand });
@@ -103,16 +103,16 @@ namespace NeoBeat.ViewComponents
         /// Both labels are faded to half opacity and back over 50 ms each; the fades are not
         /// awaited, and BackPressed fires right away rather than after the fade.
         /// </summary>
-        private TapGestureRecognizer AddBackClickListener(Label label, Label label2)
+        private TapGestureRecognizer AddBackClickListener(Label textLabel, Label iconLabel)
         {
             return new TapGestureRecognizer
             {
                 Command = new Command(() =>
                 {
-                    label.FadeTo(0.5, 50, Easing.Linear);
-                    label.FadeTo(1, 50, Easing.Linear);
-                    label2.FadeTo(0.5, 50, Easing.Linear);
-                    label2.FadeTo(1, 50, Easing.Linear);
+                    textLabel.FadeTo(0.5, 50, Easing.Linear);
+                    textLabel.FadeTo(1, 50, Easing.Linear);
+                    iconLabel.FadeTo(0.5, 50, Easing.Linear);
+                    iconLabel.FadeTo(1, 50, Easing.Linear);
                     BackPressed?.Invoke(this, null);
                 })
             };

@@ -94,7 +94,7 @@ namespace NeoBeat.ViewComponents
         /// </summary>
         public Label GetFontIcon(Icon icon, bool isPhone)
         {
-            Label iconLabel = new Label
+            return new Label
             {
                 FontSize = Device.GetNamedSize(isPhone ? NamedSize.Micro : NamedSize.Large, typeof(Label)) * 1.5,
                 VerticalOptions = LayoutOptions.Center,
@@ -104,8 +104,6 @@ namespace NeoBeat.ViewComponents
                 Text = icon.Symbol.ToString(),
                 TextColor = StyleGuideBase.DarkGreyText
             };
-
-            return iconLabel;
         }
     }
 }
