@@ -145,8 +145,12 @@ namespace NeoBeat.Tests
 			OpenEpisodes(s);
 
 			// Newest first: the small episode, then the large one, during which one of two is done.
+			// A warm run downloads both within the host's settle time, so the tap does not wait for it.
+			var settle = s.Host.Settle;
+			s.Host.Settle = TimeSpan.Zero;
 			s.Host.Do("tap DownloadAllEpisodesButton");
 			var during = WaitUntil(s.Host, screen => screen.Contains("\"Progress: 1/2 ") || !TransferWindowShown(screen));
+			s.Host.Settle = settle;
 			Assert.Contains("\"Downloading 2 episodes\"", during);
 			Assert.Contains("\"Progress: 1/2 episodes downloaded\"", during);
 			Assert.Matches("\"Time remaining \\d+:\\d\\d\"", during);
