@@ -329,6 +329,8 @@ namespace NeoBeat.Tests
 			// NeoBeats is emptied after a Yes only.
 			host.Do("back");
 			host.WaitFor("(VisibleNeoBeatPage)");
+			// The list page drops the old link when it appears; a tap before that loses its connect.
+			WaitUntil(() => !session.Device.IsConnected, "the link was not dropped");
 			NeoBeat.App.IsInAdvancedMode = true;
 			host.Do("tap SettingsLabel#1");
 			screen = host.WaitFor("Delete stored NeoBeat list", 30);

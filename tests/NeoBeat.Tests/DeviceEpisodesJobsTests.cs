@@ -229,6 +229,8 @@ namespace NeoBeat.Tests
 			s.Device.Episodes.Single().Status = FileStatus.NeverTransferred;
 			s.Host.Do("back");
 			s.Host.WaitFor("(VisibleNeoBeatPage)");
+			// The list page drops the old link when it appears; a tap before that loses its connect.
+			ListPageJobsTests.WaitUntil(() => !s.Device.IsConnected, "the link was not dropped");
 
 			var screen = OpenEpisodes(s);
 
